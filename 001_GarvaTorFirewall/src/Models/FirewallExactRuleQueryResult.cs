@@ -1,0 +1,13 @@
+namespace GarvaTor.Firewall.Models;
+
+/// <summary>
+/// Holds the outcome of an exact-name rule lookup; PresenceOnly defaults to false unless a caller
+/// sets it.
+/// </summary>
+public sealed record FirewallExactRuleQueryResult(
+    bool Success,
+    IReadOnlyList<FirewallRuleInfo> Rules,
+    IReadOnlyList<string> MissingRuleNames,
+    string Backend,
+    string Message,
+    bool PresenceOnly = false);
