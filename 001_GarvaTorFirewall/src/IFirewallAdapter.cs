@@ -10,8 +10,8 @@ using GarvaTor.Firewall.Models;
 namespace GarvaTor.Firewall;
 
 /// <summary>
-/// Contract for changing the system firewall. Each call returns an ok flag with the raw output
-/// text, some also stderr or a count, so callers check ok before trusting the rest. In
+/// Contract for changing the system firewall. Each call returns a Success flag with a message
+/// text, some also a rule name or a count, so callers check Success before trusting the rest. In
 /// ResetAllRulesAsync, QueryOurRulesAsync and GetStateAsync the token comes before an optional
 /// flag, so setting that flag positionally needs the token passed first.
 /// </summary>
@@ -20,31 +20,31 @@ public interface IFirewallAdapter
     /// <summary>
     /// Enables or disables firewall profiles.
     /// </summary>
-    Task<(bool ok, string output)> SetProfilesEnabledAsync(bool enabled, CancellationToken cancellationToken);
+    Task<(bool Success, string Message)> SetProfilesEnabledAsync(bool enabled, CancellationToken cancellationToken);
     /// <summary>
     /// Sets the outbound block behavior.
     /// </summary>
-    Task<(bool ok, string output)> SetDefaultOutboundAsync(bool block, CancellationToken cancellationToken);
+    Task<(bool Success, string Message)> SetDefaultOutboundAsync(bool block, CancellationToken cancellationToken);
     /// <summary>
     /// Enables or disables rules created by GarvaTor.
     /// </summary>
-    Task<(bool ok, string output)> EnableOurRulesAsync(bool enabled, CancellationToken cancellationToken);
+    Task<(bool Success, string Message)> EnableOurRulesAsync(bool enabled, CancellationToken cancellationToken);
     /// <summary>
     /// Enables or disables GarvaTor inbound notification rules.
     /// </summary>
-    Task<(bool ok, string output)> SetInboundNotificationsAsync(bool enabled, CancellationToken cancellationToken);
+    Task<(bool Success, string Message)> SetInboundNotificationsAsync(bool enabled, CancellationToken cancellationToken);
     /// <summary>
     /// Creates or replaces an GarvaTor application rule.
     /// </summary>
-    Task<(bool ok, string output, string stderr)> UpsertAppRuleAsync(FirewallRuleRequest request, CancellationToken cancellationToken);
+    Task<(bool Success, string Message, string RuleName)> UpsertAppRuleAsync(FirewallRuleRequest request, CancellationToken cancellationToken);
     /// <summary>
     /// Creates or replaces an GarvaTor rule by explicit base name.
     /// </summary>
-    Task<(bool ok, string output, string stderr)> UpsertNamedRuleAsync(string ruleName, string displayName, FirewallRuleRequest request, CancellationToken cancellationToken);
+    Task<(bool Success, string Message, string RuleName)> UpsertNamedRuleAsync(string ruleName, string displayName, FirewallRuleRequest request, CancellationToken cancellationToken);
     /// <summary>
     /// Removes GarvaTor rules for an application identity.
     /// </summary>
-    Task<(bool ok, string output, int removedCount)> RemoveOurRulesForAppAsync(string appIdentity, CancellationToken cancellationToken);
+    Task<(bool Success, string Message, int RemovedCount)> RemoveOurRulesForAppAsync(string appIdentity, CancellationToken cancellationToken);
     /// <summary>
     /// Removes the requested rules by name.
     /// </summary>
@@ -54,14 +54,14 @@ public interface IFirewallAdapter
     /// allowedAppIdentities or named in allowedRuleNames. The returned names can be passed to
     /// SetRulesEnabledByNameAsync to turn exactly those rules back on.
     /// </summary>
-    Task<(bool ok, string output, IReadOnlyList<string> disabledRuleNames)> DisableEnabledNonGarvaTorRulesAsync(
+    Task<(bool Success, string Message, IReadOnlyList<string> DisabledRuleNames)> DisableEnabledNonGarvaTorRulesAsync(
         IReadOnlyCollection<string> allowedAppIdentities,
         IReadOnlyCollection<string> allowedRuleNames,
         CancellationToken cancellationToken);
     /// <summary>
     /// Enables or disables firewall rules by rule/display name.
     /// </summary>
-    Task<(bool ok, string output, int count)> SetRulesEnabledByNameAsync(IReadOnlyCollection<string> ruleNames, bool enabled, CancellationToken cancellationToken);
+    Task<(bool Success, string Message, int UpdatedCount)> SetRulesEnabledByNameAsync(IReadOnlyCollection<string> ruleNames, bool enabled, CancellationToken cancellationToken);
     /// <summary>
     /// Reads the known application bindings for rules by name.
     /// </summary>
@@ -84,7 +84,7 @@ public interface IFirewallAdapter
     /// Like QueryRulesForAppAsync, but reports success and an error text, so a failed read is not
     /// mistaken for an app with no rules.
     /// </summary>
-    Task<(bool ok, IReadOnlyList<FirewallRuleInfo> rules, string error)> TryQueryRulesForAppAsync(
+    Task<(bool Success, IReadOnlyList<FirewallRuleInfo> Rules, string Error)> TryQueryRulesForAppAsync(
         string appIdentity,
         CancellationToken cancellationToken);
     /// <summary>
@@ -103,17 +103,17 @@ public interface IFirewallAdapter
     /// <summary>
     /// Closes active TCP connections matching the rule.
     /// </summary>
-    Task<(bool ok, string output, int count)> CloseMatchingTcpConnectionsAsync(
+    Task<(bool Success, string Message, int ClosedCount)> CloseMatchingTcpConnectionsAsync(
         FirewallRuleInfo rule,
         CancellationToken cancellationToken);
     /// <summary>
     /// Removes GarvaTor rules, optionally preserving blocklist rules.
     /// </summary>
-    Task<(bool ok, string output, int count)> ResetAllRulesAsync(CancellationToken cancellationToken, bool preserveBlocklistRules = false);
+    Task<(bool Success, string Message, int RemovedCount)> ResetAllRulesAsync(CancellationToken cancellationToken, bool preserveBlocklistRules = false);
     /// <summary>
     /// Resets the firewall policy to Windows defaults.
     /// </summary>
-    Task<(bool ok, string output)> ResetToWindowsDefaultsAsync(CancellationToken cancellationToken);
+    Task<(bool Success, string Message)> ResetToWindowsDefaultsAsync(CancellationToken cancellationToken);
     /// <summary>
     /// Reads rule names owned by GarvaTor.
     /// </summary>

@@ -153,7 +153,7 @@ public sealed class NoopFirewallAdapter : IFirewallAdapter
         return Task.FromResult(new FirewallRuleRemovalResult(true, message, removed, missing, Array.Empty<string>(), "noop", FirewallRuleRemovalFailureKind.None));
     }
 
-    public Task<(bool Success, string Message, IReadOnlyList<string> RuleNames)> DisableEnabledNonGarvaTorRulesAsync(IReadOnlyCollection<string> allowedAppIdentities, IReadOnlyCollection<string> allowedRuleNames, CancellationToken cancellationToken)
+    public Task<(bool Success, string Message, IReadOnlyList<string> DisabledRuleNames)> DisableEnabledNonGarvaTorRulesAsync(IReadOnlyCollection<string> allowedAppIdentities, IReadOnlyCollection<string> allowedRuleNames, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         // No rules outside this simulator exist, so nothing is ever disabled here.
@@ -243,7 +243,7 @@ public sealed class NoopFirewallAdapter : IFirewallAdapter
                     row.Enabled && _ourRulesEnabled,
                     NormalizeScope(request.Scope),
                     NormalizePorts(request.Ports),
-                    GroupName: row.RuleName);
+                    DisplayName: row.RuleName);
             })
             .ToList();
 
@@ -274,14 +274,14 @@ public sealed class NoopFirewallAdapter : IFirewallAdapter
                     row.Enabled && _ourRulesEnabled,
                     NormalizeScope(request.Scope),
                     NormalizePorts(request.Ports),
-                    GroupName: row.RuleName);
+                    DisplayName: row.RuleName);
             })
             .ToList();
 
         return Task.FromResult<IReadOnlyList<FirewallRuleInfo>>(rows);
     }
 
-    public Task<(bool Success, IReadOnlyList<FirewallRuleInfo> Rules, string Message)> TryQueryRulesForAppAsync(string appIdentity, CancellationToken cancellationToken)
+    public Task<(bool Success, IReadOnlyList<FirewallRuleInfo> Rules, string Error)> TryQueryRulesForAppAsync(string appIdentity, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         var normalizedApp = NormalizeIdentity(appIdentity);
@@ -306,7 +306,7 @@ public sealed class NoopFirewallAdapter : IFirewallAdapter
                     row.Enabled && _ourRulesEnabled,
                     NormalizeScope(request.Scope),
                     NormalizePorts(request.Ports),
-                    GroupName: row.RuleName);
+                    DisplayName: row.RuleName);
             })
             .ToList();
 
@@ -342,7 +342,7 @@ public sealed class NoopFirewallAdapter : IFirewallAdapter
                     row.Enabled && _ourRulesEnabled,
                     NormalizeScope(request.Scope),
                     NormalizePorts(request.Ports),
-                    GroupName: row.RuleName);
+                    DisplayName: row.RuleName);
             })
             .ToList();
 
@@ -386,7 +386,7 @@ public sealed class NoopFirewallAdapter : IFirewallAdapter
                     row.Enabled && _ourRulesEnabled,
                     NormalizeScope(req.Scope),
                     NormalizePorts(req.Ports),
-                    GroupName: row.RuleName);
+                    DisplayName: row.RuleName);
             })
             .ToList();
 
@@ -473,7 +473,7 @@ public sealed class NoopFirewallAdapter : IFirewallAdapter
                     row.Enabled && _ourRulesEnabled,
                     NormalizeScope(request.Scope),
                     NormalizePorts(request.Ports),
-                    GroupName: string.Empty);
+                    DisplayName: string.Empty);
             })
             .ToList();
         return Task.FromResult<IReadOnlyList<FirewallRuleInfo>>(rows);

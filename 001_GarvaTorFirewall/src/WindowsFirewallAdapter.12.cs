@@ -8,7 +8,6 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
-using GarvaTor.Core.Common;
 using GarvaTor.Core.Models;
 using Microsoft.Win32;
 

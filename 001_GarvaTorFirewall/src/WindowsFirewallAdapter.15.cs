@@ -1,7 +1,6 @@
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using System.Runtime.Versioning;
-using NetWatch.Core;
 using Microsoft.CSharp.RuntimeBinder;
 namespace GarvaTor.Firewall;
 

@@ -1,4 +1,3 @@
-using GarvaTor.Firewall.Ipc;
 using GarvaTor.Firewall.Models;
 using System.Buffers.Binary;
 using System.Diagnostics;

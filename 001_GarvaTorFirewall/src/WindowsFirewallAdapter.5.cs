@@ -11,8 +11,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
-using NetWatch.Core.Storage.Sql;
-using NetWatch.Core.Connections;
 using GarvaTor.Firewall.Models;
 namespace GarvaTor.Firewall
 {

@@ -1,4 +1,3 @@
-using NetWatch.Core.Protocols;
 using GarvaTor.Firewall.Models;
 using System.Text.RegularExpressions;
 

@@ -1,8 +1,5 @@
 using GarvaTor.Core.Models;
-using GarvaTor.Core.Time;
-using GarvaTor.Firewall.Internal;
 using GarvaTor.Firewall.Models;
-using GarvaTor.Service.Contracts;
 using GarvaTor.Storage;
 using System.Security.Cryptography;
 using System.Text.Json;

@@ -1,9 +1,6 @@
 using System.Net.NetworkInformation;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using NetWatch.Core;
-using NetWatch.Firewall;
-using NetWatch.Storage;
 using Microsoft.Win32;
 
 namespace GarvaTor.Service.Services;

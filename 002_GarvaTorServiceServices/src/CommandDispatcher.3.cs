@@ -1,14 +1,11 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using DropManager;
-using ContentFilterManager;
-using GarvaTor.BlocklistCatalog;
+using static GarvaTor.Service.Services.DropManager;
+using static GarvaTor.Service.Services.ContentFilterManager;
 using GarvaTor.Contracts.Ipc;
 using GarvaTor.Core.Models;
-using GarvaTor.DnsIntegration;
 using GarvaTor.Firewall;
 using GarvaTor.Firewall.Models;
-using GarvaTor.Service.Infrastructure;
 using GarvaTor.Storage.Repositories;
 
 namespace GarvaTor.Service.Services;

@@ -1,9 +1,7 @@
 using System.Text.Json;
 using GarvaTor.Contracts.Ipc;
 using GarvaTor.Core.Models;
-using GarvaTor.Firewall.Interfaces;
 using GarvaTor.Firewall.Models;
-using GarvaTor.Service.Scanning;
 using GarvaTor.Storage.Repositories;
 
 namespace GarvaTor.Service.Services;

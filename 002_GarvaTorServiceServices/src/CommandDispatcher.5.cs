@@ -6,13 +6,7 @@ using System.ServiceProcess;
 using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.Win32;
-using GarvaTor.Core.DomainRegistry;
-using GarvaTor.Core.Guard;
 using GarvaTor.Core.Models;
-using GarvaTor.Core.Process;
-using GarvaTor.Core.Rules;
-using GarvaTor.Core.Services;
-using GarvaTor.Core.Tls;
 using GarvaTor.Contracts;
 using GarvaTor.Storage;
 

@@ -8,12 +8,9 @@ using System.ServiceProcess;
 using System.Security.Cryptography;
 using System.Text.Json;
 using GarvaTor.Contracts.Ipc;
-using GarvaTor.Core.Guardrails;
 using GarvaTor.Core.Models;
 using GarvaTor.Firewall;
 using GarvaTor.Firewall.Models;
-using GarvaTor.Firewall.PortBlock;
-using GarvaTor.Logging;
 using GarvaTor.Storage.Repositories;
 using Microsoft.Win32;
 

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.NetworkInformation;
 using System.Text.Json;
-using GarvaTor.Service.Ipc;
 
 namespace GarvaTor.Service.Services;
 

@@ -1,8 +1,4 @@
 using System.Text.Json;
-using NetWatch.Contracts;
-using NetWatch.Diagnostics;
-using NetWatch.Firewall;
-using NetWatch.Storage;
 
 namespace GarvaTor.Service.Services;
 

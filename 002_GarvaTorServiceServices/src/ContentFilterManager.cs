@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Collections.Concurrent;
-using GarvaTor.Core.Objects;
-using GarvaTor.Core.OS;
 using GarvaTor.Firewall;
 using GarvaTor.Storage;
 

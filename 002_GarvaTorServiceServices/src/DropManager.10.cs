@@ -7,7 +7,6 @@ using System.Text.Json;
 using GarvaTor.Core.Models;
 using GarvaTor.Firewall;
 using GarvaTor.Firewall.Models;
-using GarvaTor.Service.Security;
 using GarvaTor.Storage;
 
 namespace GarvaTor.Service.Services;

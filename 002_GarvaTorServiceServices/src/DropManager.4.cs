@@ -3,7 +3,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.Json;
 using GarvaTor.Contracts;
-using GarvaTor.Contracts.Models;
 using GarvaTor.Firewall;
 using GarvaTor.Firewall.Models;
 using GarvaTor.Storage.Repositories;

@@ -5,7 +5,6 @@ using System.Net.NetworkInformation;
 using GarvaTor.Contracts;
 using GarvaTor.Firewall;
 using GarvaTor.Firewall.Models;
-using GarvaTor.Storage.Data;
 
 namespace GarvaTor.Service.Services;
 

@@ -6,9 +6,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using NetWatch.Contracts;
-using NetWatch.Storage;
-using NetWatch.Firewall;
 
 namespace GarvaTor.Service.Services;
 

@@ -1,10 +1,7 @@
 using System.Net.Http.Headers;
 using System.Text.Json;
 using GarvaTor.Firewall.Models;
-using GarvaTor.Service.Abstractions;
-using GarvaTor.Service.IPC;
 using GarvaTor.Storage;
-using GarvaTor.Service.Services.Firewall;
 
 namespace GarvaTor.Service.Services;
 

@@ -4,10 +4,6 @@ using System.Diagnostics;
 using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
-using NetWatch.Contracts;
-using NetWatch.Core;
-using NetWatch.Firewall;
-using NetWatch.Storage;
 
 namespace GarvaTor.Service.Services;
 

@@ -2,10 +2,7 @@ using System.Security.Principal;
 using System.Collections.Concurrent;
 using GarvaTor.Core.Models;
 using GarvaTor.Firewall.Models;
-using GarvaTor.Service.Orchestration;
-using GarvaTor.Service.Ipc;
 using GarvaTor.Storage;
-using GarvaTor.Storage.Models;
 using System.Text.Json;
 
 namespace GarvaTor.Service.Services;

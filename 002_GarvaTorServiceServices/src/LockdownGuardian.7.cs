@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using GarvaTor.Core.Models;
 using GarvaTor.Firewall.Models;
-using GarvaTor.Firewall.Services;
 using GarvaTor.Storage.Repositories;
 
 namespace GarvaTor.Service.Services;

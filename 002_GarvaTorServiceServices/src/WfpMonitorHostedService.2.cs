@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using GarvaTor.Core.Models;
 using GarvaTor.Firewall;
 using GarvaTor.Firewall.Models;
-using GarvaTor.Storage.Sqlite;
 using Microsoft.Diagnostics.Tracing;
 using Microsoft.Diagnostics.Tracing.Parsers.Kernel;
 using Microsoft.Diagnostics.Tracing.Session;

@@ -9,9 +9,7 @@ using System.Text.Json;
 using System.Security.Principal;
 using GarvaTor.Core.Models;
 using GarvaTor.Storage;
-using GarvaTor.Service.Security;
 using Microsoft.Win32;
-using INetWatchFirewallBackend = NetWatch.Firewall.IFirewallBackend;
 
 namespace GarvaTor.Service.Services;
 

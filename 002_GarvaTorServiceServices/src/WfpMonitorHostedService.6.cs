@@ -12,11 +12,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 
 using Microsoft.Win32;
-using NetWatch.Core.Helpers;
-using NetWatch.Core.Providers;
-using NetWatch.Firewall;
-using NetWatch.Contracts;
-using NetWatch.Storage;
 
 namespace GarvaTor.Service.Services;
 

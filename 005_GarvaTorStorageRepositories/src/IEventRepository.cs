@@ -53,11 +53,11 @@ public interface IEventRepository
         bool outboundOn,
         CancellationToken cancellationToken);
     /// <summary>
-    /// The tuple gives the page rows plus two counts, TotalMatched and VisibleMatched, so a caller
-    /// can size paging without a second query. Paging is by limit and offset, unlike the record-id
-    /// cursors of QueryEventsAsync.
+    /// The tuple gives the page rows plus the total match count and the offset actually used, so a
+    /// caller can size paging without a second query. Paging is by limit and offset, unlike the
+    /// record-id cursors of QueryEventsAsync.
     /// </summary>
-    Task<(IReadOnlyList<SecurityEventRecord> Rows, int TotalMatched, int VisibleMatched)> QueryEventsPageAsync(
+    Task<(IReadOnlyList<SecurityEventRecord> Events, int TotalCount, int Offset)> QueryEventsPageAsync(
         DateTimeOffset fromUtc,
         DateTimeOffset toUtc,
         int limit,
@@ -67,7 +67,7 @@ public interface IEventRepository
         bool listedOnly,
         CancellationToken cancellationToken);
     Task<int> InsertDnsEventsAsync(IReadOnlyList<DnsQueryRecord> events, CancellationToken cancellationToken);
-    Task<(IReadOnlyList<DnsQueryRecord> Rows, int TotalMatched, int VisibleMatched)> QueryDnsEventsAsync(
+    Task<(IReadOnlyList<DnsQueryRecord> Events, int TotalCount, int Offset)> QueryDnsEventsAsync(
         DateTimeOffset fromUtc,
         DateTimeOffset toUtc,
         int limit,
@@ -76,7 +76,7 @@ public interface IEventRepository
         bool showOnlyBlocked,
         bool latest,
         CancellationToken cancellationToken);
-    Task<(IReadOnlyList<BlocklistHitRecord> Rows, int TotalMatched, int VisibleMatched)> QueryBlocklistHitsAsync(
+    Task<(IReadOnlyList<BlocklistHitRecord> Hits, int TotalCount, int Offset)> QueryBlocklistHitsAsync(
         DateTimeOffset fromUtc,
         DateTimeOffset toUtc,
         int limit,
@@ -164,16 +164,17 @@ public interface IEventRepository
     Task<string?> GetLastOptimizedUtcAsync(CancellationToken cancellationToken);
     /// <summary>
     /// The CancellationToken comes before includeVacuum in this signature, which differs from every
-    /// other method, so callers must pass arguments in this order. The result carries BytesBefore
-    /// and BytesAfter for reporting size change alongside the timestamp string.
+    /// other method, so callers must pass arguments in this order. The result carries the byte counts
+    /// before and after for reporting size change alongside the timestamp string.
     /// </summary>
-    Task<(bool Success, string Message, string LastOptimizedUtc, long BytesBefore, long BytesAfter)> OptimizeDatabaseAsync(CancellationToken cancellationToken, bool includeVacuum);
+    Task<(bool Success, string Message, string? OptimizedAtUtc, long DbBytesBeforeVacuum, long DbBytesAfterVacuum)> OptimizeDatabaseAsync(CancellationToken cancellationToken, bool includeVacuum);
     Task<int> ClearHistoryAsync(bool wipeApps, CancellationToken cancellationToken);
     Task<int> PurgeAdvancedFlowHistoryAsync(CancellationToken cancellationToken);
     Task<int> ClearDnsHistoryAsync(CancellationToken cancellationToken);
     /// <summary>
-    /// Returns two separate counts because apps and their events are removed together in one call.
+    /// Returns two separate counts, events first, because apps and their events are removed
+    /// together in one call.
     /// </summary>
-    Task<(int DeletedApps, int DeletedEvents)> DeleteAppsAndHistoryAsync(IReadOnlyCollection<string> appIdentities, CancellationToken cancellationToken);
+    Task<(int HistoryDeleted, int AppsDeleted)> DeleteAppsAndHistoryAsync(IReadOnlyCollection<string> appIdentities, CancellationToken cancellationToken);
     Task<int> PurgeOlderThanAsync(int days, CancellationToken cancellationToken);
 }

@@ -71,7 +71,7 @@ public sealed partial class InMemoryEventRepository : IEventRepository
                         MinRecordId: groupEvents.Min(static e => e.RecordId),
                         MaxRecordId: groupEvents.Max(static e => e.RecordId),
                         EventCount: groupEvents.Count,
-                        LatestTimestampUtc: groupEvents.Max(static e => e.TimestampUtc),
+                        LastTimestampUtc: groupEvents.Max(static e => e.TimestampUtc),
                         SrcIp: src,
                         DstIp: dst,
                         SrcLat: sample.SrcLat,
@@ -88,69 +88,69 @@ public sealed partial class InMemoryEventRepository : IEventRepository
                         SrcListedLevel: JoinDistinctValues(groupEvents.Select(static e => e.SrcListedLevel ?? string.Empty)),
                         DstListed: groupEvents.Any(static e => e.DstListed || !string.IsNullOrWhiteSpace(e.DstListedLevel)),
                         DstListedLevel: JoinDistinctValues(groupEvents.Select(static e => e.DstListedLevel ?? string.Empty)),
-                        AllowInboundCount: groupEvents.Count(static e =>
+                        AllowIn: groupEvents.Count(static e =>
                             string.Equals((e.Verdict ?? string.Empty).Trim(), "ALLOW", StringComparison.OrdinalIgnoreCase)
                             && (e.Direction ?? string.Empty).Trim().StartsWith("In", StringComparison.OrdinalIgnoreCase)),
-                        AllowOutboundCount: groupEvents.Count(static e =>
+                        AllowOut: groupEvents.Count(static e =>
                             string.Equals((e.Verdict ?? string.Empty).Trim(), "ALLOW", StringComparison.OrdinalIgnoreCase)
                             && (e.Direction ?? string.Empty).Trim().StartsWith("Out", StringComparison.OrdinalIgnoreCase)),
-                        BlockInboundCount: groupEvents.Count(static e =>
+                        BlockIn: groupEvents.Count(static e =>
                             string.Equals((e.Verdict ?? string.Empty).Trim(), "BLOCK", StringComparison.OrdinalIgnoreCase)
                             && (e.Direction ?? string.Empty).Trim().StartsWith("In", StringComparison.OrdinalIgnoreCase)),
-                        BlockOutboundCount: groupEvents.Count(static e =>
+                        BlockOut: groupEvents.Count(static e =>
                             string.Equals((e.Verdict ?? string.Empty).Trim(), "BLOCK", StringComparison.OrdinalIgnoreCase)
                             && (e.Direction ?? string.Empty).Trim().StartsWith("Out", StringComparison.OrdinalIgnoreCase)),
-                        AllowInboundInitiateCount: groupEvents.Count(static e =>
+                        AllowInInitiate: groupEvents.Count(static e =>
                             string.Equals((e.Verdict ?? string.Empty).Trim(), "ALLOW", StringComparison.OrdinalIgnoreCase)
                             && (e.Direction ?? string.Empty).Trim().StartsWith("In", StringComparison.OrdinalIgnoreCase)
                             && string.Equals((e.FlowState ?? string.Empty).Trim(), "Initiate", StringComparison.OrdinalIgnoreCase)),
-                        AllowInboundReplyCount: groupEvents.Count(static e =>
+                        AllowInReply: groupEvents.Count(static e =>
                             string.Equals((e.Verdict ?? string.Empty).Trim(), "ALLOW", StringComparison.OrdinalIgnoreCase)
                             && (e.Direction ?? string.Empty).Trim().StartsWith("In", StringComparison.OrdinalIgnoreCase)
                             && string.Equals((e.FlowState ?? string.Empty).Trim(), "Reply", StringComparison.OrdinalIgnoreCase)),
-                        AllowInboundStatefulCount: groupEvents.Count(static e =>
+                        AllowInStateful: groupEvents.Count(static e =>
                             string.Equals((e.Verdict ?? string.Empty).Trim(), "ALLOW", StringComparison.OrdinalIgnoreCase)
                             && (e.Direction ?? string.Empty).Trim().StartsWith("In", StringComparison.OrdinalIgnoreCase)
                             && string.Equals((e.FlowState ?? string.Empty).Trim(), "Stateful", StringComparison.OrdinalIgnoreCase)),
-                        AllowOutboundInitiateCount: groupEvents.Count(static e =>
+                        AllowOutInitiate: groupEvents.Count(static e =>
                             string.Equals((e.Verdict ?? string.Empty).Trim(), "ALLOW", StringComparison.OrdinalIgnoreCase)
                             && (e.Direction ?? string.Empty).Trim().StartsWith("Out", StringComparison.OrdinalIgnoreCase)
                             && string.Equals((e.FlowState ?? string.Empty).Trim(), "Initiate", StringComparison.OrdinalIgnoreCase)),
-                        AllowOutboundReplyCount: groupEvents.Count(static e =>
+                        AllowOutReply: groupEvents.Count(static e =>
                             string.Equals((e.Verdict ?? string.Empty).Trim(), "ALLOW", StringComparison.OrdinalIgnoreCase)
                             && (e.Direction ?? string.Empty).Trim().StartsWith("Out", StringComparison.OrdinalIgnoreCase)
                             && string.Equals((e.FlowState ?? string.Empty).Trim(), "Reply", StringComparison.OrdinalIgnoreCase)),
-                        AllowOutboundStatefulCount: groupEvents.Count(static e =>
+                        AllowOutStateful: groupEvents.Count(static e =>
                             string.Equals((e.Verdict ?? string.Empty).Trim(), "ALLOW", StringComparison.OrdinalIgnoreCase)
                             && (e.Direction ?? string.Empty).Trim().StartsWith("Out", StringComparison.OrdinalIgnoreCase)
                             && string.Equals((e.FlowState ?? string.Empty).Trim(), "Stateful", StringComparison.OrdinalIgnoreCase)),
-                        BlockInboundInitiateCount: groupEvents.Count(static e =>
+                        BlockInInitiate: groupEvents.Count(static e =>
                             string.Equals((e.Verdict ?? string.Empty).Trim(), "BLOCK", StringComparison.OrdinalIgnoreCase)
                             && (e.Direction ?? string.Empty).Trim().StartsWith("In", StringComparison.OrdinalIgnoreCase)
                             && string.Equals((e.FlowState ?? string.Empty).Trim(), "Initiate", StringComparison.OrdinalIgnoreCase)),
-                        BlockInboundReplyCount: groupEvents.Count(static e =>
+                        BlockInReply: groupEvents.Count(static e =>
                             string.Equals((e.Verdict ?? string.Empty).Trim(), "BLOCK", StringComparison.OrdinalIgnoreCase)
                             && (e.Direction ?? string.Empty).Trim().StartsWith("In", StringComparison.OrdinalIgnoreCase)
                             && string.Equals((e.FlowState ?? string.Empty).Trim(), "Reply", StringComparison.OrdinalIgnoreCase)),
-                        BlockInboundStatefulCount: groupEvents.Count(static e =>
+                        BlockInStateful: groupEvents.Count(static e =>
                             string.Equals((e.Verdict ?? string.Empty).Trim(), "BLOCK", StringComparison.OrdinalIgnoreCase)
                             && (e.Direction ?? string.Empty).Trim().StartsWith("In", StringComparison.OrdinalIgnoreCase)
                             && string.Equals((e.FlowState ?? string.Empty).Trim(), "Stateful", StringComparison.OrdinalIgnoreCase)),
-                        BlockOutboundInitiateCount: groupEvents.Count(static e =>
+                        BlockOutInitiate: groupEvents.Count(static e =>
                             string.Equals((e.Verdict ?? string.Empty).Trim(), "BLOCK", StringComparison.OrdinalIgnoreCase)
                             && (e.Direction ?? string.Empty).Trim().StartsWith("Out", StringComparison.OrdinalIgnoreCase)
                             && string.Equals((e.FlowState ?? string.Empty).Trim(), "Initiate", StringComparison.OrdinalIgnoreCase)),
-                        BlockOutboundReplyCount: groupEvents.Count(static e =>
+                        BlockOutReply: groupEvents.Count(static e =>
                             string.Equals((e.Verdict ?? string.Empty).Trim(), "BLOCK", StringComparison.OrdinalIgnoreCase)
                             && (e.Direction ?? string.Empty).Trim().StartsWith("Out", StringComparison.OrdinalIgnoreCase)
                             && string.Equals((e.FlowState ?? string.Empty).Trim(), "Reply", StringComparison.OrdinalIgnoreCase)),
-                        BlockOutboundStatefulCount: groupEvents.Count(static e =>
+                        BlockOutStateful: groupEvents.Count(static e =>
                             string.Equals((e.Verdict ?? string.Empty).Trim(), "BLOCK", StringComparison.OrdinalIgnoreCase)
                             && (e.Direction ?? string.Empty).Trim().StartsWith("Out", StringComparison.OrdinalIgnoreCase)
                             && string.Equals((e.FlowState ?? string.Empty).Trim(), "Stateful", StringComparison.OrdinalIgnoreCase)),
-                        AllowTotalCount: groupEvents.Count(static e => string.Equals((e.Verdict ?? string.Empty).Trim(), "ALLOW", StringComparison.OrdinalIgnoreCase)),
-                        BlockTotalCount: groupEvents.Count(static e => string.Equals((e.Verdict ?? string.Empty).Trim(), "BLOCK", StringComparison.OrdinalIgnoreCase)),
-                        Protocols: protocols);
+                        AllowTotal: groupEvents.Count(static e => string.Equals((e.Verdict ?? string.Empty).Trim(), "ALLOW", StringComparison.OrdinalIgnoreCase)),
+                        BlockTotal: groupEvents.Count(static e => string.Equals((e.Verdict ?? string.Empty).Trim(), "BLOCK", StringComparison.OrdinalIgnoreCase)),
+                        AppPathHexCsv: protocols);
                 })
                 .OrderByDescending(static x => x.MaxRecordId)
                 .ToList();
@@ -164,7 +164,7 @@ public sealed partial class InMemoryEventRepository : IEventRepository
     /// Returns one page of matching events in ascending RecordId order. Also returns the match
     /// total and the offset actually used, counted in descending RecordId order.
     /// </summary>
-    public Task<(IReadOnlyList<SecurityEventRecord> Rows, int TotalCount, int EffectiveOffset)> QueryEventsPageAsync(
+    public Task<(IReadOnlyList<SecurityEventRecord> Events, int TotalCount, int Offset)> QueryEventsPageAsync(
         DateTimeOffset fromUtc,
         DateTimeOffset toUtc,
         int limit,

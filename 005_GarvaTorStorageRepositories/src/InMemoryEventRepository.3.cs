@@ -75,7 +75,7 @@ public sealed partial class InMemoryEventRepository : IEventRepository
         }
     }
 
-    public Task<(IReadOnlyList<DnsQueryRecord> Items, int TotalCount, int EffectiveOffset)> QueryDnsEventsAsync(
+    public Task<(IReadOnlyList<DnsQueryRecord> Events, int TotalCount, int Offset)> QueryDnsEventsAsync(
         DateTimeOffset fromUtc,
         DateTimeOffset toUtc,
         int limit,
@@ -113,7 +113,7 @@ public sealed partial class InMemoryEventRepository : IEventRepository
         }
     }
 
-    public Task<(IReadOnlyList<BlocklistHitRecord> Items, int TotalCount, int EffectiveOffset)> QueryBlocklistHitsAsync(
+    public Task<(IReadOnlyList<BlocklistHitRecord> Hits, int TotalCount, int Offset)> QueryBlocklistHitsAsync(
         DateTimeOffset fromUtc,
         DateTimeOffset toUtc,
         int limit,

@@ -45,20 +45,23 @@ public sealed partial class InMemoryEventRepository : IEventRepository
         lock (_sync)
         {
             // Both window bounds are inclusive. Targets with no pings in the window are absent
-            // from the dictionary rather than reported with zero counts, so Min/Max/Average never
-            // run on an empty group.
+            // from the dictionary rather than reported with zero counts, so Min/Max never run on
+            // an empty group. The last-ping fields come from the newest ping id.
             IReadOnlyDictionary<long, NetworkHealthTargetWindowStatsRecord> results = _networkHealthPings
             .Where(x => x.TimestampUtc >= fromUtc && x.TimestampUtc <= toUtc)
             .GroupBy(x => x.TargetId)
             .ToDictionary(
                 g => g.Key,
                 g => new NetworkHealthTargetWindowStatsRecord(
-                    TotalPings: g.Count(),
-                    OkPings: g.Count(x => x.Ok),
-                    FailedPings: g.Count(x => !x.Ok),
+                    TargetId: g.Key,
+                    SuccessCount: g.Count(x => x.Success),
+                    FailureCount: g.Count(x => !x.Success),
                     MinLatencyMs: g.Min(x => x.LatencyMs),
                     MaxLatencyMs: g.Max(x => x.LatencyMs),
-                    AverageLatencyMs: g.Average(x => (double)x.LatencyMs)));
+                    LastTimestampUtc: g.MaxBy(x => x.PingId)!.TimestampUtc.UtcDateTime.ToString("O"),
+                    LastSuccess: g.MaxBy(x => x.PingId)!.Success,
+                    LastLatencyMs: g.MaxBy(x => x.PingId)!.LatencyMs,
+                    LastError: g.MaxBy(x => x.PingId)!.Error));
 
             return Task.FromResult(results);
         }

@@ -244,7 +244,7 @@ public sealed partial class InMemoryEventRepository : IEventRepository
                 target.Remove(existingByName.Key);
             }
 
-            // An upsert always clears Deleted and LastError. Saving a rule that was marked deleted
+            // An upsert always clears Deleted and DeletedUtc. Saving a rule that was marked deleted
             // brings it back.
             target[ruleId] = new ManagedFirewallRuleRecord(
                 RuleId: ruleId,
@@ -261,7 +261,7 @@ public sealed partial class InMemoryEventRepository : IEventRepository
                 Deleted: false,
                 CreatedUtc: createdUtc,
                 UpdatedUtc: updatedUtc,
-                LastError: string.Empty);
+                DeletedUtc: string.Empty);
         }
 
         return Task.CompletedTask;
@@ -295,7 +295,7 @@ public sealed partial class InMemoryEventRepository : IEventRepository
                 _portBlockRulesById.Remove(existingByName.Key);
             }
 
-            // As with managed rules, an upsert clears the deleted flag and any previous error.
+            // As with managed rules, an upsert clears the deleted flag and its time.
             _portBlockRulesById[ruleId] = new PortBlockRuleRecord(
                 RuleId: ruleId,
                 RuleName: ruleName,
@@ -311,7 +311,7 @@ public sealed partial class InMemoryEventRepository : IEventRepository
                 Deleted: false,
                 CreatedUtc: createdUtc,
                 UpdatedUtc: updatedUtc,
-                LastError: string.Empty);
+                DeletedUtc: string.Empty);
         }
 
         return Task.CompletedTask;

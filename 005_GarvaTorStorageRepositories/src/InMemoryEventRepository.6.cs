@@ -1,7 +1,5 @@
 using System.Data;
-using GarvaTor.Core.Enums;
 using GarvaTor.Core.Models;
-using GarvaTor.Core.Repositories;
 using GarvaTor.Storage;
 using Microsoft.Data.Sqlite;
 
@@ -233,7 +231,7 @@ public sealed partial class InMemoryEventRepository : IEventRepository
         }
     }
 
-    public Task<(bool Ok, string Message, string? OptimizedAtUtc, long DbBytesBeforeVacuum, long DbBytesAfterVacuum)> OptimizeDatabaseAsync(
+    public Task<(bool Success, string Message, string? OptimizedAtUtc, long DbBytesBeforeVacuum, long DbBytesAfterVacuum)> OptimizeDatabaseAsync(
         CancellationToken cancellationToken,
         bool includeVacuum)
     {
@@ -386,7 +384,7 @@ public sealed partial class InMemoryEventRepository : IEventRepository
             // bucket whose minute starts before the cutoff goes, even if part of that minute lies
             // after it.
             var cutoffUnix = cutoff.ToUnixTimeSeconds();
-            foreach (var key in _appBandwidthBuckets.Keys.Where(k => k.Minute < cutoffUnix).ToList())
+            foreach (var key in _appBandwidthBuckets.Keys.Where(k => k.BucketUnix < cutoffUnix).ToList())
             {
                 _appBandwidthBuckets.Remove(key);
             }

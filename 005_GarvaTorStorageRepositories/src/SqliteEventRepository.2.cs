@@ -1,8 +1,6 @@
 using System.Data;
 using Microsoft.Data.Sqlite;
 using GarvaTor.Core.Models;
-using GarvaTor.Core.Services;
-using GarvaTor.Storage.Contracts;
 
 namespace GarvaTor.Storage.Repositories;
 
@@ -134,6 +132,13 @@ ON CONFLICT(app_key) DO UPDATE SET
             var bhCountry = blocklistHitCmd.Parameters.Add("$country", SqliteType.Text);
             var bhAsn = blocklistHitCmd.Parameters.Add("$asn", SqliteType.Text);
             var bhAsnOrg = blocklistHitCmd.Parameters.Add("$asn_org", SqliteType.Text);
+            var hitState = new BlocklistHitContext
+            {
+                bhEventRecordId = bhEventRecordId, TimestampParameter = bhTs, IpParameter = bhIp, bhRole = bhRole,
+                bhLevelTag = bhLevelTag, bhAppPath = bhAppPath, bhProtocol = bhProtocol, bhPort = bhPort,
+                bhVerdict = bhVerdict, bhFlowState = bhFlowState, bhCountry = bhCountry, AsnParameter = bhAsn,
+                bhAsnOrg = bhAsnOrg, blocklistHitCmd = blocklistHitCmd
+            };
 
             var inserted = 0;
             // Events are written in ascending RecordId order, whatever order the caller passed.
@@ -221,6 +226,8 @@ ON CONFLICT(app_key) DO UPDATE SET
                     appUpsertCmd.ExecuteNonQuery();
                 }
 
+                var hitEvent = new BlocklistHitEvent { SecurityEvent = ev };
+                var hitInsert = new BlocklistHitContext2 { appPath = appPath, protocolName = protocolName, verdictName = verdictName };
                 // Persist one blocklist hit row per listed endpoint.
                 // If both sides are listed, persist both rows so role remains explicitly tagged.
                 var wrotePerSide = false;
@@ -230,68 +237,16 @@ ON CONFLICT(app_key) DO UPDATE SET
                 if (IsListedOrTagged(ev.SrcListed, ev.SrcListedLevel))
                 {
                     InsertBlocklistHit(
-                        blocklistHitCmd,
-                        bhEventRecordId,
-                        bhTs,
-                        bhIp,
-                        bhRole,
-                        bhLevelTag,
-                        bhAppPath,
-                        bhProtocol,
-                        bhPort,
-                        bhVerdict,
-                        bhFlowState,
-                        bhCountry,
-                        bhAsn,
-                        bhAsnOrg,
-                        ev.RecordId,
-                        ev.TimestampUtc,
-                        role: "src",
-                        ip: ev.SrcIp,
-                        port: ev.SrcPort,
-                        ev.SrcListed,
-                        ev.SrcListedLevel,
-                        appPath,
-                        protocolName,
-                        verdictName,
-                        ev.FlowState,
-                        ev.SrcCountry,
-                        ev.SrcAsn,
-                        ev.SrcAsnOrg);
+                        "src", ev.SrcIp, ev.SrcPort, ev.SrcListed, ev.SrcListedLevel, ev.SrcCountry, ev.SrcAsn, ev.SrcAsnOrg,
+                        ref hitState, ref hitEvent, ref hitInsert);
                     wrotePerSide = true;
                 }
 
                 if (IsListedOrTagged(ev.DstListed, ev.DstListedLevel))
                 {
                     InsertBlocklistHit(
-                        blocklistHitCmd,
-                        bhEventRecordId,
-                        bhTs,
-                        bhIp,
-                        bhRole,
-                        bhLevelTag,
-                        bhAppPath,
-                        bhProtocol,
-                        bhPort,
-                        bhVerdict,
-                        bhFlowState,
-                        bhCountry,
-                        bhAsn,
-                        bhAsnOrg,
-                        ev.RecordId,
-                        ev.TimestampUtc,
-                        role: "dst",
-                        ip: ev.DstIp,
-                        port: ev.DstPort,
-                        ev.DstListed,
-                        ev.DstListedLevel,
-                        appPath,
-                        protocolName,
-                        verdictName,
-                        ev.FlowState,
-                        ev.DstCountry,
-                        ev.DstAsn,
-                        ev.DstAsnOrg);
+                        "dst", ev.DstIp, ev.DstPort, ev.DstListed, ev.DstListedLevel, ev.DstCountry, ev.DstAsn, ev.DstAsnOrg,
+                        ref hitState, ref hitEvent, ref hitInsert);
                     wrotePerSide = true;
                 }
 
@@ -299,64 +254,12 @@ ON CONFLICT(app_key) DO UPDATE SET
                 if (!wrotePerSide && IsListedOrTagged(ev.Listed, ev.ListedLevel))
                 {
                     InsertBlocklistHit(
-                        blocklistHitCmd,
-                        bhEventRecordId,
-                        bhTs,
-                        bhIp,
-                        bhRole,
-                        bhLevelTag,
-                        bhAppPath,
-                        bhProtocol,
-                        bhPort,
-                        bhVerdict,
-                        bhFlowState,
-                        bhCountry,
-                        bhAsn,
-                        bhAsnOrg,
-                        ev.RecordId,
-                        ev.TimestampUtc,
-                        role: "src",
-                        ip: ev.SrcIp,
-                        port: ev.SrcPort,
-                        ev.Listed,
-                        ev.ListedLevel,
-                        appPath,
-                        protocolName,
-                        verdictName,
-                        ev.FlowState,
-                        ev.SrcCountry,
-                        ev.SrcAsn,
-                        ev.SrcAsnOrg);
+                        "src", ev.SrcIp, ev.SrcPort, ev.Listed, ev.ListedLevel, ev.SrcCountry, ev.SrcAsn, ev.SrcAsnOrg,
+                        ref hitState, ref hitEvent, ref hitInsert);
 
                     InsertBlocklistHit(
-                        blocklistHitCmd,
-                        bhEventRecordId,
-                        bhTs,
-                        bhIp,
-                        bhRole,
-                        bhLevelTag,
-                        bhAppPath,
-                        bhProtocol,
-                        bhPort,
-                        bhVerdict,
-                        bhFlowState,
-                        bhCountry,
-                        bhAsn,
-                        bhAsnOrg,
-                        ev.RecordId,
-                        ev.TimestampUtc,
-                        role: "dst",
-                        ip: ev.DstIp,
-                        port: ev.DstPort,
-                        ev.Listed,
-                        ev.ListedLevel,
-                        appPath,
-                        protocolName,
-                        verdictName,
-                        ev.FlowState,
-                        ev.DstCountry,
-                        ev.DstAsn,
-                        ev.DstAsnOrg);
+                        "dst", ev.DstIp, ev.DstPort, ev.Listed, ev.ListedLevel, ev.DstCountry, ev.DstAsn, ev.DstAsnOrg,
+                        ref hitState, ref hitEvent, ref hitInsert);
                 }
             }
 

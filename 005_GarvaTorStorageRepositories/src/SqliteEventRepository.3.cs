@@ -1,4 +1,3 @@
-using GarvaTor.Core.Abstractions;
 using GarvaTor.Core.Models;
 using Microsoft.Data.Sqlite;
 using System.Security.Cryptography;

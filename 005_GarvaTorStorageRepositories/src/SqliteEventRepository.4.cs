@@ -1,5 +1,4 @@
 using System.Data.Common;
-using GarvaTor.Core.Contracts;
 using GarvaTor.Core.Models;
 using Microsoft.Data.Sqlite;
 using System.Text;

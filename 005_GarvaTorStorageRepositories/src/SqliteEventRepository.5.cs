@@ -369,8 +369,8 @@ LIMIT $limit;
                 InitiateCount: Convert.ToInt32(reader[6]),
                 ReplyCount: Convert.ToInt32(reader[7]),
                 StatefulCount: Convert.ToInt32(reader[8]),
-                InUsageBytes: Convert.ToInt64(reader[9]),
-                OutUsageBytes: Convert.ToInt64(reader[10])));
+                InBytes: Convert.ToInt64(reader[9]),
+                OutBytes: Convert.ToInt64(reader[10])));
         }
 
         return Task.FromResult<IReadOnlyList<AppSummaryRecord>>(rows);
@@ -561,7 +561,7 @@ ORDER BY p.target_id ASC;
             var row = new NetworkHealthPingRecord(
                 PingId: pingId,
                 TargetId: targetId,
-                TsUtc: tsUtc,
+                TimestampUtc: tsUtc,
                 Success: success,
                 LatencyMs: latencyMs,
                 Error: Convert.ToString(reader["error"]) ?? string.Empty);

@@ -380,7 +380,7 @@ public sealed partial class SqliteEventRepository : IEventRepository, IDisposabl
     /// Defaults to notifying in both directions when the identity normalises to blank or has no
     /// stored preferences.
     /// </summary>
-    public Task<(bool notifyIn, bool notifyOut)> GetAppPromptPrefsAsync(string appIdentity, CancellationToken cancellationToken)
+    public Task<(bool NotifyIn, bool NotifyOut)> GetAppPromptPrefsAsync(string appIdentity, CancellationToken cancellationToken)
     {
         var appKey = AppIdentity.NormalizeForKey(appIdentity);
         if (string.IsNullOrWhiteSpace(appKey))

@@ -325,7 +325,7 @@ WHERE record_id IN (
         }
     }
 
-    public Task<(int removedEvents, int removedApps)> DeleteAppsAndHistoryAsync(
+    public Task<(int HistoryDeleted, int AppsDeleted)> DeleteAppsAndHistoryAsync(
         IReadOnlyCollection<string> appIdentities,
         CancellationToken cancellationToken)
     {

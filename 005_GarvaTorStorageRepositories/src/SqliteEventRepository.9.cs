@@ -1,4 +1,3 @@
-using GarvaTor.Core.Entities;
 using Microsoft.Data.Sqlite;
 
 namespace GarvaTor.Storage.Repositories;

@@ -1,8 +1,6 @@
 using System.IO;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
-using GarvaTor.Core.Domain;
-using GarvaTor.Core.Utilities;
 
 namespace GarvaTor.Storage.Repositories;
 
@@ -161,7 +159,7 @@ public sealed partial class SqliteEventRepository : IEventRepository, IDisposabl
     /// takes _sync waits until it finishes. Cancellation is only checked between steps; a running
     /// ANALYZE or VACUUM is not interrupted.
     /// </summary>
-    public Task<(bool success, string message, string optimizedUtc, long beforeBytes, long afterBytes)> OptimizeDatabaseAsync(
+    public Task<(bool Success, string Message, string? OptimizedAtUtc, long DbBytesBeforeVacuum, long DbBytesAfterVacuum)> OptimizeDatabaseAsync(
         CancellationToken cancellationToken,
         bool includeVacuum)
     {

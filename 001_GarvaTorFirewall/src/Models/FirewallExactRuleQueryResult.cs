@@ -1,8 +1,8 @@
 namespace GarvaTor.Firewall.Models;
 
 /// <summary>
-/// Holds the outcome of an exact-name rule lookup; PresenceOnly defaults to false unless a caller
-/// sets it.
+/// Holds the outcome of an exact-name rule lookup; PresenceOnly and UsedFallback default to false
+/// unless a caller sets them.
 /// </summary>
 public sealed record FirewallExactRuleQueryResult(
     bool Success,
@@ -10,4 +10,5 @@ public sealed record FirewallExactRuleQueryResult(
     IReadOnlyList<string> MissingRuleNames,
     string Backend,
     string Message,
-    bool PresenceOnly = false);
+    bool PresenceOnly = false,
+    bool UsedFallback = false);
