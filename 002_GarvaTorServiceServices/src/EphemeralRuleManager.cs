@@ -342,13 +342,13 @@ public sealed class EphemeralRuleManager
         return (removal.RemovedRuleNames.Count, removal.RemovedRuleNames);
     }
 
-    public async Task<(bool Success, string Message, int RemovedCount, int PrunedStateCount, IReadOnlyList<string> RemovedRules)> CleanupOrphanedRulesAsync(CancellationToken cancellationToken)
+    public async Task<(bool Ok, string Message, int RemovedRuleCount, int PrunedStateRuleCount, IReadOnlyList<string> RemovedRules)> CleanupOrphanedRulesAsync(CancellationToken cancellationToken)
     {
         IReadOnlyList<FirewallRuleInfo> managedRules;
         try
         {
             // Include inactive remnants so cleanup can still remove ghost rules that no longer bind to a live app.
-            managedRules = await _firewallAdapter.QueryOurRulesAsync(cancellationToken, onlyActive: false);
+            managedRules = await _firewallAdapter.QueryOurRulesAsync(cancellationToken, includeBlocklists: false);
         }
         catch (OperationCanceledException)
         {

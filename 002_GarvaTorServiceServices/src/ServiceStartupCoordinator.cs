@@ -20,7 +20,7 @@ static class ServiceStartupCoordinator
                 cancellationToken);
             // A failed restore is logged and startup continues, and the outbound default is still
             // attempted after a profile failure.
-            if (!profilesResult.Ok)
+            if (!profilesResult.Success)
             {
                 Console.WriteLine($"Startup firewall profile restore warning: {profilesResult.Message}");
             }
@@ -32,7 +32,7 @@ static class ServiceStartupCoordinator
             var outboundResult = await firewallAdapter.SetDefaultOutboundAsync(
                 blockDefaultOutbound,
                 cancellationToken);
-            if (!outboundResult.Ok)
+            if (!outboundResult.Success)
             {
                 Console.WriteLine($"Startup default outbound restore warning: {outboundResult.Message}");
             }
