@@ -55,7 +55,7 @@ public sealed partial class DropManager
                 {
                     lock (_sync)
                     {
-                        _lastRefreshError = !removed.Ok ? removed.Error : removedFeedAllow.Error;
+                        _lastRefreshError = !removed.Ok ? removed.Message : removedFeedAllow.Message;
                     }
                 }
 
@@ -198,7 +198,7 @@ public sealed partial class DropManager
                     lock (_sync)
                     {
                         _lastRefreshError = !removed.Ok || !removedFeedAllow.Ok
-                            ? (!removed.Ok ? removed.Error : removedFeedAllow.Error)
+                            ? (!removed.Ok ? removed.Message : removedFeedAllow.Message)
                             : string.Empty;
                     }
                 }
@@ -260,7 +260,7 @@ public sealed partial class DropManager
             {
                 lock (_sync)
                 {
-                    _lastRefreshError = feedAccessRuleState.Error;
+                    _lastRefreshError = feedAccessRuleState.Message;
                 }
             }
 
@@ -287,7 +287,7 @@ public sealed partial class DropManager
                 previousCidrsByLevel,
                 previousFeedHttpCacheByUrl,
                 cancellationToken,
-                onLevelProgress: (level, levelPreviewCount, previewTotal) =>
+                progress: (level, levelPreviewCount, previewTotal) =>
                 {
                     SetOperationState("load", BuildLevelTargetLabel([level]), previewTotal, level, levelPreviewCount);
                 });

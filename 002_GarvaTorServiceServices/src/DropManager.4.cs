@@ -35,7 +35,7 @@ public sealed partial class DropManager
         {
             var preserveConfiguredStatus = TrySetConfiguredRefreshOperationState();
             var removed = await RemoveSpamhausRulesAsync(cancellationToken, preserveOperationState: preserveConfiguredStatus);
-            return removed.Success
+            return removed.Ok
                 ? (true, preserveConfiguredStatus ? "Block list refresh completed and existing enforced rules were reconciled." : "Block list disabled; skipped apply and cleaned up rules.")
                 : removed;
         }
@@ -224,7 +224,7 @@ public sealed partial class DropManager
             if (!_runtimeState.BlocklistEnabled)
             {
                 var cleanupDisabled = await RemoveSpamhausRulesAsync(cancellationToken);
-                if (!cleanupDisabled.Success)
+                if (!cleanupDisabled.Ok)
                 {
                     return cleanupDisabled;
                 }
@@ -275,7 +275,7 @@ public sealed partial class DropManager
                 if (!_runtimeState.BlocklistEnabled)
                 {
                     var cleanupDisabled = await RemoveSpamhausRulesAsync(cancellationToken);
-                    if (!cleanupDisabled.Success)
+                    if (!cleanupDisabled.Ok)
                     {
                         return cleanupDisabled;
                     }
@@ -286,13 +286,13 @@ public sealed partial class DropManager
                     cancellationToken);
                 // On failure the applied count is set to the rules written so far in this run.
                 // Rules that were already on the firewall and not rewritten are not counted.
-                if (!upsert.success)
+                if (!upsert.Success)
                 {
                     lock (_sync)
                     {
                         _appliedRuleCount = expectedRuleNames.Count;
                     }
-                    return (false, $"Failed applying {item.RuleName}: {upsert.detail}");
+                    return (false, $"Failed applying {item.RuleName}: {upsert.Message}");
                 }
                 // The stored record is updated only after the firewall upsert succeeds.
                 await UpsertManagedBlocklistRuleAsync(item.RuleName, item.Request, cancellationToken, true);

@@ -44,9 +44,9 @@ public sealed partial class DropManager
         var now = DateTimeOffset.UtcNow.ToString("O");
         await _eventRepository.UpsertBlocklistRuleAsync(new ManagedFirewallRuleRecord(
             RuleId: BuildManagedBlocklistRuleId(canonicalName),
-            CanonicalRuleName: canonicalName,
+            RuleName: canonicalName,
             AppIdentity: identity,
-            NormalizedAppIdentity: AppIdentity.NormalizeForKey(identity),
+            AppKey: AppIdentity.NormalizeForKey(identity),
             Action: (request.Action ?? string.Empty).Trim(),
             Direction: (request.Direction ?? string.Empty).Trim(),
             Protocol: (request.Protocol ?? string.Empty).Trim(),
@@ -57,7 +57,7 @@ public sealed partial class DropManager
             Deleted: false,
             CreatedUtc: now,
             UpdatedUtc: now,
-            Notes: string.Empty), cancellationToken);
+            DeletedUtc: string.Empty), cancellationToken);
     }
 
     private async Task MarkManagedBlocklistRulesDeletedAsync(IReadOnlyCollection<string> ruleNames, CancellationToken cancellationToken)
@@ -526,11 +526,7 @@ public sealed partial class DropManager
                 Scope: "*",
                 Protocol: "All",
                 Profile: "profile1",
-                Program: "ANY",
-                Service: "ANY",
-                Ports: "ANY",
-                Platform: "ANY",
-                InterfaceTypes: "ANY");
+                Ports: "ANY");
 
             var result = await WithBlocklistFirewallGateAsync(
                 ct => _firewallAdapter.UpsertNamedRuleAsync(entry.Name, entry.DisplayName, request, ct),

@@ -419,17 +419,15 @@ public sealed partial class DropManager
                     var ruleName = $"{RuleNamePrefix}-L{level}-{direction}-{ruleFamily}-{chunkIndex:000}";
                     var displayName = ruleName;
                     var request = new FirewallRuleRequest(
-                        AppPath: AnyIdentity,
+                        AppIdentity: AnyIdentity,
                         Action: "Block",
                         Direction: direction,
-                        RemoteAddress: remoteAddress,
+                        Scope: remoteAddress,
                         Protocol: "All",
                         Profile: "profile1",
-                        LocalAddress: "ANY",
-                        LocalPort: "ANY",
-                        RemotePort: "ANY",
-                        Interface: "ANY",
-                        Service: "ANY");
+                        LocalScope: "ANY",
+                        LocalPorts: "ANY",
+                        RemotePorts: "ANY");
 
                     plannedRules.Add(new PlannedRule(ruleName, displayName, request));
                     chunkIndex++;
@@ -496,17 +494,15 @@ public sealed partial class DropManager
                     var ruleName = $"{CustomRuleNamePrefix}-{direction}-{ruleFamily}-{chunkIndex:000}";
                     var displayName = ruleName;
                     var request = new FirewallRuleRequest(
-                        AppPath: AnyIdentity,
+                        AppIdentity: AnyIdentity,
                         Action: "Block",
                         Direction: direction,
-                        RemoteAddress: remoteAddress,
+                        Scope: remoteAddress,
                         Protocol: "All",
                         Profile: "profile1",
-                        LocalAddress: "ANY",
-                        LocalPort: "ANY",
-                        RemotePort: "ANY",
-                        Interface: "ANY",
-                        Service: "ANY");
+                        LocalScope: "ANY",
+                        LocalPorts: "ANY",
+                        RemotePorts: "ANY");
 
                     plannedRules.Add(new PlannedRule(ruleName, displayName, request));
                     chunkIndex++;

@@ -395,9 +395,4 @@ public sealed partial class DropManager
     private sealed record FeedHttpCacheEntry(
         string? ETag,
         string? LastModifiedUtc);
-
-    private sealed partial record PlannedRule(
-        string RuleName,
-        string DisplayName,
-        FirewallRuleRequest Request);
 }

@@ -28,36 +28,6 @@ public sealed partial class DropManager
         public string LastRefreshError { get; init; } = string.Empty;
     }
 
-    public sealed record SpamhausDropSnapshot(
-        string Provider,
-        int Level,
-        string LevelsCsv,
-        bool Enabled,
-        bool MonitorEnabled,
-        int ListCount,
-        int PreviewListCount,
-        int AppliedRuleCount,
-        string LastRefreshAttemptUtc,
-        string LastRefreshSuccessUtc,
-        string NextRefreshUtc,
-        string LastError,
-        bool RefreshInFlight,
-        string LoadedLevelsCsv,
-        string OperationPhase,
-        string OperationTarget,
-        string StatusText,
-        string LevelModesJson,
-        string LevelEntryCountsJson,
-        string LevelRuleCountsJson,
-        string CustomMode,
-        string CustomUrlsCsv,
-        int CustomListCount,
-        int CustomRuleCount,
-        string CustomLastRefreshSuccessUtc,
-        string CustomLastError,
-        string WhitelistIpsCsv,
-        int WhitelistIpCount);
-
     public readonly record struct DropMatchResult(bool Listed, string LevelTag)
     {
         /// <summary>
