@@ -89,7 +89,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
     /// Validates each field in order and stops at the first failure; on failure parsed stays null
     /// and error holds a message for the caller.
     /// </summary>
-    private static bool TryParseRuleRequest(FirewallRuleRequest request, out ParsedRuleRequest? parsed, out string? error)
+    internal static bool TryParseRuleRequest(FirewallRuleRequest request, out ParsedRuleRequest? parsed, out string? error)
     {
         parsed = null;
         error = null;

@@ -8,10 +8,10 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
     /// <summary>
     /// Checks which of the given rule names exist, using an exact Get-NetFirewallRule -Name lookup
     /// per name. It returns presence-only rows for found names and lists the rest as missing. A
-    /// failed script gives Ok=false with both lists empty, so callers must not read empty lists as
-    /// "all missing".
+    /// failed script gives Success=false with both lists empty, so callers must not read empty lists
+    /// as "all missing".
     /// </summary>
-    private static (bool Ok, string Message, IReadOnlyList<FirewallRuleInfo> Rules, IReadOnlyList<string> MissingRuleNames) QueryRulesByExactNameViaPowerShellExact(
+    private static (bool Success, string Message, IReadOnlyList<FirewallRuleInfo> Rules, IReadOnlyList<string> MissingRuleNames) QueryRulesByExactNameViaPowerShellExact(
         IReadOnlyList<string> ruleNames,
         CancellationToken cancellationToken)
     {
@@ -34,7 +34,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             "};" +
             "@($found | Sort-Object -Unique) | ConvertTo-Json -Compress";
 
-        var result = RunPowerShellScript(script, cancellationToken, timeoutMs: 30_000, loadLocalAppDataModule: true);
+        var result = RunPowerShellScript(script, cancellationToken, timeoutMs: 30_000);
         if (!result.Ok)
         {
             return (false, result.Message, Array.Empty<FirewallRuleInfo>(), Array.Empty<string>());
@@ -63,17 +63,16 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
     private static FirewallRuleInfo BuildPresenceOnlyRuleInfo(string ruleName)
     {
         // Fields are placeholders; callers should treat these as "exists" markers.
-        // Use ANY/ANY and the rule name as description so the value is obvious if it accidentally leaks into UI.
+        // Use All/ANY and the rule name as display name so the value is obvious if it accidentally leaks into UI.
         return new FirewallRuleInfo(
             RuleName: ruleName,
-            Program: string.Empty,
+            AppIdentity: string.Empty,
             Action: string.Empty,
             Direction: string.Empty,
-            Profile: "All",
+            Protocol: "All",
             Enabled: true,
-            LocalAddress: "ANY",
-            RemoteAddress: "ANY",
-            Description: ruleName);
+            Scope: "ANY",
+            DisplayName: ruleName);
     }
 
     /// <summary>
@@ -339,14 +338,13 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
 
         return new FirewallRuleInfo(
             RuleName: ruleName,
-            Program: program,
+            AppIdentity: program,
             Action: action,
             Direction: direction,
-            Profile: "All",
+            Protocol: "All",
             Enabled: enabled,
-            LocalAddress: "ANY",
-            RemoteAddress: "ANY",
-            Description: string.Empty);
+            Scope: "ANY",
+            DisplayName: string.Empty);
     }
 
     /// <summary>

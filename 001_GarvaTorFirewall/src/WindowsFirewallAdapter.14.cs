@@ -58,7 +58,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
 
             // The collection is only checked for availability here; the enumeration below goes
             // through the policy itself.
-            if (!TryGetRulesCollection(policy, out var rules, out var rulesError))
+            if (!TryGetRulesCollection((object)policy, out var rules, out var rulesError))
             {
                 error = rulesError ?? "Firewall rules collection is unavailable.";
                 return false;
@@ -126,7 +126,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
         }
     }
 
-    private static (bool Ok, string Message, IReadOnlyList<string> Removed, IReadOnlyList<string> Missing, IReadOnlyList<string> Remaining)
+    private static (bool Success, string Message, IReadOnlyList<string> RemovedRules, IReadOnlyList<string> InvalidRuleNames, IReadOnlyList<string> RemainingRules)
         RemoveExactRulesByNetsh(
             IReadOnlyCollection<string> exactRuleNames,
             CancellationToken cancellationToken)
@@ -190,7 +190,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
         return (use, message, removed, notFound, failed);
     }
 
-    private static (bool Ok, string Message, IReadOnlyList<string> Removed, IReadOnlyList<string> Missing, IReadOnlyList<string> Remaining)
+    private static (bool Success, string Message, IReadOnlyList<string> RemovedRules, IReadOnlyList<string> InvalidRuleNames, IReadOnlyList<string> RemainingRules)
         RemoveExactRulesByTargetedPowerShell(
             IReadOnlyCollection<string> exactRuleNames,
             CancellationToken cancellationToken)

@@ -7,7 +7,7 @@ namespace GarvaTor.Firewall;
 [SupportedOSPlatform("windows")]
 public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
 {
-    private static (bool Succeeded, string Output, IReadOnlyList<string> RemovedRules, IReadOnlyList<string> MissingRules, IReadOnlyList<string> RemainingRules) RemoveExactRulesByCom(
+    private static (bool Success, string Message, IReadOnlyList<string> RemovedRules, IReadOnlyList<string> InvalidRuleNames, IReadOnlyList<string> RemainingRules) RemoveExactRulesByCom(
         IReadOnlyCollection<string> exactRuleNames,
         CancellationToken cancellationToken)
     {

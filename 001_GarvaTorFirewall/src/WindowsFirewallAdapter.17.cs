@@ -18,10 +18,10 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
     private static (
         bool Success,
         string Message,
-        IReadOnlyList<string> RemovedRules,
-        IReadOnlyList<string> InvalidRuleNames,
-        IReadOnlyList<string> RemainingRules,
-        string BackendUsed,
+        IReadOnlyList<string> RemovedRuleNames,
+        IReadOnlyList<string> MissingRuleNames,
+        IReadOnlyList<string> RemainingRuleNames,
+        string Backend,
         FirewallRuleRemovalFailureKind FailureKind)
         RemoveRulesByNameViaPowerShell(IReadOnlyCollection<string> ruleNames, CancellationToken cancellationToken)
     {

@@ -10,7 +10,7 @@ namespace GarvaTor.Firewall;
 
 public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
 {
-    private static (bool Ok, IReadOnlyList<FirewallRuleInfo> Rules, string Reason) QueryRulesForAppViaPowerShellDetailed(
+    private static (bool Success, IReadOnlyList<FirewallRuleInfo> Rules, string Message) QueryRulesForAppViaPowerShellDetailed(
         ParsedIdentity identity,
         CancellationToken cancellationToken)
     {
@@ -75,7 +75,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
                 "}";
         }
 
-        (bool ok, string stdout) = RunPowerShellScript(script, cancellationToken, processTimeoutMs: 120000);
+        (bool ok, string stdout) = RunPowerShellScript(script, cancellationToken, timeoutMs: 120000);
         if (!ok)
         {
             return (false, Array.Empty<FirewallRuleInfo>(), stdout);
@@ -113,8 +113,8 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             string appIdentity = ResolveAppIdentity(svc, app);
 
             rules.Add(new FirewallRuleInfo(
-                Name: name,
-                App: appIdentity,
+                RuleName: name,
+                AppIdentity: appIdentity,
                 Action: parts[4].Trim().Equals("Block", StringComparison.OrdinalIgnoreCase) ? "Block" : "Allow",
                 Direction: parts[5].Trim().StartsWith("In", StringComparison.OrdinalIgnoreCase) ? "In" : "Out",
                 Protocol: NormalizeProtocolFromPowerShell(parts[6]),
@@ -177,7 +177,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             "$removed=[Math]::Max(0, $beforeCount - $remainingCount);" +
             "[pscustomobject]@{removed=$removed; remaining=$remainingCount; sample=$sample; preserved=$preservedCount} | ConvertTo-Json -Compress -Depth 4",
             cancellationToken,
-            processTimeoutMs: 120000);
+            timeoutMs: 120000);
         if (!ok)
         {
             return (false, stdout, 0, 0, Array.Empty<string>(), 0);
@@ -261,7 +261,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             "$rules | ForEach-Object { [string]$_.Name } | Where-Object { -not [string]::IsNullOrWhiteSpace($_) } | Sort-Object -Unique" +
             ") | ConvertTo-Json -Compress",
             cancellationToken,
-            processTimeoutMs: 10_000,
+            timeoutMs: 10_000,
             suppressErrorLog: true);
         if (!ok)
         {
@@ -271,7 +271,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
         return ParseJsonStringArray(stdout);
     }
 
-    private static (bool Ok, string Message, int Changed) SetRulesEnabledByNameViaPowerShell(
+    private static (bool Success, string Message, int UpdatedCount) SetRulesEnabledByNameViaPowerShell(
         IReadOnlyCollection<string> ruleNames,
         bool enabled,
         CancellationToken cancellationToken)
@@ -310,7 +310,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
                     $"enable={(enabled ? "yes" : "no")}"
                 },
                 cancellationToken,
-                processTimeoutMs: 45000);
+                timeoutMs: 45000);
 
             if (ok)
             {
@@ -385,7 +385,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             "  Write-Output ($n + \"`t\" + $id)" +
             "}";
 
-        (bool ok, string stdout) = RunPowerShellScript(script, cancellationToken, processTimeoutMs: 120000);
+        (bool ok, string stdout) = RunPowerShellScript(script, cancellationToken, timeoutMs: 120000);
         if (!ok)
         {
             return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -450,7 +450,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             "  Write-Output ([string]$r.Name + \"`t\" + $disp + \"`t\" + $svc + \"`t\" + $app + \"`t\" + ([string]$r.Action) + \"`t\" + ([string]$r.Direction) + \"`t\" + $proto + \"`t\" + ([string]$r.Enabled) + \"`t\" + $scope + \"`t\" + $ports)" +
             "}";
 
-        (bool ok, string stdout) = RunPowerShellScript(script, cancellationToken, processTimeoutMs: 120000);
+        (bool ok, string stdout) = RunPowerShellScript(script, cancellationToken, timeoutMs: 120000);
         if (!ok)
         {
             return Array.Empty<FirewallRuleInfo>();
@@ -486,8 +486,8 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
 
             string appIdentity = ResolveAppIdentity(svc, app);
             rules.Add(new FirewallRuleInfo(
-                Name: name,
-                App: appIdentity,
+                RuleName: name,
+                AppIdentity: appIdentity,
                 Action: parts[4].Trim().Equals("Block", StringComparison.OrdinalIgnoreCase) ? "Block" : "Allow",
                 Direction: parts[5].Trim().StartsWith("In", StringComparison.OrdinalIgnoreCase) ? "In" : "Out",
                 Protocol: NormalizeProtocolFromPowerShell(parts[6]),

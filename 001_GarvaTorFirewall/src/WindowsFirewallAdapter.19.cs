@@ -25,7 +25,7 @@ namespace GarvaTor.Firewall
             int RemotePort,
             int OwningPid);
 
-        private sealed partial record ParsedRuleRequest
+        internal sealed partial record ParsedRuleRequest
         {
             /// <summary>
             /// Lets callers unpack a parsed request positionally. The out order is the contract for

@@ -23,7 +23,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             cancellationToken.ThrowIfCancellationRequested();
 
             var policy = CreatePolicy();
-            if (!TryGetRulesCollection(policy, out var rulesObj, out var comEnumerateError))
+            if (!TryGetRulesCollection((object)policy, out var rulesObj, out var comEnumerateError))
             {
                 throw new InvalidOperationException(
                     comEnumerateError ?? "Firewall rules collection is unavailable.");

@@ -36,7 +36,7 @@ namespace GarvaTor.Firewall
                     Success: true,
                     Rules: Array.Empty<FirewallRuleInfo>(),
                     MissingRuleNames: Array.Empty<string>(),
-                    ProviderUsed: "com",
+                    Backend: "com",
                     Message: "No rules requested.",
                     UsedFallback: false));
             }
@@ -60,7 +60,7 @@ namespace GarvaTor.Firewall
                             Success: true,
                             Rules: com.Rules,
                             MissingRuleNames: Array.Empty<string>(),
-                            ProviderUsed: "com",
+                            Backend: "com",
                             Message: $"COM exact lookup found {com.Rules.Count} of {requestedNames.Count} rule(s).",
                             UsedFallback: false));
                     }
@@ -79,7 +79,7 @@ namespace GarvaTor.Firewall
                         // Merging keeps the COM rows and adds the rows netsh found for the missing
                         // names.
                         var combinedRules = MergeFirewallRuleRows(com.Rules, netsh.Rules);
-                        // ProviderUsed and UsedFallback name netsh only when netsh actually found
+                        // Backend and UsedFallback name netsh only when netsh actually found
                         // extra rules. When netsh merely confirms the gaps, the answer is credited
                         // to COM.
                         var provider = netsh.Rules.Count > 0 ? "netsh" : "com";
@@ -93,7 +93,7 @@ namespace GarvaTor.Firewall
                             Success: true,
                             Rules: combinedRules,
                             MissingRuleNames: netsh.MissingRuleNames,
-                            ProviderUsed: provider,
+                            Backend: provider,
                             Message: $"COM exact lookup found {com.Rules.Count}; netsh exact verification found {netsh.Rules.Count} additional and confirmed {netsh.MissingRuleNames.Count} missing.",
                             UsedFallback: usedFallback));
                     }
@@ -116,7 +116,7 @@ namespace GarvaTor.Firewall
                             Success: true,
                             Rules: combinedRules,
                             MissingRuleNames: psExact.MissingRuleNames,
-                            ProviderUsed: "powershell-exact",
+                            Backend: "powershell-exact",
                             Message: $"COM exact lookup found {com.Rules.Count}; PowerShell exact verification found {psExact.Rules.Count} additional and confirmed {psExact.MissingRuleNames.Count} missing.",
                             UsedFallback: psExact.Rules.Count > 0));
                     }
@@ -133,7 +133,7 @@ namespace GarvaTor.Firewall
                         Success: false,
                         Rules: com.Rules,
                         MissingRuleNames: Array.Empty<string>(),
-                        ProviderUsed: "failed",
+                        Backend: "failed",
                         Message: $"COM found {com.Rules.Count}, but missing-rule verification failed. netsh={netsh.Message}; powershell={psExact.Message}",
                         UsedFallback: false));
                 }
@@ -156,7 +156,7 @@ namespace GarvaTor.Firewall
                         Success: true,
                         Rules: fallback.Rules,
                         MissingRuleNames: fallback.MissingRuleNames,
-                        ProviderUsed: "netsh",
+                        Backend: "netsh",
                         Message: fallback.Message,
                         UsedFallback: true));
                 }
@@ -180,7 +180,7 @@ namespace GarvaTor.Firewall
                         Success: true,
                         Rules: ps.Rules,
                         MissingRuleNames: ps.MissingRuleNames,
-                        ProviderUsed: "powershell-exact",
+                        Backend: "powershell-exact",
                         Message: ps.Message,
                         UsedFallback: true));
                 }
@@ -195,7 +195,7 @@ namespace GarvaTor.Firewall
                     Success: false,
                     Rules: Array.Empty<FirewallRuleInfo>(),
                     MissingRuleNames: Array.Empty<string>(),
-                    ProviderUsed: "failed",
+                    Backend: "failed",
                     Message: $"COM failed: {com.Message}; netsh failed: {fallback.Message}; PowerShell exact failed: {ps.Message}",
                     UsedFallback: false));
             }
@@ -217,7 +217,7 @@ namespace GarvaTor.Firewall
                     Success: false,
                     Rules: Array.Empty<FirewallRuleInfo>(),
                     MissingRuleNames: Array.Empty<string>(),
-                    ProviderUsed: "failed",
+                    Backend: "failed",
                     Message: reason,
                     UsedFallback: false));
             }
@@ -228,7 +228,7 @@ namespace GarvaTor.Firewall
         /// Cancellation and errors are folded into a (false, reason, 0) tuple, so unlike the query
         /// method this one never throws.
         /// </summary>
-        public  Task<(bool success, string message, int closedCount)> CloseMatchingTcpConnectionsAsync(
+        public  Task<(bool Success, string Message, int ClosedCount)> CloseMatchingTcpConnectionsAsync(
             FirewallRuleInfo rule,
             CancellationToken cancellationToken)
         {
@@ -247,7 +247,7 @@ namespace GarvaTor.Firewall
             }
         }
 
-        public Task<(bool success, string message, int updated)> SetRulesEnabledByNameAsync(IReadOnlyCollection<string> ruleNames, bool enabled, CancellationToken cancellationToken)
+        public Task<(bool Success, string Message, int UpdatedCount)> SetRulesEnabledByNameAsync(IReadOnlyCollection<string> ruleNames, bool enabled, CancellationToken cancellationToken)
         {
             // Holds the mutation coordinator for the whole call, including the early returns, so
             // that enable and disable changes do not overlap. The Enter call itself is outside the
@@ -285,8 +285,8 @@ namespace GarvaTor.Firewall
                 // The log level follows the PowerShell outcome, so a failed update is logged at
                 // WARN while the tuple still comes back without throwing.
                 LogAdapterDiagnostic(
-                    ps.ok ? "INFO" : "WARN",
-                    $"set-enabled finish enabled={enabled} success={ps.ok} updated={ps.updated} count={requested.Count} elapsedMs={stopwatch.ElapsedMilliseconds} message={SanitizeForLog(ps.message)}");
+                    ps.Success ? "INFO" : "WARN",
+                    $"set-enabled finish enabled={enabled} success={ps.Success} updated={ps.UpdatedCount} count={requested.Count} elapsedMs={stopwatch.ElapsedMilliseconds} message={SanitizeForLog(ps.Message)}");
 
                 return Task.FromResult(ps);
             }

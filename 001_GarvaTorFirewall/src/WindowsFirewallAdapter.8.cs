@@ -54,7 +54,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
         }
     }
 
-    public async Task<(bool Success, string Message, int RemovedRuleCount)> ResetAllRulesAsync(
+    public async Task<(bool Success, string Message, int RemovedCount)> ResetAllRulesAsync(
         CancellationToken cancellationToken,
         bool preserveBlocklistRules = false)
     {

@@ -9,9 +9,9 @@ namespace GarvaTor.Firewall;
 public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
 {
     /// <summary>
-    /// Never throws. Every outcome, including cancellation, is reported as an (Ok, Message) pair.
+    /// Never throws. Every outcome, including cancellation, is reported as a (Success, Message) pair.
     /// </summary>
-    public Task<(bool Ok, string Message)> ResetToWindowsDefaultsAsync(CancellationToken cancellationToken)
+    public Task<(bool Success, string Message)> ResetToWindowsDefaultsAsync(CancellationToken cancellationToken)
     {
         // The lease is held for the whole method, so no other firewall mutation can interleave
         // between the COM attempt and the scripted fallback.
@@ -70,8 +70,7 @@ Write-Output 'Windows Firewall default policy restored.'
             var fallback = RunPowerShellScript(
                 resetScript,
                 cancellationToken,
-                commandTimeoutMilliseconds: 180_000,
-                powerShellHidden: false);
+                timeoutMs: 180_000);
 
             if (fallback.Ok)
                 return Task.FromResult((true, fallback.Message));

@@ -11,5 +11,7 @@ public enum FirewallRuleRemovalFailureKind
     Canceled,
     ParseFailure,
     ResolveFailure,
-    Unknown
+    Unknown,
+    AccessDenied,
+    NotRemovable
 }
