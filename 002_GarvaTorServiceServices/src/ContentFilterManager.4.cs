@@ -4,8 +4,6 @@ namespace GarvaTor.Service.Services;
 
 public sealed partial class ContentFilterManager
 {
-    private readonly partial record struct SecureUpstreamProvider;
-
     /// <summary>
     /// One downloadable category feed; RefreshInterval sets how long its cached domain list stays
     /// current before it is fetched again.

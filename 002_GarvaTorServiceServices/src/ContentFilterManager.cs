@@ -64,13 +64,22 @@ public sealed partial class ContentFilterManager
     private Dictionary<string, FeedCacheEntry> _feedCacheByCategory = new(StringComparer.OrdinalIgnoreCase);
     private Dictionary<string, HashSet<string>> _categoryDomainSets = new(StringComparer.OrdinalIgnoreCase);
 
-    public ContentFilterManager(IFirewallAdapter firewallAdapter, ServiceRuntimeState runtimeState)
+    /// <summary>
+    /// The optional data folder, hosts file and resolver default to the service's own (the
+    /// GarvaTor data folder, the system hosts file, Unbound on port 53); tests pass temporary ones.
+    /// </summary>
+    public ContentFilterManager(
+        IFirewallAdapter firewallAdapter,
+        ServiceRuntimeState runtimeState,
+        string? dataDirectory = null,
+        string? hostsFilePath = null,
+        UnboundManager? unboundManager = null)
     {
         _firewallAdapter = firewallAdapter;
         _runtimeState = runtimeState;
-        _unboundManager = new UnboundManager();
-        _feedCachePath = ResolveFeedCachePath();
-        _hostsFilePath = ResolveHostsFilePath();
+        _unboundManager = unboundManager ?? new UnboundManager();
+        _feedCachePath = ResolveFeedCachePath(dataDirectory);
+        _hostsFilePath = ResolveHostsFilePath(hostsFilePath);
         LoadFeedCache();
         System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged +=
             OnNetworkAddressChanged;
@@ -114,8 +123,8 @@ public sealed partial class ContentFilterManager
                     continue;
                 }
 
-                // With monitoring or DNS history on but filtering off, feeds are read without
-                // network refresh or cached feeds, and nothing is enforced.
+                // With monitoring or DNS history on but filtering off, feeds are refreshed only
+                // once stale (no forced refresh, no cached-feed shortcut), and nothing is enforced.
                 if (!_runtimeState.ContentFilterEnabled)
                 {
                     using var passiveWorkCts = CancellationTokenSource.CreateLinkedTokenSource(
@@ -123,7 +132,7 @@ public sealed partial class ContentFilterManager
                         GetActiveBackgroundWorkCancellationToken());
                     await EnsureCategoryFeedsCurrentAsync(
                         passiveWorkCts.Token,
-                        allowNetworkRefresh: false,
+                        force: false,
                         allowCachedFeeds: false);
                     await Task.Delay(EnabledEnsureInterval, cancellationToken);
                     continue;
@@ -191,18 +200,18 @@ public sealed partial class ContentFilterManager
             DnsHistoryEnabled: _runtimeState.ContentFilterDnsHistoryEnabled,
             CustomDomainsEnabled: _runtimeState.ContentFilterCustomDomainsEnabled,
             DnsLockdownEnabled: dnsLockdownEnabled,
-            Categories: string.Join(",", NormalizeCategoryKeys(_runtimeState.ContentFilterCategories)),
-            CustomDomains: string.Join(",", NormalizeDomains(_runtimeState.ContentFilterCustomDomains)),
-            ExcludedDomains: string.Join(",", NormalizeDomains(_runtimeState.ContentFilterExcludedDomains)),
-            SecureModeActive: secureMode,
+            CategoriesCsv: string.Join(",", NormalizeCategoryKeys(_runtimeState.ContentFilterCategories)),
+            CustomDomainsCsv: string.Join(",", NormalizeDomains(_runtimeState.ContentFilterCustomDomains)),
+            ExcludedDomainsCsv: string.Join(",", NormalizeDomains(_runtimeState.ContentFilterExcludedDomains)),
+            SecureUpstreamEnabled: secureMode,
             SecureUpstreamProvider: secureUpstreamProvider,
-            SecureUpstreamProtocol: string.IsNullOrWhiteSpace(secureUpstreamProvider) ? string.Empty : "DoT",
-            SecureResolverScopeCount: dnsLockdownEnabled ? BuildEffectiveSecureResolverScopes(secureUpstreamProvider).Count : 0,
+            SecureUpstreamTransport: string.IsNullOrWhiteSpace(secureUpstreamProvider) ? string.Empty : "DoT",
+            ResolverScopeCount: dnsLockdownEnabled ? BuildEffectiveSecureResolverScopes(secureUpstreamProvider).Count : 0,
             AppliedRuleCount: Math.Max(0, _appliedRuleCount),
             LastApplyAttemptUtc: ToIso(_lastApplyAttemptUtc),
             LastApplySuccessUtc: ToIso(_lastApplySuccessUtc),
             LastError: _lastError,
-            ApplyInProgress: Interlocked.CompareExchange(ref _applyInFlight, 0, 0) != 0);
+            ApplyInFlight: Interlocked.CompareExchange(ref _applyInFlight, 0, 0) != 0);
     }
 
     /// <summary>
@@ -448,7 +457,7 @@ public sealed partial class ContentFilterManager
         {
             var refreshOutcome = await EnsureCategoryFeedsCurrentAsync(
                 cancellationToken,
-                allowNetworkRefresh: true,
+                force: true,
                 allowCachedFeeds: allowCachedFeeds);
             if (!refreshOutcome.Success)
             {
@@ -465,7 +474,7 @@ public sealed partial class ContentFilterManager
 
         return await EnsureCurrentAsync(
             cancellationToken,
-            forceEnforcement: true,
+            force: true,
             allowCachedFeeds: allowCachedFeeds);
     }
 
@@ -505,21 +514,21 @@ public sealed partial class ContentFilterManager
         if (remotePort == 853)
         {
             return new ContentFilterMatch(
-                IsMatch: true,
-                Blocked: enforcedActive,
-                Domain: domain,
+                Matched: true,
+                Enforced: enforcedActive,
+                DomainOrTarget: domain,
                 Category: "secure-dns",
-                Source: "Port 853 (DNS-over-TLS)");
+                Reason: "Port 853 (DNS-over-TLS)");
         }
 
         if (TryGetSecureResolverLabel(remoteIp, out var resolverLabel))
         {
             return new ContentFilterMatch(
-                IsMatch: true,
-                Blocked: enforcedActive,
-                Domain: domain,
+                Matched: true,
+                Enforced: enforcedActive,
+                DomainOrTarget: domain,
                 Category: "secure-dns",
-                Source: "Known secure DNS resolver (" + resolverLabel + ")");
+                Reason: "Known secure DNS resolver (" + resolverLabel + ")");
         }
 
         var normalizedDomain = NormalizeDomain(domain);
@@ -531,11 +540,11 @@ public sealed partial class ContentFilterManager
             if (excludedSet.Count > 0 && DomainMatchesSet(normalizedDomain, excludedSet, out var excludedToken))
             {
                 return new ContentFilterMatch(
-                    IsMatch: true,
-                    Blocked: false,
-                    Domain: normalizedDomain,
+                    Matched: true,
+                    Enforced: false,
+                    DomainOrTarget: normalizedDomain,
                     Category: "exclude",
-                    Source: "Excluded domain match (" + excludedToken + ")");
+                    Reason: "Excluded domain match (" + excludedToken + ")");
             }
 
             if (_runtimeState.ContentFilterCustomDomainsEnabled)
@@ -549,11 +558,11 @@ public sealed partial class ContentFilterManager
                     }
 
                     return new ContentFilterMatch(
-                        IsMatch: true,
-                        Blocked: enforcedActive,
-                        Domain: normalizedDomain,
+                        Matched: true,
+                        Enforced: enforcedActive,
+                        DomainOrTarget: normalizedDomain,
                         Category: "custom",
-                        Source: "Custom domain match (" + token + ")");
+                        Reason: "Custom domain match (" + token + ")");
                 }
             }
 
@@ -571,11 +580,11 @@ public sealed partial class ContentFilterManager
                 }
 
                 return new ContentFilterMatch(
-                    IsMatch: true,
-                    Blocked: enforcedActive,
-                    Domain: normalizedDomain,
+                    Matched: true,
+                    Enforced: enforcedActive,
+                    DomainOrTarget: normalizedDomain,
                     Category: category,
-                    Source: $"Feed match ({category}: {matchedToken})");
+                    Reason: $"Feed match ({category}: {matchedToken})");
             }
         }
 
