@@ -180,7 +180,7 @@ public sealed class GarvaTorWindowsService : ServiceBase
 
             // Lockdown is stopped after the workers, with network posture restored. A null host
             // gives a null task, which the wait treats as already done.
-            WaitForShutdownTask("lockdown cleanup", _runtimeHost?.LockdownGuardian.StopAsync(CancellationToken.None, restoreNetworkPosture: true), StopLockdownTimeout);
+            WaitForShutdownTask("lockdown cleanup", _runtimeHost?.LockdownGuardian.StopAsync(CancellationToken.None, restoreRules: true, disableLockdown: false), StopLockdownTimeout);
         }
         catch
         {

@@ -52,7 +52,7 @@ public sealed partial class LockdownGuardian
         // Each counter is read atomically on its own, so the snapshot is not one consistent point
         // in time across fields.
         return new LockdownDiagnosticsSnapshot(
-            IsRunning: IsRunning,
+            Running: IsRunning,
             WatcherAvailable: _firewallWatcherAvailable,
             PendingSignals: Math.Max(0L, Interlocked.Read(ref _pendingSignals)),
             SignalsAccepted: Interlocked.Read(ref _signalsAccepted),
@@ -60,8 +60,8 @@ public sealed partial class LockdownGuardian
             SignalsDroppedNotRunning: Interlocked.Read(ref _signalsDroppedNotRunning),
             SignalsDroppedWriteFailed: Interlocked.Read(ref _signalsDroppedWriteFailed),
             WatcherStartFailures: Interlocked.Read(ref _watcherStartFailures),
-            ConfiguredMode: configuredMode,
-            AdaptiveFallbackIntervalSeconds: (int)Math.Round(_currentSignaledSafetyScanInterval.TotalSeconds),
+            Mode: configuredMode,
+            CurrentSafetyScanIntervalSeconds: (int)Math.Round(_currentSignaledSafetyScanInterval.TotalSeconds),
             SignalDebounceMilliseconds: signalDebounceMs,
             TargetedDisableAttempts: Interlocked.Read(ref _targetedDisableAttempts),
             TargetedDisableSuccess: Interlocked.Read(ref _targetedDisableSuccess),
@@ -74,10 +74,10 @@ public sealed partial class LockdownGuardian
             ScansBySignal: Interlocked.Read(ref _scansBySignal),
             ScansByTimeout: Interlocked.Read(ref _scansByTimeout),
             DisabledRulesAccumulated: Interlocked.Read(ref _disabledRulesAccumulated),
-            DisabledRuleCount: DisabledRuleCount,
+            CurrentDisabledRules: DisabledRuleCount,
             LastScanDisabledRules: (int)Interlocked.Read(ref _lastScanDisabledRules),
             LastScanDurationMs: Interlocked.Read(ref _lastScanDurationMs),
-            AverageScanDurationMs: averageScanDurationMs,
+            AvgScanDurationMs: averageScanDurationMs,
             MaxScanDurationMs: Interlocked.Read(ref _maxScanDurationMs),
             LastScanUsedSignal: Interlocked.CompareExchange(ref _lastScanUsedSignal, 0, 0) == 1,
             LastScanSuccess: Interlocked.CompareExchange(ref _lastScanSuccessFlag, 0, 0) == 1,
@@ -240,7 +240,7 @@ public sealed partial class LockdownGuardian
         // If the initial pass fails, the running state is rolled back. Notifications are turned
         // back on only if this call had turned them off. Any error from that undo is swallowed so
         // the first failure message is the one returned.
-        if (!initial.Ok)
+        if (!initial.Success)
         {
             lock (_sync)
             {
@@ -250,7 +250,7 @@ public sealed partial class LockdownGuardian
                 _loopCts = null;
             }
 
-            if (policyResult.Ok)
+            if (policyResult.Success)
             {
                 try
                 {
@@ -305,7 +305,7 @@ public sealed partial class LockdownGuardian
         // This queues one signal so the loop's first wait ends at once and a scan follows the
         // start without waiting a full interval.
         NotifyFirewallRulesMayHaveChanged();
-        var policySuffix = policyResult.Ok
+        var policySuffix = policyResult.Success
             ? " Inbound notifications suppressed."
             : string.IsNullOrWhiteSpace(policyResult.Message)
                 ? string.Empty
@@ -353,7 +353,7 @@ public sealed partial class LockdownGuardian
                 // stop. Rule restore goes ahead even if the loop has not finished unwinding.
                 await loopTask.WaitAsync(TimeSpan.FromSeconds(5), cancellationToken);
             }
-            catch (TimeoutException)
+            catch (System.TimeoutException)
             {
                 // Loop may still unwind asynchronously; rule restore proceeds regardless.
             }
@@ -392,7 +392,7 @@ public sealed partial class LockdownGuardian
 
         SaveState();
 
-        if (!ruleResult.Ok || !policyResult.Ok)
+        if (!ruleResult.Ok || !policyResult.Success)
         {
             var issues = new List<string>();
             if (!ruleResult.Ok && !string.IsNullOrWhiteSpace(ruleResult.Message))
@@ -400,7 +400,7 @@ public sealed partial class LockdownGuardian
                 issues.Add(ruleResult.Message);
             }
 
-            if (!policyResult.Ok && !string.IsNullOrWhiteSpace(policyResult.Message))
+            if (!policyResult.Success && !string.IsNullOrWhiteSpace(policyResult.Message))
             {
                 issues.Add(policyResult.Message);
             }
@@ -490,7 +490,7 @@ public sealed partial class LockdownGuardian
                 {
                     Interlocked.Increment(ref _targetedDisableAttempts);
                     var targeted = await _firewallAdapter.SetRulesEnabledByNameAsync(targetedRuleNames, false, cancellationToken);
-                    if (targeted.Ok)
+                    if (targeted.Success)
                     {
                         Interlocked.Increment(ref _targetedDisableSuccess);
                         var promptRuleNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -498,9 +498,9 @@ public sealed partial class LockdownGuardian
                         // disabled. When it reports no change, the names are re-queried instead.
                         // Prompts then go only to rules that are really disabled and not managed,
                         // as on the full-scan path.
-                        if (targeted.Affected > 0)
+                        if (targeted.UpdatedCount > 0)
                         {
-                            Interlocked.Add(ref _targetedRulesDisabled, targeted.Affected);
+                            Interlocked.Add(ref _targetedRulesDisabled, targeted.UpdatedCount);
                             foreach (var queuedName in targetedRuleNames)
                             {
                                 if (!string.IsNullOrWhiteSpace(queuedName))
@@ -591,7 +591,7 @@ public sealed partial class LockdownGuardian
                 scanStopwatch.Stop();
                 RecordScanResult(
                     usedSignal: triggeredBySignal,
-                    success: scan.Ok,
+                    success: scan.Success,
                     disabledRules: scan.DisabledRuleNames.Count,
                     message: scan.Message,
                     error: null,
@@ -602,12 +602,12 @@ public sealed partial class LockdownGuardian
                 {
                     UpdateAdaptiveSignaledInterval(
                         usedSignal: triggeredBySignal,
-                        success: scan.Ok,
+                        success: scan.Success,
                         disabledRules: scan.DisabledRuleNames.Count,
                         durationMs: scanStopwatch.ElapsedMilliseconds);
                 }
 
-                if (scan.Ok && scan.DisabledRuleNames.Count > 0)
+                if (scan.Success && scan.DisabledRuleNames.Count > 0)
                 {
                     // The full scan may also disable managed rules. Those are turned back on and
                     // filtered out before anything is recorded or prompted.
@@ -898,7 +898,7 @@ public sealed partial class LockdownGuardian
                     }
                 }
 
-                if (!restoreProfiles.Ok)
+                if (!restoreProfiles.Success)
                 {
                     // A cancellation, whether from the token or reported back as the message
                     // "Canceled", is not treated as a failure. No alert is raised and no backoff
@@ -956,7 +956,7 @@ public sealed partial class LockdownGuardian
                         }
                     }
 
-                    if (!restoreOutbound.Ok)
+                    if (!restoreOutbound.Success)
                     {
                         if (cancellationToken.IsCancellationRequested
                             || string.Equals(restoreOutbound.Message?.Trim(), "Canceled", StringComparison.OrdinalIgnoreCase))

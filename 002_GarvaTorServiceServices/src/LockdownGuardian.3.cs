@@ -196,7 +196,7 @@ public sealed partial class LockdownGuardian
         return "profile1";
     }
 
-    private async Task<(bool success, string message)> RemoveConflictingManagedBlockRulesForAllowAsync(FirewallRuleRequest? request, CancellationToken cancellationToken)
+    private async Task<(bool Success, string Message)> RemoveConflictingManagedBlockRulesForAllowAsync(FirewallRuleRequest? request, CancellationToken cancellationToken)
     {
         if (request == null)
             return (true, string.Empty);

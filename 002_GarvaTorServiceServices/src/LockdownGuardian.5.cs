@@ -9,8 +9,6 @@ namespace GarvaTor.Service.Services;
 
 public sealed partial class LockdownGuardian
 {
-    private sealed partial record LockdownStateDocument;
-
     /// <summary>
     /// Cached hint about an external rule, used to rebuild a FirewallRuleInfo when the live rule is
     /// not available.
@@ -294,49 +292,4 @@ public sealed partial class LockdownGuardian
         int HitCount,
         string FirstSeenUtc,
         string LastSeenUtc);
-
-    public sealed partial record LockdownDiagnosticsSnapshot(
-        bool PlanActive,
-        bool ExternalStateDirty,
-        long DisableWindowMs,
-        long PostLockdownGracePeriodMs,
-        long ExternalPromptMinIntervalMs,
-        long ExternalSyncIntervalMs,
-        long ExternalRulePruneIntervalMs,
-        long StaleExternalRuleRetentionMs,
-        string OperationState,
-        int SyncInProgress,
-        int SnapshotsInProgress,
-        long CurrentOperationElapsedMs,
-        long CurrentSyncElapsedMs,
-        long CurrentSnapshotsElapsedMs,
-        long LockdownTransitionStartedAtUtcMs,
-        long LockdownTransitionCompletedAtUtcMs,
-        long LockdownTransitionDurationMs,
-        long LockdownBackgroundHoldoffElapsedMs,
-        long ProfileRefreshAtUtcMs,
-        long RuleSnapshotsAtUtcMs,
-        long RuleSnapshotsCompletedAtUtcMs,
-        long LastExternalSyncAtUtcMs,
-        int ExternalRulePromptSuppressed,
-        int RuleSnapshotErrorCount,
-        long RuleSnapshotRuleCount,
-        double RuleSnapshotElapsedMs,
-        long CurrentAnchorDrainWaitedMs,
-        bool AnchorShutdownReady,
-        bool SuppressionConfigured,
-        string? SuppressSource,
-        string? SuppressReason,
-        string SuppressReleaseAction,
-        string SuppressReleaseSource,
-        long SuppressReleaseHoldoffRemainingMs,
-        long SuppressReleaseRecommendedDelayMs,
-        long SuppressExpiresInMs,
-        bool SuppressionActive,
-        bool SuppressExpiryAutoReleaseEligible,
-        bool ResumeAllowedExternalApps,
-        bool ResumeAllowedExternalRules,
-        string? LastSyncError,
-        string? LastSnapshotError,
-        string? LastTransitionError);
 }

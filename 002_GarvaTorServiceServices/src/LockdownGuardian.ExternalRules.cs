@@ -558,4 +558,56 @@ public sealed partial class LockdownGuardian
             return [];
         }
     }
+
+    /// <summary>
+    /// True for the "Missing app identity." error of the TryBuild*Request helpers: the rule has no
+    /// application, so no app-scoped GarvaTor allow rule can stand in for it.
+    /// </summary>
+    private static bool IsMissingAppIdentityError(string? error)
+    {
+        return string.Equals((error ?? string.Empty).Trim(), "Missing app identity.", StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// Keeps an external rule that has no application by allowing its name, and the names it was
+    /// resolved to, as lockdown overrides: the rule itself stays, those of its names lockdown had
+    /// disabled are turned back on, and later scans leave them alone.
+    /// </summary>
+    private async Task<(bool Success, string Message)> KeepExternalRuleNameAsOverrideAsync(
+        string ruleName,
+        string[] resolvedRuleNames,
+        CancellationToken cancellationToken)
+    {
+        var names = resolvedRuleNames
+            .Append(ruleName)
+            .Where(x => !string.IsNullOrWhiteSpace(x))
+            .Select(x => x.Trim())
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToList();
+        lock (_sync)
+        {
+            foreach (var name in names)
+            {
+                _ = _allowedExternalRuleNames.Add(name);
+            }
+        }
+
+        SaveState();
+        var disabled = new HashSet<string>(SnapshotDisabledRuleNames(), StringComparer.OrdinalIgnoreCase);
+        var restore = await RestoreDisabledRuleNamesAsync(names.Where(disabled.Contains).ToList(), cancellationToken);
+        foreach (var name in names)
+        {
+            RemovePendingExternalRulePrompt(name);
+        }
+
+        NotifyFirewallRulesMayHaveChanged();
+        if (!restore.Ok)
+        {
+            return (false, $"Saved a rule-name override for {ruleName}, but failed to re-enable it: {restore.Message}");
+        }
+
+        return restore.Enabled > 0
+            ? (true, $"External rule {ruleName} has no app identity; kept it by rule-name override and re-enabled {restore.Enabled} rule(s).")
+            : (true, $"External rule {ruleName} has no app identity; kept it by rule-name override.");
+    }
 }
