@@ -581,20 +581,20 @@ public sealed partial class WfpMonitorHostedService
         var snapshot = _etwOverflowStore.GetSnapshot();
         // Both alerts are set on every call, so they clear themselves once the condition ends.
         _criticalAlertStore.SetActive(
-            key: "etw-overflow-backlog",
-            title: "ETW Overflow Backlog",
-            detail: snapshot.HasPendingOverflow
+            id: "etw-overflow-backlog",
+            action: "ETW Overflow Backlog",
+            details: snapshot.HasPendingOverflow
                 ? $"ETW overflow backlog is active. Spill file={snapshot.OverflowPath}"
                 : string.Empty,
-            isActive: snapshot.HasPendingOverflow);
+            active: snapshot.HasPendingOverflow);
 
         _criticalAlertStore.SetActive(
-            key: "etw-overflow-catastrophic-drop",
-            title: "ETW Event Loss",
-            detail: snapshot.CatastrophicDropCount > 0
+            id: "etw-overflow-catastrophic-drop",
+            action: "ETW Event Loss",
+            details: snapshot.CatastrophicDropCount > 0
                 ? $"ETW overflow spill failed and {snapshot.CatastrophicDropCount} event(s) were lost."
                 : string.Empty,
-            isActive: snapshot.CatastrophicDropCount > 0);
+            active: snapshot.CatastrophicDropCount > 0);
     }
 
     private long AllocateRecordId()
@@ -668,15 +668,15 @@ public sealed partial class WfpMonitorHostedService
         try
         {
             var profilesResult = await _firewallAdapter.SetProfilesEnabledAsync(true, cancellationToken);
-            if (!profilesResult.ok)
+            if (!profilesResult.Success)
             {
-                Console.WriteLine("Strict baseline warning (profiles): " + profilesResult.message);
+                Console.WriteLine("Strict baseline warning (profiles): " + profilesResult.Message);
             }
 
             var ourRulesResult = await _firewallAdapter.EnableOurRulesAsync(true, cancellationToken);
-            if (!ourRulesResult.ok)
+            if (!ourRulesResult.Success)
             {
-                Console.WriteLine("Strict baseline warning (our rules): " + ourRulesResult.message);
+                Console.WriteLine("Strict baseline warning (our rules): " + ourRulesResult.Message);
             }
 
             // Default outbound block is turned on only when at least one of our rules is enabled.
@@ -685,9 +685,9 @@ public sealed partial class WfpMonitorHostedService
             var hasEnabledOurRules = ourRules.Any(x => x.Enabled);
 
             var outboundResult = await _firewallAdapter.SetDefaultOutboundAsync(hasEnabledOurRules, cancellationToken);
-            if (!outboundResult.ok)
+            if (!outboundResult.Success)
             {
-                Console.WriteLine("Strict baseline warning (outbound): " + outboundResult.message);
+                Console.WriteLine("Strict baseline warning (outbound): " + outboundResult.Message);
             }
         }
         catch (OperationCanceledException)

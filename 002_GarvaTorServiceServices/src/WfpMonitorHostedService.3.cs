@@ -54,15 +54,6 @@ public sealed partial class WfpMonitorHostedService
         string OverflowPath,
         bool HasPendingOverflow);
 
-    private sealed partial record AuditPolicyEnsureResult
-    {
-        public AuditPolicyEnsureResult(AuditPolicyEnsureState State, string Message)
-        {
-            this.State = State;
-            this.Message = Message;
-        }
-    }
-
     private static async Task EnsureAuditSubcategoryEnabledAsync(string subcategory, CancellationToken cancellationToken)
     {
         try
@@ -235,9 +226,9 @@ public sealed partial class WfpMonitorHostedService
 
                 // A missing record id becomes 0 and a missing description becomes empty text.
                 events.Add(new AuditPolicyChangeInfo(
-                    Id: evt.RecordId ?? 0L,
-                    TimeCreatedUtc: evt.TimeCreated?.ToUniversalTime(),
-                    Message: evt.FormatDescription() ?? string.Empty));
+                    RecordId: evt.RecordId ?? 0L,
+                    TimeCreated: evt.TimeCreated?.ToUniversalTime(),
+                    Description: evt.FormatDescription() ?? string.Empty));
             }
 
             return events;

@@ -79,6 +79,4 @@ public sealed partial class WfpMonitorHostedService
 
         public long OutBytes { get; set; }
     }
-
-    private readonly partial record struct PersistWorkItem(IReadOnlyList<SecurityEventRecord> SecurityEvents, IReadOnlyList<DnsQueryRecord> DnsEvents);
 }

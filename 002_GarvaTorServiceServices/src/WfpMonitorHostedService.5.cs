@@ -62,16 +62,4 @@ public sealed partial class WfpMonitorHostedService
     private readonly record struct FlowOwnerEntry(
         int Pid,
         DateTimeOffset ExpiresUtc);
-
-    /// <summary>
-    /// AppKey is part of the key, so one flow tuple seen under two programs keeps two separate
-    /// states.
-    /// </summary>
-    private readonly record struct FlowStateKey(
-        string AppKey,
-        string Protocol,
-        string IpA,
-        int PortA,
-        string IpB,
-        int PortB);
 }

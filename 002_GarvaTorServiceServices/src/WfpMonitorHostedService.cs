@@ -396,7 +396,7 @@ public sealed partial class WfpMonitorHostedService
         }
 
         return new ShadowedFlowKey(
-            AppPathKey: appPathKey,
+            AppKey: appPathKey,
             Direction: direction,
             Protocol: protocol,
             SrcIp: srcIp,
@@ -755,7 +755,7 @@ public sealed partial class WfpMonitorHostedService
             RecordId: encodedRecordId,
             TimestampUtc: record.TimeCreated?.ToUniversalTime() ?? DateTimeOffset.UtcNow,
             Domain: domain,
-            AppPath: app,
+            SourceApp: app,
             Pid: pid,
             Status: "NONE",
             RuleListMatch: "None",
@@ -840,7 +840,7 @@ public sealed partial class WfpMonitorHostedService
     private void OnKernelTcpSend(TcpIpSendTraceData data)
     {
         OnKernelNetworkEvent(
-            processId: data.ProcessID,
+            pid: data.ProcessID,
             eventId: (int)data.ID,
             direction: "Out",
             protocol: "TCP",
@@ -849,6 +849,6 @@ public sealed partial class WfpMonitorHostedService
             dstIp: data.daddr.ToString(),
             dstPort: data.dport,
             bytes: data.size,
-            eventTimestampUtc: data.TimeStamp);
+            ts: data.TimeStamp);
     }
 }
