@@ -7,8 +7,6 @@ namespace GarvaTor.Service.Services;
 
 public sealed partial class CommandDispatcher
 {
-    private readonly partial record struct StorageHealthSnapshot;
-
     /// <summary>
     /// ItemsJson holds the serialized result, with Count alongside so callers need not parse it.
     /// </summary>

@@ -28,6 +28,11 @@ public sealed partial class CommandDispatcher
 
         try
         {
+            if (reconcileWithFirewall)
+            {
+                await ReconcileManagedRulesWithFirewallAsync(await _eventRepository.QueryManagedRulesAsync(false, cancellationToken), cancellationToken);
+            }
+
             var verifiedByProfile = new Dictionary<string, VerifiedRuleSummarySnapshot>(StringComparer.OrdinalIgnoreCase);
             foreach (var profile in ManagedProfiles)
             {
@@ -189,7 +194,7 @@ public sealed partial class CommandDispatcher
 
             var hasExisting = existingByName.TryGetValue(ruleName, out var existing);
             // Any difference in any compared field, or a row marked deleted, causes a full upsert
-            // that clears Deleted and LastError.
+            // that clears Deleted and DeletedUtc.
             var isUnchanged = hasExisting
                               && existing!.Enabled == observed.Enabled
                               && !existing.Deleted
@@ -219,9 +224,9 @@ public sealed partial class CommandDispatcher
                     Profile: profileName,
                     Enabled: observed.Enabled,
                     Deleted: false,
-                    CreatedAt: nowUtc,
-                    UpdatedAt: nowUtc,
-                    LastError: string.Empty),
+                    CreatedUtc: nowUtc,
+                    UpdatedUtc: nowUtc,
+                    DeletedUtc: string.Empty),
                 cancellationToken);
             changed = true;
         }
@@ -354,8 +359,8 @@ public sealed partial class CommandDispatcher
     }
     /// <summary>
     /// Caches are invalidated before the refresh is queued, so nothing can serve pre-mutation data
-    /// while the refresh is pending. resetBackoff lets the refresh run even if an earlier failure
-    /// set a backoff.
+    /// while the refresh is pending. force lets the refresh run even if an earlier failure set a
+    /// backoff.
     /// </summary>
     private void OnFirewallRulesMutated()
     {
@@ -365,7 +370,7 @@ public sealed partial class CommandDispatcher
         {
             _queryAppsCache = null;
         }
-        QueueRuleSummaryRefreshIfNeeded(resetBackoff: true);
+        QueueRuleSummaryRefreshIfNeeded(force: true);
         _lockdownGuardian.NotifyManagedRulesMayHaveChanged();
         _lockdownGuardian.NotifyFirewallRulesMayHaveChanged();
     }
@@ -425,17 +430,17 @@ public sealed partial class CommandDispatcher
         foreach (var definition in ruleDefinitions)
         {
             var request = new FirewallRuleRequest(
-                Application: "Any",
+                AppIdentity: "Any",
                 Action: "Block",
                 Direction: definition.Item3,
                 Protocol: "ANY",
                 Ports: "ANY",
                 Profile: "profile1",
-                LocalAddress: "ANY",
-                RemoteAddress: "ANY",
+                LocalScope: "ANY",
+                RemoteScope: "ANY",
                 Scope: scope,
-                LocalPort: "ANY",
-                RemotePort: "ANY");
+                LocalPorts: "ANY",
+                RemotePorts: "ANY");
 
             var upsert = await _firewallAdapter.UpsertNamedRuleAsync(definition.Item1, definition.Item2, request, cancellationToken);
             if (!upsert.Item1)

@@ -22,7 +22,7 @@ public sealed partial class CommandDispatcher
     {
         var normalizedProfile = NormalizeProfile(profile);
         var managedRules = await _eventRepository
-            .QueryManagedRulesAsync(enabledOnly: false, cancellationToken)
+            .QueryManagedRulesAsync(includeDeleted: false, cancellationToken)
             .ConfigureAwait(false);
         // Only profile-switchable names that carry a non-empty normalized app identity take part.
         // Blocklist rules and identity-less rules are never touched here.

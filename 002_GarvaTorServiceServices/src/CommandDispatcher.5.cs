@@ -129,7 +129,7 @@ public sealed partial class CommandDispatcher
                 continue;
             }
 
-            (bool persistedSrcListed, string persistedSrcListedLevel, bool persistedDstListed, string persistedDstListedLevel) = ReadPersistedMapListedFlags(row);
+            (bool persistedSrcListed, string persistedSrcListedLevel, bool persistedDstListed, string persistedDstListedLevel) = ResolveListedEndpoints(row);
             var srcListed = ResolveListed(srcIpForMap, persistedSrcListed, persistedSrcListedLevel);
             var dstListed = ResolveListed(dstIpForMap, persistedDstListed, persistedDstListedLevel);
             bool routeListed = srcListed.Listed || dstListed.Listed;

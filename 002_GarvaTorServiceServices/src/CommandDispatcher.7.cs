@@ -16,7 +16,7 @@ namespace GarvaTor.Service.Services;
 
 public sealed partial class CommandDispatcher
 {
-    private static List<string> CompactStringList(HashSet<string> values, int limit, bool useEllipsis)
+    private static List<string> CompactStringList(HashSet<string> values, int limit = 0, bool useEllipsis = false)
     {
         // Blank entries are dropped and the rest are trimmed, deduplicated and sorted
         // case-insensitively before the limit applies, so the same items survive regardless of set

@@ -303,10 +303,4 @@ public sealed partial class CommandDispatcher
     private sealed record CachedManagedRules(
         IReadOnlyList<FirewallRuleInfo> Rules,
         DateTimeOffset ExpiresUtc);
-
-    private sealed partial record RuleChangeUndoPayload(
-        int SchemaVersion,
-        string Action,
-        IReadOnlyList<ManagedFirewallRuleRecord> BeforeRules,
-        IReadOnlyList<ManagedFirewallRuleRecord> AfterRules);
 }

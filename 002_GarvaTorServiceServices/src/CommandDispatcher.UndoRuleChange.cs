@@ -269,7 +269,7 @@ public sealed partial class CommandDispatcher
             foreach (var restore in group.RestoreRules)
             {
                 var upsertResult = await _firewallAdapter.UpsertNamedRuleAsync(restore.RuleName, restore.DisplayName, restore.Request, cancellationToken);
-                if (!upsertResult.Ok)
+                if (!upsertResult.Success)
                 {
                     return (false, $"Undo record {plan.UndoId} failed restoring {restore.RuleName}: {upsertResult.Message}", restored, removed);
                 }
@@ -430,7 +430,7 @@ public sealed partial class CommandDispatcher
         var ruleName = (row.RuleName ?? string.Empty).Trim();
         if (string.IsNullOrWhiteSpace(ruleName)
             || IsBlocklistRuleName(ruleName)
-            || IsTemporaryRuleName(ruleName)
+            || EphemeralRuleManager.IsEphemeralRuleName(ruleName)
             || ruleName.StartsWith("PortBlockGUI-", StringComparison.OrdinalIgnoreCase))
         {
             return false;

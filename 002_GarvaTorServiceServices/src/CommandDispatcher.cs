@@ -354,7 +354,7 @@ public sealed partial class CommandDispatcher
             var legacyRuleName = (observedRuleName ?? string.Empty).Trim();
             if (string.IsNullOrWhiteSpace(legacyRuleName))
             {
-                legacyRuleName = BuildManagedRuleName(action, direction, profile, manifestRuleId);
+                legacyRuleName = LockdownGuardian.BuildManagedRuleName(action, direction, profile, manifestRuleId);
             }
 
             // CreatedUtc is set to now as well, and the upsert is relied on to handle any existing

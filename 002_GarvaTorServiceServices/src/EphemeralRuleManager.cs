@@ -956,7 +956,7 @@ public sealed class EphemeralRuleManager
         return false;
     }
 
-    private static bool IsEphemeralRuleName(string ruleName)
+    internal static bool IsEphemeralRuleName(string ruleName)
     {
         return ruleName.StartsWith("AppTempAllowGUI-", StringComparison.OrdinalIgnoreCase)
             || ruleName.StartsWith("AppTempBlockGUI-", StringComparison.OrdinalIgnoreCase)

@@ -309,7 +309,7 @@ public sealed partial class LockdownGuardian
         return Convert.ToHexString(bytes)[..24].ToLowerInvariant();
     }
 
-    private static string BuildManagedRuleName(
+    internal static string BuildManagedRuleName(
         string action,
         string direction,
         string profile,

@@ -37,16 +37,26 @@ public sealed class PipeServer
             try
             {
                 // A fresh instance is made on every loop pass. MaxAllowedServerInstances lets a
-                // new client connect while earlier handlers are still running detached.
-                server = NamedPipeServerStreamAcl.Create(
-                    "GarvaTor.WFP.v1",
-                    PipeDirection.InOut,
-                    NamedPipeServerStream.MaxAllowedServerInstances,
-                    PipeTransmissionMode.Byte,
-                    PipeOptions.Asynchronous,
-                    4096,
-                    4096,
-                    BuildPipeSecurity());
+                // new client connect while earlier handlers are still running detached. Pipe ACLs
+                // exist only on Windows; elsewhere the pipe is created the same way without one.
+                server = OperatingSystem.IsWindows()
+                    ? NamedPipeServerStreamAcl.Create(
+                        "GarvaTor.WFP.v1",
+                        PipeDirection.InOut,
+                        NamedPipeServerStream.MaxAllowedServerInstances,
+                        PipeTransmissionMode.Byte,
+                        PipeOptions.Asynchronous,
+                        4096,
+                        4096,
+                        BuildPipeSecurity())
+                    : new NamedPipeServerStream(
+                        "GarvaTor.WFP.v1",
+                        PipeDirection.InOut,
+                        NamedPipeServerStream.MaxAllowedServerInstances,
+                        PipeTransmissionMode.Byte,
+                        PipeOptions.Asynchronous,
+                        4096,
+                        4096);
 
                 // Once a client is connected, ownership of the instance passes to the handler
                 // task. From then on this loop must not dispose it.
