@@ -858,7 +858,7 @@ public sealed class EphemeralRuleManager
             : portsNorm;
     }
 
-    private static bool TryNormalizePorts(string ports, string protocolNorm, out string normalizedPorts, out string? error)
+    internal static bool TryNormalizePorts(string ports, string protocolNorm, out string normalizedPorts, out string? error)
     {
         normalizedPorts = "ANY";
         error = null;
