@@ -178,8 +178,8 @@ public sealed partial class CommandDispatcher
                 {
                     allowOutCount++;
                 }
-                IncrementMapFlowBreakdown(flowBreakdown, verdict, normalizedDirection, row.FlowState, 1);
             }
+            IncrementMapFlowBreakdown(flowBreakdown, verdict, normalizedDirection, row.FlowState, 1);
 
             if (srcMatch && srcPublic)
             {
