@@ -32,7 +32,7 @@ public sealed class LockdownCommandTests : IDisposable
     {
         var guardian = new LockdownGuardian(_service.Firewall, _service.State, _service.Alerts, _service.Repository, _service.Ephemeral, _service.PathOf("lockdown_state.json"));
         var dispatcher = new CommandDispatcher(_service.Firewall, _service.State, _service.Repository, _service.Health, guardian, _service.Ephemeral,
-            _service.Drop, _service.ContentFilter, _service.Licence, _service.Alerts, _service.Monitor);
+            _service.Drop, _service.ContentFilter, _service.Licence, _service.Alerts, _service.Monitor, _service.PathOf("rule_summary_snapshot.json"));
         return (guardian, (command, args) => dispatcher.RouteCommandAsync(command, args, CancellationToken.None));
     }
 

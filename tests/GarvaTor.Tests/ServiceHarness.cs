@@ -35,7 +35,8 @@ internal sealed class ServiceHarness : IDisposable
         Lockdown = new LockdownGuardian(Firewall, State, Alerts, Repository, Ephemeral, PathOf("lockdown_state.json"));
         Monitor = new WfpMonitorHostedService(Repository, Ephemeral, State, Firewall, Alerts, ContentFilter, Drop,
             new EtwOverflowStore(PathOf("etw_overflow.jsonl")), TimeSpan.FromSeconds(30), false, 2500);
-        Dispatcher = new CommandDispatcher(Firewall, State, Repository, Health, Lockdown, Ephemeral, Drop, ContentFilter, Licence, Alerts, Monitor);
+        Dispatcher = new CommandDispatcher(Firewall, State, Repository, Health, Lockdown, Ephemeral, Drop, ContentFilter, Licence, Alerts, Monitor,
+            PathOf("rule_summary_snapshot.json"));
     }
 
     public string Dir { get; } = Directory.CreateTempSubdirectory("garvator-service-").FullName;
@@ -84,12 +85,30 @@ internal sealed class ServiceHarness : IDisposable
 
     /// <summary>
     /// Sends one request line over the service pipe (a Unix socket off Windows) and returns the
-    /// answer line, or null when the service closes the connection without one.
+    /// answer line, or null when the service closes the connection without one. Like a pipe client
+    /// that finds no free server instance, it retries the connection for a while: the server makes
+    /// its next instance only after handing the last one to a handler.
     /// </summary>
     public static async Task<string?> SendLineOverPipeAsync(string line)
     {
-        using var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
-        await socket.ConnectAsync(new UnixDomainSocketEndPoint(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + PipeNames.ServiceV1)));
+        Socket socket;
+        for (var attempt = 0; ; attempt++)
+        {
+            socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+            try
+            {
+                await socket.ConnectAsync(new UnixDomainSocketEndPoint(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + PipeNames.ServiceV1)));
+                break;
+            }
+            catch (SocketException) when (attempt < 200)
+            {
+                socket.Dispose();
+                await Task.Delay(100);
+            }
+        }
+
+        using var _ = socket;
+
         await using var stream = new NetworkStream(socket, ownsSocket: false);
         await stream.WriteAsync(Encoding.UTF8.GetBytes(line + "\n"));
         using var reader = new StreamReader(stream, Encoding.UTF8);

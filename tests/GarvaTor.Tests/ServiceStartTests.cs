@@ -40,7 +40,7 @@ public sealed class ServiceStartTests
         var run = Task.Factory.StartNew(() => ServiceBase.Run(service), TaskCreationOptions.LongRunning);
         try
         {
-            var pong = await RetryAsync(() => CallAsync(new { Command = "ping" }));
+            var pong = await CallAsync(new { Command = "ping" });
             Assert.True(pong.Success);
             Assert.All(Workers, name => Assert.Equal("running", host!.WorkerHealthStore.Snapshot().Single(x => x.WorkerName == name).State));
 
