@@ -186,24 +186,5 @@ public sealed class BlocklistCommandTests : IDisposable
         Assert.Equal(("0", "[]"), ((await QueryAsync("query_dns_events"))["totalCount"], (await QueryAsync("query_dns_events"))["eventsJson"]));
     }
 
-    /// <summary>
-    /// The rcode of an A query to the harness's Unbound, whose port its config file names.
-    /// </summary>
-    private int QueryRcode(string name)
-    {
-        var port = int.Parse(File.ReadLines(_service.PathOf("unbound/unbound.conf")).First(x => x.Trim().StartsWith("port:")).Split(':')[1]);
-        var query = new List<byte> { 0x12, 0x34, 0x01, 0x00, 0, 1, 0, 0, 0, 0, 0, 0 };
-        foreach (var label in name.Split('.'))
-        {
-            query.Add((byte)label.Length);
-            query.AddRange(Encoding.ASCII.GetBytes(label));
-        }
-
-        query.AddRange(new byte[] { 0, 0, 1, 0, 1 });
-        using var udp = new UdpClient(AddressFamily.InterNetwork);
-        udp.Client.ReceiveTimeout = 2000;
-        udp.Send(query.ToArray(), query.Count, new IPEndPoint(IPAddress.Loopback, port));
-        IPEndPoint? from = null;
-        return udp.Receive(ref from)[3] & 0x0F;
-    }
+    private int QueryRcode(string name) => ServiceHarness.QueryRcode(_service.UnboundPort, name);
 }

@@ -17,7 +17,7 @@ public sealed class ContentFilterManagerTests : IDisposable
     private const string ManagedHostsBlock = "# BEGIN GarvaTor Content Filter\n0.0.0.0 old.example\n# END GarvaTor Content Filter\n";
     private readonly string _dir = Directory.CreateTempSubdirectory("garvator-cf-").FullName;
     private readonly NoopFirewallAdapter _firewall = new();
-    private readonly int _port = FreePort();
+    private readonly int _port = ServiceHarness.FreePort();
     private readonly UnboundManager _unbound;
 
     public ContentFilterManagerTests()
@@ -159,30 +159,5 @@ public sealed class ContentFilterManagerTests : IDisposable
         Assert.True(worker.IsCompletedSuccessfully);
     }
 
-    private int QueryRcode(string name)
-    {
-        var query = new List<byte> { 0x12, 0x34, 0x01, 0x00, 0, 1, 0, 0, 0, 0, 0, 0 };
-        foreach (var label in name.Split('.'))
-        {
-            query.Add((byte)label.Length);
-            query.AddRange(Encoding.ASCII.GetBytes(label));
-        }
-
-        query.AddRange(new byte[] { 0, 0, 1, 0, 1 });
-        using var udp = new UdpClient(AddressFamily.InterNetwork);
-        udp.Client.ReceiveTimeout = 2000;
-        udp.Send(query.ToArray(), query.Count, new IPEndPoint(IPAddress.Loopback, _port));
-        IPEndPoint? from = null;
-        var reply = udp.Receive(ref from);
-        return reply[3] & 0x0F;
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    private int QueryRcode(string name) => ServiceHarness.QueryRcode(_port, name);
 }

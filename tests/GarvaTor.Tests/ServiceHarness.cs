@@ -29,7 +29,7 @@ internal sealed class ServiceHarness : IDisposable
         Ephemeral = new EphemeralRuleManager(Firewall, PathOf("ephemeral_rules.json"));
         Drop = new DropManager(Firewall, Repository, State, PathOf("firehol_blocklist_cache.json"));
         File.WriteAllText(PathOf("hosts"), "127.0.0.1 localhost\n");
-        _unbound = new UnboundManager(PathOf("unbound"), FreePort());
+        _unbound = new UnboundManager(PathOf("unbound"), UnboundPort);
         ContentFilter = new ContentFilterManager(Firewall, State, Dir, PathOf("hosts"), _unbound);
         Licence = new LicenseManager(PathOf("license_state.json"));
         Lockdown = new LockdownGuardian(Firewall, State, Alerts, Repository, Ephemeral, PathOf("lockdown_state.json"));
@@ -40,6 +40,7 @@ internal sealed class ServiceHarness : IDisposable
     }
 
     public string Dir { get; } = Directory.CreateTempSubdirectory("garvator-service-").FullName;
+    public int UnboundPort { get; } = FreePort();
     public NoopFirewallAdapter Firewall { get; }
     public SqliteEventRepository Repository { get; }
     public ServiceRuntimeState State { get; }
@@ -81,6 +82,26 @@ internal sealed class ServiceHarness : IDisposable
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         return port;
+    }
+
+    /// <summary>
+    /// The rcode of an A query for name to the resolver on the loopback port.
+    /// </summary>
+    public static int QueryRcode(int port, string name)
+    {
+        var query = new List<byte> { 0x12, 0x34, 0x01, 0x00, 0, 1, 0, 0, 0, 0, 0, 0 };
+        foreach (var label in name.Split('.'))
+        {
+            query.Add((byte)label.Length);
+            query.AddRange(Encoding.ASCII.GetBytes(label));
+        }
+
+        query.AddRange(new byte[] { 0, 0, 1, 0, 1 });
+        using var udp = new UdpClient(AddressFamily.InterNetwork);
+        udp.Client.ReceiveTimeout = 2000;
+        udp.Send(query.ToArray(), query.Count, new IPEndPoint(IPAddress.Loopback, port));
+        IPEndPoint? from = null;
+        return udp.Receive(ref from)[3] & 0x0F;
     }
 
     /// <summary>
