@@ -205,11 +205,7 @@ public sealed partial class CommandDispatcher
     private async Task<ServiceResponse> HandleQueryPortBlocksAsync(CancellationToken cancellationToken)
     {
         var rules = await _eventRepository.QueryPortBlockRulesAsync(includeDeleted: false, cancellationToken);
-        return new ServiceResponse(true, "ok", null, new Dictionary<string, string>
-        {
-            ["itemsJson"] = JsonSerializer.Serialize(rules, IpcJson.SerializerOptions),
-            ["count"] = rules.Count.ToString(CultureInfo.InvariantCulture)
-        });
+        return new ServiceResponse(true, "ok", null, BuildItemsData(JsonSerializer.Serialize(rules, IpcJson.SerializerOptions), rules.Count));
     }
 
     /// <summary>
