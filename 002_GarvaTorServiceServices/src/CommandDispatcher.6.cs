@@ -1041,11 +1041,11 @@ public sealed partial class CommandDispatcher
             return shortTag;
         }
 
-        // Path.GetFileName can throw on some malformed inputs. Any failure falls back to the whole
-        // normalised identity.
+        // The file name is the text after the last backslash or forward slash, on any platform. An
+        // empty one or any failure falls back to the whole normalised identity.
         try
         {
-            var fileName = Path.GetFileName(normalized);
+            var fileName = normalized[(normalized.LastIndexOfAny(['\\', '/']) + 1)..];
             if (!string.IsNullOrWhiteSpace(fileName))
             {
                 return fileName;

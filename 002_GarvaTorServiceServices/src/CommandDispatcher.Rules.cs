@@ -142,8 +142,18 @@ public sealed partial class CommandDispatcher
         });
     }
 
+    /// <summary>
+    /// Both resets remove the port blocks from the firewall too, so the stored ones are marked
+    /// deleted with the managed rules; the count is that of the managed rules.
+    /// </summary>
     private async Task<int> MarkAllManagedRulesDeletedAsync(CancellationToken cancellationToken)
     {
+        var portBlocks = (await _eventRepository.QueryPortBlockRulesAsync(false, cancellationToken)).Select(x => x.RuleName).ToList();
+        if (portBlocks.Count > 0)
+        {
+            await _eventRepository.MarkPortBlockRulesDeletedByNameAsync(portBlocks, cancellationToken);
+        }
+
         var names = (await _eventRepository.QueryManagedRulesAsync(false, cancellationToken)).Select(x => x.RuleName).ToList();
         return names.Count == 0 ? 0 : await _eventRepository.MarkManagedRulesDeletedByNameAsync(names, cancellationToken);
     }

@@ -17,8 +17,27 @@ public sealed partial class CommandDispatcher
     private ServiceResponse HandleSetServiceMaintenance(Dictionary<string, string> args)
         => HandleRuntimeToggle(args, _runtimeState.TrySetServiceMaintenanceEnabled, () => _runtimeState.ServiceMaintenanceEnabled, "serviceMaintenanceEnabled", "Service maintenance");
 
-    private ServiceResponse HandleSetStatefulFlowRecording(Dictionary<string, string> args)
-        => HandleRuntimeToggle(args, _runtimeState.TrySetRecordStatefulFlowEnabled, () => _runtimeState.RecordStatefulFlowEnabled, "statefulFlowRecordingEnabled", "Stateful flow recording");
+    /// <summary>
+    /// Turning recording off also purges the flow history that only recording kept, and answers
+    /// the purged count as set_retention_days does.
+    /// </summary>
+    private async Task<ServiceResponse> HandleSetStatefulFlowRecordingAsync(Dictionary<string, string> args, CancellationToken cancellationToken)
+    {
+        var response = HandleRuntimeToggle(args, _runtimeState.TrySetRecordStatefulFlowEnabled, () => _runtimeState.RecordStatefulFlowEnabled, "statefulFlowRecordingEnabled", "Stateful flow recording");
+        if (!response.Success || _runtimeState.RecordStatefulFlowEnabled)
+        {
+            return response;
+        }
+
+        var purged = await _eventRepository.PurgeAdvancedFlowHistoryAsync(cancellationToken);
+        if (purged > 0)
+        {
+            ClearQueryCaches();
+        }
+
+        response.Data!["purgedEventCount"] = purged.ToString(CultureInfo.InvariantCulture);
+        return response with { Message = $"Stateful flow recording disabled; purged {purged} event(s)." };
+    }
 
     private ServiceResponse HandleSetExcludeLocalHostPermanentStorage(Dictionary<string, string> args)
         => HandleRuntimeToggle(args, _runtimeState.TrySetExcludeLocalHostPermanentStorageEnabled, () => _runtimeState.ExcludeLocalHostPermanentStorageEnabled, "excludeLocalHostPermanentStorageEnabled", "Localhost exclusion from permanent storage");

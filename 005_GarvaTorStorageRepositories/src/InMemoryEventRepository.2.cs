@@ -194,9 +194,9 @@ public sealed partial class InMemoryEventRepository : IEventRepository
             // example, a total of 250 and a take of 100 gives a maxOffset of 150. A total below
             // the take gives 0.
             var maxOffset = Math.Max(0, total - take);
-            // latest always jumps to maxOffset. Otherwise a negative offset becomes 0 and an
-            // offset past the end becomes maxOffset.
-            var effectiveOffset = latest ? maxOffset : Math.Max(0, Math.Min(offset, maxOffset));
+            // latest always takes the newest page, offset 0. Otherwise a negative offset becomes 0
+            // and an offset past the end becomes maxOffset.
+            var effectiveOffset = latest ? 0 : Math.Max(0, Math.Min(offset, maxOffset));
             // Slicing uses the descending order, then the page is flipped to ascending. That way
             // offsets stay consistent with total while rows read oldest first.
             var page = filtered.Skip(effectiveOffset).Take(take).OrderBy(e => e.RecordId).ToList();

@@ -349,7 +349,7 @@ public sealed partial class InMemoryEventRepository : IEventRepository
                 return string.Empty;
             }
 
-            return Path.GetFileName(normalized.Replace('/', '\\')).ToLowerInvariant();
+            return normalized[(normalized.LastIndexOfAny(['\\', '/']) + 1)..].ToLowerInvariant();
         }
         catch
         {

@@ -123,9 +123,10 @@ public sealed partial class SqliteEventRepository : IEventRepository, IDisposabl
         // a page of 100 give a maximum offset of 150.
         var maxOffset = Math.Max(0, totalCount - pageSize);
         // A requested offset is clamped to the range 0..maxOffset. With 250 matches and a page of
-        // 100, an offset of 400 becomes 150.
+        // 100, an offset of 400 becomes 150. The offset counts back from the newest record, so
+        // "latest" takes offset 0.
         var effectiveOffset = latest
-            ? maxOffset
+            ? 0
             : Math.Max(0, Math.Min(offset, maxOffset));
 
         using var command = connection.CreateCommand();

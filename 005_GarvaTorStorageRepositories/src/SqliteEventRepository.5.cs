@@ -197,10 +197,10 @@ ORDER BY record_id ASC;
                 normalized.StartsWith("r32:", StringComparison.OrdinalIgnoreCase))
                 return string.Empty;
 
-            // Forward slashes are turned into backslashes so that Path.GetFileName splits on them
-            // on any platform. Any exception from normalization yields an empty string, and
-            // callers treat that as "no family".
-            string fileName = Path.GetFileName(normalized.Replace('/', '\\'));
+            // The name is the text after the last backslash or forward slash, on any platform.
+            // Any exception from normalization yields an empty string, and callers treat that as
+            // "no family".
+            string fileName = normalized[(normalized.LastIndexOfAny(['\\', '/']) + 1)..];
             return fileName.ToLowerInvariant();
         }
         catch

@@ -90,6 +90,25 @@ public sealed class DataCommandTests : IDisposable
     }
 
     [Fact]
+    public async Task Query_events_latest_answers_the_newest_page()
+    {
+        await StoreAsync(Enumerable.Range(1, 7).Select(i => Ev(i, "ALLOW", "Out", Browser, "10.0.0.5", "198.51.100.7")).ToArray());
+        var latest = await _service.SendAsync("query_events", new() { ["limit"] = "2", ["latest"] = "true" });
+        Assert.Equal(("7", "0"), (latest.Data!["totalCount"], latest.Data["offset"]));
+        Assert.Equal([6L, 7L], JsonDocument.Parse(latest.Data["itemsJson"]).RootElement.EnumerateArray().Select(x => x.GetProperty("RecordId").GetInt64()));
+    }
+
+    [Fact]
+    public async Task A_bare_program_name_finds_the_apps_events_and_names_the_app_on_the_map()
+    {
+        await StoreAsync(Ev(1, "ALLOW", "Out", Browser, "10.0.0.5", "198.51.100.7"), Ev(2, "BLOCK", "Out", Tool, "10.0.0.5", "198.51.100.8"));
+        Assert.Equal([1L], (await ItemsAsync("query_app_detail_events", new() { ["appKey"] = "browser.exe" })).Select(x => x.GetProperty("RecordId").GetInt64()));
+        var map = (await ItemsAsync("query_map_payload", null, "payloadJson"))[0];
+        var marker = map.GetProperty("Markers").EnumerateArray().Single(x => x.GetProperty("Key").GetString() == "D|ALLOW|198.51.100.7");
+        Assert.Equal(["browser.exe"], marker.GetProperty("Apps").EnumerateArray().Select(x => x.GetString()));
+    }
+
+    [Fact]
     public async Task Query_apps_sums_usage_and_verdicts_per_app_with_its_rules_and_one_app_has_details_and_a_bandwidth_series()
     {
         await _service.Repository.UpsertManagedRuleAsync(new ManagedFirewallRuleRecord("0123456789abcdef01234567", "AppBlockGUI-P1-Out-R0123456789abcdef01234567",

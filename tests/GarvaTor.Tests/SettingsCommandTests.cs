@@ -51,6 +51,20 @@ public sealed class SettingsCommandTests : IDisposable
     }
 
     [Fact]
+    public async Task Turning_flow_recording_off_purges_the_history_only_recording_kept()
+    {
+        SecurityEventRecord Ev(long id, string provider, string flowState) => new(id, DateTimeOffset.UtcNow.AddMinutes(-id), "ALLOW", "TCP",
+            "10.0.0.5", 50000, "198.51.100.7", 443, @"C:\Apps\browser.exe", 10, null, provider, 5156, "Out", FlowState: flowState);
+        await _service.Repository.InsertEventsAsync([Ev(1, "Microsoft-Windows-Security-Auditing", "Initiate"),
+            Ev(2, "Microsoft-Windows-Security-Auditing", "Reply"), Ev(3, "Microsoft-Windows-Kernel-Network", "Initiate")], default);
+
+        var answer = await _service.RouteAsync("set_stateful_flow_recording", new() { ["enabled"] = "false" });
+        Assert.True(answer.Success, answer.Message);
+        Assert.Equal(("False", "2"), (answer.Data!["statefulFlowRecordingEnabled"], answer.Data["purgedEventCount"]));
+        Assert.Equal(1, await _service.Repository.CountAsync(default));
+    }
+
+    [Fact]
     public async Task Licence_commands_answer_the_licence_status_and_refuse_garbage()
     {
         var status = await _service.SendAsync("get_license_status");

@@ -114,6 +114,17 @@ public sealed class TemporaryCommandTests : IDisposable
     }
 
     [Fact]
+    public async Task Both_firewall_resets_leave_no_port_block_listed()
+    {
+        foreach (var reset in new[] { "reset_firewall_all_rules", "reset_firewall_defaults" })
+        {
+            Assert.True((await _service.RouteAsync("upsert_port_block", new() { ["direction"] = "in", ["protocol"] = "tcp", ["localPorts"] = "445" })).Success);
+            Assert.True((await _service.RouteAsync(reset)).Success, reset);
+            Assert.Equal("0", (await _service.SendAsync("query_port_blocks")).Data!["count"]);
+        }
+    }
+
+    [Fact]
     public async Task Ipv6_mode_external_puts_the_hidden_rules_in_place_and_off_removes_them()
     {
         string[] hidden = ["GarvaTor-IPv6-External-In", "GarvaTor-IPv6-External-Out"];

@@ -165,6 +165,38 @@ public sealed class WfpMonitorTests : IDisposable
     }
 
     [Fact]
+    public async Task Allowed_events_to_addresses_on_enforced_lists_get_hot_block_rules_and_one_on_an_identify_list_does_not()
+    {
+        async Task<List<(string, string)>> HotRulesAsync() => (await _firewall.QueryOurRulesAsync(default))
+            .Where(x => x.RuleName.StartsWith("GarvaTor-Blocklist-FireHOL-Hot-v4-")).Select(x => (x.Scope, x.Direction)).Order().ToList();
+        File.WriteAllText(PathOf("firehol.json"), $$"""
+            {"Level":1,"LevelsCsv":"1","Cidrs":["198.51.100.0/24"],"LevelCidrs":{"1":["198.51.100.0/24"]},
+             "NextRefreshUtc":"{{DateTimeOffset.UtcNow.AddHours(6):O}}"}
+            """);
+        var enforceL1 = new Dictionary<int, string>(NoLevels) { [1] = "enforce" };
+        await _drop.SetConfigAsync(enforceL1, "identify", [], "203.0.113.0/24", null, default);
+        // The worker loads the fresh disk cache before its first wait; the pass is run here instead.
+        using (var loaded = new CancellationTokenSource())
+        {
+            var worker = _drop.RunAsync(loaded.Token);
+            loaded.Cancel();
+            await worker;
+        }
+
+        await _drop.EnsureCurrentAsync(default);
+        var started = await StartAsync(Monitor());
+        Verdict(5156, 1, @"C:\Apps\browser.exe", "203.0.113.8", 443);
+        Verdict(5156, 2, @"C:\Apps\browser.exe", "198.51.100.7", 443);
+        await WaitUntilAsync(async () => (await HotRulesAsync()).Count == 2);
+
+        await _drop.SetConfigAsync(enforceL1, "enforce", [], "203.0.113.0/24", null, default);
+        Verdict(5156, 3, @"C:\Apps\browser.exe", "203.0.113.9", 443);
+        await WaitUntilAsync(async () => (await HotRulesAsync()).Count == 4);
+        await StopAsync(started);
+        Assert.Equal([("198.51.100.7/32", "In"), ("198.51.100.7/32", "Out"), ("203.0.113.9/32", "In"), ("203.0.113.9/32", "Out")], await HotRulesAsync());
+    }
+
+    [Fact]
     public async Task A_restart_starts_at_the_log_tip_and_continues_the_record_ids()
     {
         var first = await StartAsync(Monitor());
