@@ -329,8 +329,8 @@ public sealed partial class InMemoryEventRepository : IEventRepository
 
     /// <summary>
     /// Returns the lower-cased file-name part of an identity, or empty for special identities and
-    /// for input that throws during normalization or path parsing. Forward slashes are turned into
-    /// backslashes first, so both separators split the path.
+    /// for input that throws during normalization. The name is the text after the last backslash
+    /// or forward slash, on any platform.
     /// </summary>
     private static string GetExecutableBaseName(string appIdentity)
     {
