@@ -8,11 +8,10 @@ public static class FirewallMutationCoordinator
     public static IDisposable Enter(CancellationToken cancellationToken)
     {
         var ambient = AmbientState.Value;
-        if (ambient is not null)
+        if (ambient is not null && TryAddRef(ambient))
         {
-            // Nested entry on the same logical flow never waits on Gate; it only bumps Depth, so
-            // re-entry cannot deadlock against the holder.
-            ambient.Depth++;
+            // Nested entry on the same logical flow, while the lease is still held, never waits on
+            // Gate; it only bumps Depth, so re-entry cannot deadlock against the holder.
             return new SyncLease(ambient);
         }
 
@@ -28,9 +27,8 @@ public static class FirewallMutationCoordinator
     public static async ValueTask<IAsyncDisposable> EnterAsync(CancellationToken cancellationToken)
     {
         var ambient = AmbientState.Value;
-        if (ambient is not null)
+        if (ambient is not null && TryAddRef(ambient))
         {
-            ambient.Depth++;
             return new AsyncLease(ambient);
         }
 
@@ -38,6 +36,19 @@ public static class FirewallMutationCoordinator
         var state = new LeaseState();
         AmbientState.Value = state;
         return new AsyncLease(state);
+    }
+
+    private static bool TryAddRef(LeaseState state)
+    {
+        var depth = Volatile.Read(ref state.Depth);
+        while (depth > 0)
+        {
+            var seen = Interlocked.CompareExchange(ref state.Depth, depth + 1, depth);
+            if (seen == depth)
+                return true;
+            depth = seen;
+        }
+        return false;
     }
 
     private static void Release(LeaseState state)
