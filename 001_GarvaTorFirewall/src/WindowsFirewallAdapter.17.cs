@@ -52,8 +52,9 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
         var exactMessage = stageFailed ? exactResult.Message : string.Empty;
         // Names the exact stage could not match or could not remove are retried by the targeted
         // PowerShell stage; sorting keeps the retry order deterministic.
-        var targetedCandidates = exactResult.InvalidRuleNames
-            .Concat(exactResult.RemainingRules)
+        var targetedCandidates = (stageFailed
+                ? resolved.AsEnumerable()
+                : exactResult.InvalidRuleNames.Concat(exactResult.RemainingRules))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(x => x, StringComparer.OrdinalIgnoreCase)
             .ToList();
