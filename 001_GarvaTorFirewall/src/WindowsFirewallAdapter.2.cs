@@ -82,7 +82,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
                 ? comReason
                 : $"{lastFailure}; {comReason}";
 
-            return Task.FromResult((true, $"Inbound notification toggle unavailable ({detail})."));
+            return Task.FromResult((false, $"Inbound notification toggle unavailable ({detail})."));
         }
     }
 
