@@ -57,7 +57,10 @@ public sealed partial class CommandDispatcher
         }
 
         var plans = new List<UndoMutationPlan>(records.Count);
-        foreach (var record in records)
+        // Records are planned newest-first, the order they are applied in: each app/profile's
+        // rule state that a newer record leaves behind is what the older record must match.
+        var plannedGroupRules = new Dictionary<string, IReadOnlyList<ManagedFirewallRuleRecord>>(StringComparer.OrdinalIgnoreCase);
+        foreach (var record in records.AsEnumerable().Reverse())
         {
             RuleChangeUndoPayload? payload;
             try
@@ -76,13 +79,13 @@ public sealed partial class CommandDispatcher
                 return new ServiceResponse(false, $"Undo record {record.UndoId} has an unsupported payload.", "ValidationFailed");
             }
 
-            var planResult = await BuildRuleChangeUndoPlanAsync(record.UndoId, payload, cancellationToken);
+            var planResult = await BuildRuleChangeUndoPlanAsync(record.UndoId, payload, plannedGroupRules, cancellationToken);
             if (!planResult.Ok || planResult.Plan is null)
             {
                 return new ServiceResponse(false, planResult.Message, "ValidationFailed");
             }
 
-            plans.Add(planResult.Plan);
+            plans.Insert(0, planResult.Plan);
         }
 
         var reservedMessage = $"Undo Rule Change reserved for application at {DateTimeOffset.UtcNow:O}.";
@@ -164,6 +167,7 @@ public sealed partial class CommandDispatcher
     private async Task<(bool Ok, string Message, UndoMutationPlan? Plan)> BuildRuleChangeUndoPlanAsync(
         long undoId,
         RuleChangeUndoPayload payload,
+        Dictionary<string, IReadOnlyList<ManagedFirewallRuleRecord>> plannedGroupRules,
         CancellationToken cancellationToken)
     {
         var beforeRules = NormalizeUndoRules(payload.BeforeRules);
@@ -184,7 +188,10 @@ public sealed partial class CommandDispatcher
         var groupPlans = new List<UndoGroupMutationPlan>(groups.Count);
         foreach (var group in groups)
         {
-            var currentRules = await QueryUndoAppProfileRulesAsync(group.AppKey, group.Profile, cancellationToken);
+            var groupKey = $"{group.AppKey}|{group.Profile}";
+            var currentRules = plannedGroupRules.TryGetValue(groupKey, out var plannedRules)
+                ? plannedRules
+                : await QueryUndoAppProfileRulesAsync(group.AppKey, group.Profile, cancellationToken);
             var expectedAfterRules = afterRules
                 .Where(x => AppIdentity.NormalizeForKey(x.AppKey).Equals(group.AppKey, StringComparison.OrdinalIgnoreCase)
                     && NormalizeProfile(x.Profile).Equals(group.Profile, StringComparison.OrdinalIgnoreCase))
@@ -229,6 +236,7 @@ public sealed partial class CommandDispatcher
             }
 
             groupPlans.Add(new UndoGroupMutationPlan(undoId, group.AppKey, group.Profile, beforeGroupRules, removeNames, restorePlans));
+            plannedGroupRules[groupKey] = beforeGroupRules;
         }
 
         return (true, string.Empty, new UndoMutationPlan(undoId, groupPlans));

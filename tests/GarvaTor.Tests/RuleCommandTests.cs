@@ -95,6 +95,14 @@ public sealed class RuleCommandTests : IDisposable
         Assert.Empty(await LiveRulesAsync());
         Assert.Empty(await StoredRulesAsync());
         Assert.Equal("AlreadyApplied", (await Route("undo_rule_change", ("undoId", add.Data["undoId"]))).ErrorCode);
+
+        // One batch, oldest first: the delete is undone before the add it built on.
+        var again = await Route("upsert_app_rule", ("appIdentity", App), ("action", "allow"), ("direction", "in"));
+        var deleteAgain = await Route("remove_rule_by_name", ("ruleName", again.Data!["ruleNamesCsv"]));
+        var batch = await Route("undo_rule_change", ("undoIds", $"{again.Data["undoId"]},{deleteAgain.Data!["undoId"]}"));
+        Assert.True(batch.Success, batch.Message);
+        Assert.Equal(("1", "1"), (batch.Data!["restoredCount"], batch.Data["removedCount"]));
+        Assert.Empty(await LiveRulesAsync());
     }
 
     [Fact]
