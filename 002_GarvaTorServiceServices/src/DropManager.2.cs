@@ -236,7 +236,7 @@ public sealed partial class DropManager
                 _previewFireholCount = 0;
                 _previewLevelEntryCounts = new Dictionary<int, int>();
                 var monitorSetUnchanged = AreSameLevels(monitorLevels, _activeLevels);
-                var hasCacheForMonitorSet = !forceRefresh && _cidrs.Count > 0 && now < _nextRefreshUtc && monitorSetUnchanged;
+                var hasCacheForMonitorSet = !forceRefresh && _cidrs.Count > 0 && now < _nextRefreshUtc && monitorSetUnchanged && HasLevelCoverageLocked(monitorLevels);
                 // Cached data with enforcement on but zero applied rules still needs a full pass
                 // to install rules.
                 var enforceRuleCoverageMissing = enforceEnabled && _cidrs.Count > 0 && _appliedRuleCount <= 0;
