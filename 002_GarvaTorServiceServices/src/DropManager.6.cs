@@ -650,8 +650,9 @@ public sealed partial class DropManager
 
                 if (download.NotModified)
                 {
-                    // The previous entries go into levelUnique only, not allUnique. The reused
-                    // CIDRs therefore reach byLevel but do not raise the progress count.
+                    // The previous entries are added directly, not through HandleNormalizedCidr.
+                    // The reused CIDRs therefore reach byLevel and the combined list without
+                    // triggering batched progress reports.
                     if (previousByLevel.TryGetValue(level, out var previousLevelCidrs) && previousLevelCidrs is not null)
                     {
                         foreach (var prev in previousLevelCidrs)
@@ -659,6 +660,7 @@ public sealed partial class DropManager
                             if (!string.IsNullOrWhiteSpace(prev))
                             {
                                 levelUnique.Add(prev);
+                                allUnique.Add(prev);
                             }
                         }
 
