@@ -789,12 +789,12 @@ public sealed class EphemeralRuleManager
     private static string NormalizeProtocol(string protocol)
     {
         var value = (protocol ?? string.Empty).Trim();
-        if (value.Equals("tcp", StringComparison.OrdinalIgnoreCase))
+        if (value.Equals("tcp", StringComparison.OrdinalIgnoreCase) || value.Equals("6", StringComparison.OrdinalIgnoreCase))
         {
             return "TCP";
         }
 
-        if (value.Equals("udp", StringComparison.OrdinalIgnoreCase))
+        if (value.Equals("udp", StringComparison.OrdinalIgnoreCase) || value.Equals("17", StringComparison.OrdinalIgnoreCase))
         {
             return "UDP";
         }
