@@ -309,9 +309,10 @@ public sealed class GarvaTorWindowsService : ServiceBase
             return;
         }
 
-        // Only the first worker fault in a run is handled. Later faults return here, so the
-        // process cannot be failed twice or the health store overwritten by a second fault.
-        if (Interlocked.Exchange(ref _fatalWorkerFaultRaised, 1) != 0)
+        // Only the first fatal worker fault in a run is handled. Later fatal faults return here, so
+        // the process cannot be failed twice. Non-fatal faults are always reported.
+        var fatalWorker = IsFatalWorker(workerName);
+        if (fatalWorker && Interlocked.Exchange(ref _fatalWorkerFaultRaised, 1) != 0)
         {
             return;
         }
@@ -322,7 +323,6 @@ public sealed class GarvaTorWindowsService : ServiceBase
             : baseException.Message.Trim();
         var message = $"CRITICAL ERROR: service worker '{workerName}' faulted. {summary}";
         Console.WriteLine(message);
-        var fatalWorker = IsFatalWorker(workerName);
         _runtimeHost?.WorkerHealthStore.MarkDegraded(workerName, fatalWorker, summary);
 
         if (!fatalWorker)
