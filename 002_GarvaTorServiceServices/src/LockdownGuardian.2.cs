@@ -290,7 +290,12 @@ public sealed partial class LockdownGuardian
 
         lock (_sync)
         {
-            var token = _loopCts?.Token ?? CancellationToken.None;
+            if (!_running || _loopCts is null || _loopCts.IsCancellationRequested)
+            {
+                return (false, "Lockdown was stopped before it became active.");
+            }
+
+            var token = _loopCts.Token;
             // The loop is given its linked token and not the caller's, so only StopAsync or the
             // caller's cancellation through the link ends it. The token is read under the lock
             // because a failed start sets _loopCts to null.
