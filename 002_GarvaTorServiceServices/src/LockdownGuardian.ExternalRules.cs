@@ -61,7 +61,9 @@ public sealed partial class LockdownGuardian
             var removed = await _firewallAdapter.RemoveRulesByNameAsync([normalizedRuleName], cancellationToken);
             var resolvedRuleRows = Array.Empty<FirewallRuleInfo>();
             var resolvedRuleNames = Array.Empty<string>();
-            if (!removed.Success)
+            if (!removed.Success
+                || (removed.RemovedRuleNames.Count == 0 && removed.MissingRuleNames.Count > 0)
+                || removed.RemainingRuleNames.Count > 0)
             {
                 resolvedRuleRows = await ResolveExternalPromptRuleRowsByLabelAsync(normalizedRuleName, prompt, cancellationToken);
                 resolvedRuleNames = resolvedRuleRows
@@ -75,12 +77,13 @@ public sealed partial class LockdownGuardian
                     removed = await _firewallAdapter.RemoveRulesByNameAsync(resolvedRuleNames, cancellationToken);
                 }
 
-                if (!removed.Success)
+                if (!removed.Success || removed.RemainingRuleNames.Count > 0)
                 {
                     var normalizedMessage = removed.Message ?? string.Empty;
                     // A "not found" failure counts as already removed, so the decision still
                     // clears saved state instead of leaving the prompt stuck.
-                    var canTreatAsAlreadyRemoved = normalizedMessage.Contains("not found", StringComparison.OrdinalIgnoreCase);
+                    var canTreatAsAlreadyRemoved = removed.RemainingRuleNames.Count == 0
+                                                   && normalizedMessage.Contains("not found", StringComparison.OrdinalIgnoreCase);
                     if (!canTreatAsAlreadyRemoved)
                     {
                         return (false, string.IsNullOrWhiteSpace(removed.Message)
@@ -316,7 +319,9 @@ public sealed partial class LockdownGuardian
         var removedImport = await _firewallAdapter.RemoveRulesByNameAsync([normalizedRuleName], cancellationToken);
         var resolvedOriginalRuleRows = resolvedOriginalRuleRowsForImport;
         var resolvedOriginalRuleNames = resolvedOriginalRuleNamesForImport;
-        if (!removedImport.Success)
+        if (!removedImport.Success
+            || (removedImport.RemovedRuleNames.Count == 0 && removedImport.MissingRuleNames.Count > 0)
+            || removedImport.RemainingRuleNames.Count > 0)
         {
             // Rows already resolved while building the request are reused. A fresh label query
             // happens only when none were resolved.

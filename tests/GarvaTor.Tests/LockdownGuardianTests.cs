@@ -61,6 +61,7 @@ public sealed class LockdownGuardianTests : IDisposable
         await AddRuleAsync("Game-Out", @"C:\Games\game.exe", "Out", false);
         await AddRuleAsync("AppAllowGUI-P1-Out-Rmisread", @"C:\Apps\tool.exe", "Out", false);
         await AddRuleAsync("Other-Disabled", @"C:\Other\other.exe", "Out", false);
+        await AddRuleAsync("Vendor-Backup", @"C:\Vendor\backup.exe", "Out", true);
         var recorded = new[] { "Vendor-Updater-Out", "Vendor-Sync-In", "Chat-In", "Printer-Discovery", "Game-Out", "AppAllowGUI-P1-Out-Rmisread" };
         File.WriteAllText(StatePath, JsonSerializer.Serialize(new { DisabledRuleNames = recorded, Enabled = true, Mode = "green" }));
 
@@ -90,6 +91,10 @@ public sealed class LockdownGuardianTests : IDisposable
 
         Assert.Equal((true, "Removed external rule Vendor-Sync-In."), await guardian.ResolveExternalRulePromptAsync("Vendor-Sync-In", "delete", "profile1", 0, default));
         Assert.Null(await EnabledAsync("Vendor-Sync-In"));
+        // A prompt keyed by the rule's label: the exact name is missing, so the rule is found by label.
+        var byLabel = await guardian.ResolveExternalRulePromptAsync("Vendor Backup", "delete", "profile1", 0, default);
+        Assert.StartsWith("Removed external rule Vendor Backup.", byLabel.Message);
+        Assert.Null(await EnabledAsync("Vendor-Backup"));
         Assert.Equal((false, "Decision must be keep, keep_temp, or delete."), await guardian.ResolveExternalRulePromptAsync("Game-Out", "block", "profile1", 0, default));
         Assert.Equal(1, guardian.DisabledRuleCount);
 
