@@ -352,7 +352,14 @@ internal static class ServiceLogBootstrap
             // starts a new file instead of pushing the current one past the limit. If rotation
             // fails, the append still goes to the existing file.
             RotateIfNeededLocked(Encoding.UTF8.GetByteCount(payload));
-            File.AppendAllText(_path, payload, Encoding.UTF8);
+            try
+            {
+                File.AppendAllText(_path, payload, Encoding.UTF8);
+            }
+            catch
+            {
+                // Write failures should not break the service.
+            }
         }
 
         private bool ShouldWrite(string message)
