@@ -561,7 +561,7 @@ public sealed partial class WfpMonitorHostedService
             var query = new EventLogQuery(
                 path: DnsClientChannel,
                 pathType: PathType.LogName,
-                $"*[System[EventRecordID>{Math.Max(0L, afterRawRecordId)}]]")
+                $"*[System[EventID=3008 and EventRecordID>{Math.Max(0L, afterRawRecordId)}]]")
             {
                 ReverseDirection = false,
                 TolerateQueryErrors = true

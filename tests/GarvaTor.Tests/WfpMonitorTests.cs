@@ -224,7 +224,9 @@ public sealed class WfpMonitorTests : IDisposable
         const string channel = "Microsoft-Windows-DNS-Client-Operational";
         Log(channel, 3008, 1, ("QueryName", "WWW.Ads.Example."), ("ProcessId", 4242), ("ProcessPath", @"C:\Apps\browser.exe"));
         Log(channel, 3020, 2, ("Status", "0"));
-        Log(channel, 3008, 3, ("QueryName", "docs.example"));
+        // One lookup writes a start event (3006) and a completed one (3008); only the latter is a row.
+        Log(channel, 3006, 3, ("QueryName", "docs.example"));
+        Log(channel, 3008, 4, ("QueryName", "docs.example"));
         await WaitUntilAsync(async () => (await _repo.QueryDnsEventsAsync(From, To, 100, 0, "", false, false, default)).TotalCount == 2);
         await StopAsync(started);
 
