@@ -195,8 +195,8 @@ public sealed partial class InMemoryEventRepository : IEventRepository
             var total = ordered.Count;
             var maxOffset = Math.Max(0, total - effectiveLimit);
             // Same clamping as the DNS query, but applied to the newest-first order. Here "latest"
-            // lands on the last page of that order, which holds the oldest hits.
-            var safeOffset = latest ? maxOffset : Math.Max(0, Math.Min(offset, maxOffset));
+            // lands on the first page of that order, which holds the newest hits.
+            var safeOffset = latest ? 0 : Math.Max(0, Math.Min(offset, maxOffset));
             var items = ordered.Skip(safeOffset)
                 .Take(effectiveLimit)
                 .OrderBy(r => r.EventRecordId)
