@@ -407,8 +407,8 @@ WHERE app_id NOT IN (
         var ruleName = (Convert.ToString(reader["rule_name"]) ?? string.Empty).Trim();
         var appIdentity = AppIdentity.NormalizeForStorage(Convert.ToString(reader["app_identity"]) ?? string.Empty);
         // A null app_key falls back to the identity before normalizing; an empty string does not,
-        // since only null triggers ??.
-        var appKey = AppIdentity.NormalizeForKey(Convert.ToString(reader["app_key"]) ?? appIdentity);
+        // since only a database null is tested.
+        var appKey = AppIdentity.NormalizeForKey(reader["app_key"] is DBNull ? appIdentity : Convert.ToString(reader["app_key"]) ?? appIdentity);
         var action = NormalizeManagedRuleAction(Convert.ToString(reader["action"]) ?? string.Empty);
         var direction = NormalizeManagedRuleDirection(Convert.ToString(reader["direction"]) ?? string.Empty);
         var protocol = NormalizeManagedRuleProtocol(Convert.ToString(reader["protocol"]) ?? string.Empty);
