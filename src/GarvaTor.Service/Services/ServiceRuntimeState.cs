@@ -572,7 +572,7 @@ public sealed class ServiceRuntimeState
     private RuntimeStateDocument BuildRuntimeStateDocument(MutableRuntimeState state)
     {
         var normalizedLevels = LevelsFromMask(state.BlocklistLevelMask);
-        var snapshot = new RuntimeStateDocument
+        return new RuntimeStateDocument
         {
             ServiceStopLockEnabled = state.ServiceStopLockEnabled,
             ServiceMaintenanceEnabled = state.ServiceMaintenanceEnabled,
@@ -609,7 +609,6 @@ public sealed class ServiceRuntimeState
             DesiredDefaultOutboundBlock = state.DesiredDefaultOutboundBlock,
             UpdatedAtUtc = DateTimeOffset.UtcNow.ToString("O")
         };
-        return snapshot;
     }
 
     /// <summary>

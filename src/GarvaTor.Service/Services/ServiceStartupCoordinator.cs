@@ -28,9 +28,8 @@ static class ServiceStartupCoordinator
 
         if (desired.DefaultOutboundBlockKnown)
         {
-            var blockDefaultOutbound = desired.DefaultOutboundBlock;
             var outboundResult = await firewallAdapter.SetDefaultOutboundAsync(
-                blockDefaultOutbound,
+                desired.DefaultOutboundBlock,
                 cancellationToken);
             if (!outboundResult.Success)
             {
