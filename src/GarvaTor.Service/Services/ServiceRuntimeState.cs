@@ -1106,7 +1106,7 @@ public sealed class ServiceRuntimeState
         var bytes = new byte[16];
         for (var i = 15; i >= 0; i--)
         {
-            bytes[i] = (byte)(value & (System.UInt128)0xFF);
+            bytes[i] = (byte)(value & 0xFF);
             value >>= 8;
         }
         return new System.Net.IPAddress(bytes).ToString();
