@@ -9,11 +9,11 @@ namespace GarvaTor.Service.Services;
 
 public sealed class GarvaTorWindowsService : ServiceBase
 {
+    private static readonly TimeSpan DeferredStartupGraceDelay = TimeSpan.FromSeconds(2);
     /// <summary>
     /// The stop path waits at most 12 s for workers plus 8 s for lockdown, one second slice at a
     /// time.
     /// </summary>
-    private static readonly TimeSpan DeferredStartupGraceDelay = TimeSpan.FromSeconds(2);
     private static readonly TimeSpan StopWorkersTimeout = TimeSpan.FromSeconds(12);
     private static readonly TimeSpan StopLockdownTimeout = TimeSpan.FromSeconds(8);
     private static readonly TimeSpan StopWaitSlice = TimeSpan.FromSeconds(1);
