@@ -421,37 +421,37 @@ public sealed partial class LockdownGuardian
         // nothing was removed.
         NotifyFirewallRulesMayHaveChanged();
 
-        var tempSummary = isTemporaryAllow
+        var resultSummary = isTemporaryAllow
             ? $"{createdRuleSummary} Temporary allow lasts {tempMinutes} minute(s) in {ToProfileDisplay(profile)} and the original external rule was removed."
             : "Created or updated the GarvaTor allow rule in " + ToProfileDisplay(profile) + " and removed the original external rule.";
         if (!string.IsNullOrWhiteSpace(autoReplaceMessage))
         {
-            tempSummary = autoReplaceMessage + " " + tempSummary;
+            resultSummary = autoReplaceMessage + " " + resultSummary;
         }
 
         // This rewrites the summary for the already-absent case, so the block-rule message has to
         // be prepended again.
         if (removedImport.RemovedRuleNames.Count == 0 && removalNotFound)
         {
-            tempSummary = isTemporaryAllow
+            resultSummary = isTemporaryAllow
                 ? $"{createdRuleSummary} Temporary allow lasts {tempMinutes} minute(s) in {ToProfileDisplay(profile)}. The original external rule was already absent."
                 : "Created or updated the GarvaTor allow rule in " + ToProfileDisplay(profile) + ". The original external rule was already absent.";
             if (!string.IsNullOrWhiteSpace(autoReplaceMessage))
             {
-                tempSummary = autoReplaceMessage + " " + tempSummary;
+                resultSummary = autoReplaceMessage + " " + resultSummary;
             }
         }
 
         if (siblingRemoval.RemovedRuleNames.Count > 0)
         {
-            tempSummary += $" Cleaned up {siblingRemoval.RemovedRuleNames.Count} disabled sibling rule(s).";
+            resultSummary += $" Cleaned up {siblingRemoval.RemovedRuleNames.Count} disabled sibling rule(s).";
         }
         else if (!siblingRemoval.Success && !string.IsNullOrWhiteSpace(siblingRemoval.Message))
         {
-            tempSummary += " Sibling cleanup warning: " + siblingRemoval.Message;
+            resultSummary += " Sibling cleanup warning: " + siblingRemoval.Message;
         }
 
-        return (true, tempSummary);
+        return (true, resultSummary);
     }
 
     /// <summary>

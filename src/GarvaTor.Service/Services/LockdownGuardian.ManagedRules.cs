@@ -30,20 +30,20 @@ public sealed partial class LockdownGuardian
         {
             // Display name such as "GarvaTor Block Out", which IsExpectedManagedRule recognizes by
             // its "GarvaTor " prefix.
-            string str = "GarvaTor " + request.Action + " " + request.Direction;
-            (bool success1, string message1, string detail) = await _firewallAdapter.UpsertNamedRuleAsync(missingRule.RuleName, str, request, cancellationToken);
-            if (!success1)
-                return (false, string.IsNullOrWhiteSpace(message1) ? "Restore failed." : message1);
+            string displayName = "GarvaTor " + request.Action + " " + request.Direction;
+            (bool upsertOk, string upsertMessage, string detail) = await _firewallAdapter.UpsertNamedRuleAsync(missingRule.RuleName, displayName, request, cancellationToken);
+            if (!upsertOk)
+                return (false, string.IsNullOrWhiteSpace(upsertMessage) ? "Restore failed." : upsertMessage);
 
             // UpsertNamedRuleAsync creates the rule enabled, so a rule that was disabled when it
             // went missing is switched back off to keep its earlier state.
             if (!missingRule.Enabled)
             {
-                (bool success2, string message2, int _) = await _firewallAdapter.SetRulesEnabledByNameAsync([missingRule.RuleName], false, cancellationToken);
+                (bool disableOk, string disableMessage, int _) = await _firewallAdapter.SetRulesEnabledByNameAsync([missingRule.RuleName], false, cancellationToken);
                 // The rule exists again at this point but is enabled, so the result is still a
                 // failure and the message says which profile was restored.
-                if (!success2)
-                    return (false, string.IsNullOrWhiteSpace(message2) ? "Restored rule for " + profile + " but failed to return it to disabled state." : "Restored rule for " + profile + " but failed to return it to disabled state: " + message2);
+                if (!disableOk)
+                    return (false, string.IsNullOrWhiteSpace(disableMessage) ? "Restored rule for " + profile + " but failed to return it to disabled state." : "Restored rule for " + profile + " but failed to return it to disabled state: " + disableMessage);
             }
 
             NotifyFirewallRulesMayHaveChanged();
@@ -183,10 +183,10 @@ public sealed partial class LockdownGuardian
         // Empty tokens are dropped and entries trimmed, so doubled or padded dashes do not shift
         // the profile token; names with fewer than four tokens, or any token other than P2 or P3,
         // resolve to profile1.
-        string[] strArray = (ruleName ?? string.Empty).Split('-', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        if (strArray.Length >= 4)
+        string[] tokens = (ruleName ?? string.Empty).Split('-', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        if (tokens.Length >= 4)
         {
-            string profileToken = strArray[1];
+            string profileToken = tokens[1];
             if (profileToken.Equals("P2", StringComparison.OrdinalIgnoreCase))
                 return "profile2";
 
@@ -214,10 +214,10 @@ public sealed partial class LockdownGuardian
         if (string.IsNullOrWhiteSpace(requestedDirection) || string.IsNullOrWhiteSpace(requestedProtocol))
             return (true, string.Empty);
 
-        IReadOnlyList<FirewallRuleInfo> facets;
+        IReadOnlyList<FirewallRuleInfo> appRules;
         try
         {
-            facets = await _firewallAdapter.QueryRulesForAppAsync(normalized, cancellationToken);
+            appRules = await _firewallAdapter.QueryRulesForAppAsync(normalized, cancellationToken);
         }
         catch (Exception ex)
         {
@@ -227,11 +227,11 @@ public sealed partial class LockdownGuardian
         // Only enabled rules that carry a managed name prefix, belong to the same app key and
         // block the requested traffic are removed; foreign rules for the app are never touched.
         // Names are trimmed and de-duplicated without regard to case.
-        List<string> list = facets.Where(row => row != null && row.Enabled && IsExpectedManagedRule(row.RuleName, row.DisplayName) && AppIdentity.NormalizeForKey(row.AppIdentity).Equals(normalizedAppKey, StringComparison.OrdinalIgnoreCase) && ShouldAutoReplaceManagedBlockRuleForAllow(row, requestedDirection, requestedProtocol, requestedScope, requestedPorts, requestedProfile)).Select(row => (row.RuleName ?? string.Empty).Trim()).Where(ruleName => !string.IsNullOrWhiteSpace(ruleName)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-        if (list.Count == 0)
+        List<string> conflictingRuleNames = appRules.Where(row => row != null && row.Enabled && IsExpectedManagedRule(row.RuleName, row.DisplayName) && AppIdentity.NormalizeForKey(row.AppIdentity).Equals(normalizedAppKey, StringComparison.OrdinalIgnoreCase) && ShouldAutoReplaceManagedBlockRuleForAllow(row, requestedDirection, requestedProtocol, requestedScope, requestedPorts, requestedProfile)).Select(row => (row.RuleName ?? string.Empty).Trim()).Where(ruleName => !string.IsNullOrWhiteSpace(ruleName)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        if (conflictingRuleNames.Count == 0)
             return (true, string.Empty);
 
-        FirewallRuleRemovalResult removed = await _firewallAdapter.RemoveRulesByNameAsync(list, cancellationToken);
+        FirewallRuleRemovalResult removed = await _firewallAdapter.RemoveRulesByNameAsync(conflictingRuleNames, cancellationToken);
         // A partial removal counts as failure: any leftover name means a block rule could still
         // override the new allow rule.
         if (!removed.Success || removed.FailureKind != FirewallRuleRemovalFailureKind.None || removed.RemainingRuleNames.Count > 0)
@@ -239,16 +239,16 @@ public sealed partial class LockdownGuardian
 
         // Rules already gone from the firewall are treated like removed ones so their stored
         // disabled-state and database records are cleared as well.
-        List<string> names = removed.RemovedRuleNames.Concat(removed.MissingRuleNames).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-        if (RemoveDisabledRuleNames(names) > 0)
+        List<string> clearedRuleNames = removed.RemovedRuleNames.Concat(removed.MissingRuleNames).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        if (RemoveDisabledRuleNames(clearedRuleNames) > 0)
             SaveState();
 
         if (_eventRepository != null)
         {
             try
             {
-                if (names.Count > 0)
-                    await _eventRepository.MarkManagedRulesDeletedByNameAsync(names, cancellationToken);
+                if (clearedRuleNames.Count > 0)
+                    await _eventRepository.MarkManagedRulesDeletedByNameAsync(clearedRuleNames, cancellationToken);
             }
             catch
             {
@@ -256,10 +256,10 @@ public sealed partial class LockdownGuardian
         }
 
         NotifyManagedRulesMayHaveChanged();
-        int num = Math.Max(0, removed.RemovedRuleNames.Count);
+        int removedCount = Math.Max(0, removed.RemovedRuleNames.Count);
         // The message reports actual removals first; when nothing was removed but some names were
         // already absent, it reports the stored records that were cleared instead.
-        var result = num > 0 ? (true, $"Removed {num} conflicting block rule(s) before importing the allow rule.") : (removed.MissingRuleNames.Count <= 0 ? (true, string.Empty) : (true, $"Conflicting block rule entries were already absent; cleared {removed.MissingRuleNames.Count} stored state record(s)."));
+        var result = removedCount > 0 ? (true, $"Removed {removedCount} conflicting block rule(s) before importing the allow rule.") : (removed.MissingRuleNames.Count <= 0 ? (true, string.Empty) : (true, $"Conflicting block rule entries were already absent; cleared {removed.MissingRuleNames.Count} stored state record(s)."));
         return result;
     }
 
@@ -276,8 +276,8 @@ public sealed partial class LockdownGuardian
             throw new InvalidOperationException("Missing app identity.");
 
         // Round-trip "O" format; the same timestamp is used for both time fields of a new record.
-        string str = DateTimeOffset.UtcNow.ToString("O");
-        ManagedFirewallRuleRecord record = new ManagedFirewallRuleRecord(ruleId, ruleName, normalized, normalizedAppKey, NormalizeRuleAction(request.Action), NormalizeRuleDirection(request.Direction), NormalizeManagedProtocol(request.Protocol), NormalizeRuleScope(request.Scope), NormalizeRuleScope(request.Ports), NormalizeProfile(request.Profile), true, false, str, str, string.Empty);
+        string timestamp = DateTimeOffset.UtcNow.ToString("O");
+        ManagedFirewallRuleRecord record = new ManagedFirewallRuleRecord(ruleId, ruleName, normalized, normalizedAppKey, NormalizeRuleAction(request.Action), NormalizeRuleDirection(request.Direction), NormalizeManagedProtocol(request.Protocol), NormalizeRuleScope(request.Scope), NormalizeRuleScope(request.Ports), NormalizeProfile(request.Profile), true, false, timestamp, timestamp, string.Empty);
         await _eventRepository.UpsertManagedRuleAsync(record, cancellationToken);
     }
 
@@ -327,13 +327,13 @@ public sealed partial class LockdownGuardian
         // Only letters and digits of the id are kept so the name never gains extra dashes that
         // would shift the tokens ResolveProfileFromRuleName splits on; an empty result becomes
         // twelve zeros.
-        string payload = new string((ruleId ?? string.Empty).Trim().Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
-        if (string.IsNullOrWhiteSpace(payload))
-            payload = new string('0', 12);
+        string idToken = new string((ruleId ?? string.Empty).Trim().Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
+        if (string.IsNullOrWhiteSpace(idToken))
+            idToken = new string('0', 12);
 
         // Produces names like "AppAllowGUI-P2-In-R<id>"; ResolveProfileFromRuleName relies on this
         // dash layout, reading the profile from the second of at least four tokens.
-        return $"{normalizedVerb}-{profileToken}-{directionToken}-R{payload}";
+        return $"{normalizedVerb}-{profileToken}-{directionToken}-R{idToken}";
     }
 
     private static bool ShouldAutoReplaceManagedBlockRuleForAllow(
@@ -438,10 +438,10 @@ public sealed partial class LockdownGuardian
 
     private static string NormalizeManagedProtocol(string value)
     {
-        string str = NormalizeRuleProtocol(value);
+        string protocol = NormalizeRuleProtocol(value);
         // Unlike NormalizeRuleProtocol, stored records never get an empty protocol: "All" and
         // anything unrecognized both become "ALL".
-        return !str.Equals("All", StringComparison.OrdinalIgnoreCase) ? (!string.IsNullOrWhiteSpace(str) ? str.ToUpperInvariant() : "ALL") : "ALL";
+        return !protocol.Equals("All", StringComparison.OrdinalIgnoreCase) ? (!string.IsNullOrWhiteSpace(protocol) ? protocol.ToUpperInvariant() : "ALL") : "ALL";
     }
 
     private static string NormalizeRuleScope(string value)
@@ -449,10 +449,10 @@ public sealed partial class LockdownGuardian
         if (string.IsNullOrWhiteSpace(value))
             return "ANY";
 
-        string str = value.Trim();
+        string trimmed = value.Trim();
         // An empty value, "*" and "Any" in any casing all collapse to "ANY", so scopes and ports
         // compare equal however the firewall spelled the wildcard.
-        return str.Equals("*", StringComparison.OrdinalIgnoreCase) || str.Equals("Any", StringComparison.OrdinalIgnoreCase) ? "ANY" : str;
+        return trimmed.Equals("*", StringComparison.OrdinalIgnoreCase) || trimmed.Equals("Any", StringComparison.OrdinalIgnoreCase) ? "ANY" : trimmed;
     }
 
     private static string NormalizeRuleLabel(string? value)
@@ -462,8 +462,8 @@ public sealed partial class LockdownGuardian
 
         // Keeps only lower-cased letters and digits, so "AppAllowGUI-P1-In" and "appallowgui p1
         // in" give the same label.
-        char[] array = (value ?? string.Empty).Trim().ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray();
-        return array.Length == 0 ? string.Empty : new string(array);
+        char[] labelChars = (value ?? string.Empty).Trim().ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray();
+        return labelChars.Length == 0 ? string.Empty : new string(labelChars);
     }
 
     private static bool LabelMatchesRule(string normalizedLabel, FirewallRuleInfo? row)
@@ -497,8 +497,8 @@ public sealed partial class LockdownGuardian
 
         try
         {
-            (_, _, _, int num) = await RestoreDisabledRuleNamesAsync(snapshot, cancellationToken, row => IsExpectedManagedRule(row.RuleName, row.DisplayName));
-            return num;
+            (_, _, _, int reenabledCount) = await RestoreDisabledRuleNamesAsync(snapshot, cancellationToken, row => IsExpectedManagedRule(row.RuleName, row.DisplayName));
+            return reenabledCount;
         }
         catch
         {
@@ -513,8 +513,8 @@ public sealed partial class LockdownGuardian
 
         try
         {
-            (_, _, _, int num) = await RestoreDisabledRuleNamesAsync(ruleNames, cancellationToken, row => IsExpectedManagedRule(row.RuleName, row.DisplayName));
-            return num;
+            (_, _, _, int reenabledCount) = await RestoreDisabledRuleNamesAsync(ruleNames, cancellationToken, row => IsExpectedManagedRule(row.RuleName, row.DisplayName));
+            return reenabledCount;
         }
         catch
         {

@@ -290,9 +290,9 @@ public sealed partial class LockdownGuardian
                 // Dropped names also lose any stored allow or disable decision. State is written
                 // only when one of these removals actually changed something, which avoids a disk
                 // write on every pass.
-                var removedAllowDecisions = RemoveDisabledRuleNames(droppedRuleNames);
-                var removedExternalDecisions = RemoveAllowedExternalRuleNames(droppedRuleNames);
-                if (removedAllowDecisions > 0 || removedExternalDecisions > 0)
+                var removedDisabledRuleNames = RemoveDisabledRuleNames(droppedRuleNames);
+                var removedAllowedRuleNames = RemoveAllowedExternalRuleNames(droppedRuleNames);
+                if (removedDisabledRuleNames > 0 || removedAllowedRuleNames > 0)
                 {
                     SaveState();
                 }

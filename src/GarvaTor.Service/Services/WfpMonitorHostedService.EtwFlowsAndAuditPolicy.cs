@@ -304,18 +304,18 @@ public sealed partial class WfpMonitorHostedService
             return null;
         }
 
-        var localIp = srcNormalized;
-        var localPort = srcPort.Value;
-        var remoteIp = dstNormalized;
-        var remotePort = dstPort.Value;
-        if (string.CompareOrdinal(localIp, remoteIp) > 0
-            || (string.Equals(localIp, remoteIp, StringComparison.Ordinal) && localPort > remotePort))
+        var ipA = srcNormalized;
+        var portA = srcPort.Value;
+        var ipB = dstNormalized;
+        var portB = dstPort.Value;
+        if (string.CompareOrdinal(ipA, ipB) > 0
+            || (string.Equals(ipA, ipB, StringComparison.Ordinal) && portA > portB))
         {
-            (localIp, remoteIp) = (remoteIp, localIp);
-            (localPort, remotePort) = (remotePort, localPort);
+            (ipA, ipB) = (ipB, ipA);
+            (portA, portB) = (portB, portA);
         }
 
-        return new FlowOwnerKey(proto, localIp, localPort, remoteIp, remotePort);
+        return new FlowOwnerKey(proto, ipA, portA, ipB, portB);
     }
 
     private static string NormalizeIpForKey(string? ipText)
@@ -796,8 +796,8 @@ public sealed partial class WfpMonitorHostedService
             }
 
             // Output with no matching line is treated as disabled rather than enabled.
-            var unknown = string.IsNullOrWhiteSpace(stdout) ? "unparseable output" : stdout.Trim();
-            return new AuditSubcategoryState(subcategory, false, unknown);
+            var unparsedDetail = string.IsNullOrWhiteSpace(stdout) ? "unparseable output" : stdout.Trim();
+            return new AuditSubcategoryState(subcategory, false, unparsedDetail);
         }
         catch (OperationCanceledException)
         {

@@ -173,8 +173,8 @@ public sealed partial class WfpMonitorHostedService
             };
 
             using var reader = new EventLogReader(query);
-            using var startEvent = reader.ReadEvent();
-            return startEvent?.RecordId ?? 0L;
+            using var latestEvent = reader.ReadEvent();
+            return latestEvent?.RecordId ?? 0L;
         }, cancellationToken);
 
     private static Task<long> GetLatestDnsQueryRecordIdAsync(CancellationToken cancellationToken)
@@ -193,8 +193,8 @@ public sealed partial class WfpMonitorHostedService
             };
 
             using var reader = new EventLogReader(query);
-            using var startEvent = reader.ReadEvent();
-            return startEvent?.RecordId ?? 0L;
+            using var latestEvent = reader.ReadEvent();
+            return latestEvent?.RecordId ?? 0L;
         }, cancellationToken);
 
     private static Task<List<AuditPolicyChangeInfo>> QueryRecentAuditPolicyChangesAsync(TimeSpan lookback, CancellationToken cancellationToken)
