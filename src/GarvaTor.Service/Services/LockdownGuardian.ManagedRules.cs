@@ -259,8 +259,7 @@ public sealed partial class LockdownGuardian
         int removedCount = Math.Max(0, removed.RemovedRuleNames.Count);
         // The message reports actual removals first; when nothing was removed but some names were
         // already absent, it reports the stored records that were cleared instead.
-        var result = removedCount > 0 ? (true, $"Removed {removedCount} conflicting block rule(s) before importing the allow rule.") : (removed.MissingRuleNames.Count <= 0 ? (true, string.Empty) : (true, $"Conflicting block rule entries were already absent; cleared {removed.MissingRuleNames.Count} stored state record(s)."));
-        return result;
+        return removedCount > 0 ? (true, $"Removed {removedCount} conflicting block rule(s) before importing the allow rule.") : (removed.MissingRuleNames.Count <= 0 ? (true, string.Empty) : (true, $"Conflicting block rule entries were already absent; cleared {removed.MissingRuleNames.Count} stored state record(s)."));
     }
 
     private async Task UpsertManagedRuleRecordAsync(FirewallRuleRequest request, string ruleName, string ruleId, CancellationToken cancellationToken)
