@@ -333,7 +333,7 @@ internal sealed class EtwOverflowStore
         }
 
         // Strips the carriage return of a CRLF ending so only the newline acts as the separator.
-        if (bytes.Count > 0 && bytes[^1] == (byte)'\r')
+        if (bytes.Count > 0 && bytes[^1] == '\r')
         {
             bytes.RemoveAt(bytes.Count - 1);
         }
