@@ -401,12 +401,12 @@ public sealed partial class LockdownGuardian
             _configuredMode = normalizedMode == "red" ? "red" : "green";
             if (_configuredMode == "red")
             {
-                _configuredSafetyScanIntervalSeconds = 2;
+                _configuredSafetyScanIntervalSeconds = RedSafetyScanIntervalSeconds;
                 _configuredSignalDebounceMilliseconds = RedSignalDebounceMilliseconds;
             }
             else
             {
-                _configuredSafetyScanIntervalSeconds = 5;
+                _configuredSafetyScanIntervalSeconds = GreenSafetyScanIntervalSeconds;
                 _configuredSignalDebounceMilliseconds = GreenSignalDebounceMilliseconds;
             }
 
@@ -532,12 +532,12 @@ public sealed partial class LockdownGuardian
                 _configuredMode = mode == "red" ? "red" : "green";
                 if (_configuredMode == "red")
                 {
-                    _configuredSafetyScanIntervalSeconds = 2;
+                    _configuredSafetyScanIntervalSeconds = RedSafetyScanIntervalSeconds;
                     _configuredSignalDebounceMilliseconds = RedSignalDebounceMilliseconds;
                 }
                 else
                 {
-                    _configuredSafetyScanIntervalSeconds = 5;
+                    _configuredSafetyScanIntervalSeconds = GreenSafetyScanIntervalSeconds;
                     _configuredSignalDebounceMilliseconds = GreenSignalDebounceMilliseconds;
                 }
                 _currentSignaledSafetyScanInterval = TimeSpan.FromSeconds(Math.Max(1, _configuredSafetyScanIntervalSeconds));

@@ -411,7 +411,7 @@ public sealed partial class WfpMonitorHostedService
         CancellationToken cancellationToken)
     {
         // Limit is clamped to 1..5000, so zero or negative still reads one record.
-        var max = Math.Clamp(limit, 1, 5000);
+        var max = Math.Clamp(limit, 1, SecurityPollLimit);
 
         return await Task.Run(() =>
         {
@@ -554,7 +554,7 @@ public sealed partial class WfpMonitorHostedService
         CancellationToken cancellationToken)
     {
         // DNS polling allows up to 10000 per call, twice the security-log cap.
-        var max = Math.Clamp(limit, 1, 10_000);
+        var max = Math.Clamp(limit, 1, DnsPollLimit);
 
         return await Task.Run(() =>
         {
