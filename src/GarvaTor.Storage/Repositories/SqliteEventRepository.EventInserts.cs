@@ -132,12 +132,12 @@ ON CONFLICT(app_key) DO UPDATE SET
             var bhCountry = blocklistHitCmd.Parameters.Add("$country", SqliteType.Text);
             var bhAsn = blocklistHitCmd.Parameters.Add("$asn", SqliteType.Text);
             var bhAsnOrg = blocklistHitCmd.Parameters.Add("$asn_org", SqliteType.Text);
-            var hitState = new BlocklistHitContext
+            var hitCommand = new BlocklistHitCommand
             {
-                bhEventRecordId = bhEventRecordId, TimestampParameter = bhTs, IpParameter = bhIp, bhRole = bhRole,
-                bhLevelTag = bhLevelTag, bhAppPath = bhAppPath, bhProtocol = bhProtocol, bhPort = bhPort,
-                bhVerdict = bhVerdict, bhFlowState = bhFlowState, bhCountry = bhCountry, AsnParameter = bhAsn,
-                bhAsnOrg = bhAsnOrg, blocklistHitCmd = blocklistHitCmd
+                EventRecordIdParameter = bhEventRecordId, TimestampParameter = bhTs, IpParameter = bhIp, RoleParameter = bhRole,
+                LevelTagParameter = bhLevelTag, AppPathParameter = bhAppPath, ProtocolParameter = bhProtocol, PortParameter = bhPort,
+                VerdictParameter = bhVerdict, FlowStateParameter = bhFlowState, CountryParameter = bhCountry, AsnParameter = bhAsn,
+                AsnOrgParameter = bhAsnOrg, Command = blocklistHitCmd
             };
 
             var inserted = 0;
@@ -227,7 +227,7 @@ ON CONFLICT(app_key) DO UPDATE SET
                 }
 
                 var hitEvent = new BlocklistHitEvent { SecurityEvent = ev };
-                var hitInsert = new BlocklistHitContext2 { appPath = appPath, protocolName = protocolName, verdictName = verdictName };
+                var hitValues = new BlocklistHitNormalizedValues { appPath = appPath, protocolName = protocolName, verdictName = verdictName };
                 // Persist one blocklist hit row per listed endpoint.
                 // If both sides are listed, persist both rows so role remains explicitly tagged.
                 var wrotePerSide = false;
@@ -238,7 +238,7 @@ ON CONFLICT(app_key) DO UPDATE SET
                 {
                     InsertBlocklistHit(
                         "src", ev.SrcIp, ev.SrcPort, ev.SrcListed, ev.SrcListedLevel, ev.SrcCountry, ev.SrcAsn, ev.SrcAsnOrg,
-                        ref hitState, ref hitEvent, ref hitInsert);
+                        ref hitCommand, ref hitEvent, ref hitValues);
                     wrotePerSide = true;
                 }
 
@@ -246,7 +246,7 @@ ON CONFLICT(app_key) DO UPDATE SET
                 {
                     InsertBlocklistHit(
                         "dst", ev.DstIp, ev.DstPort, ev.DstListed, ev.DstListedLevel, ev.DstCountry, ev.DstAsn, ev.DstAsnOrg,
-                        ref hitState, ref hitEvent, ref hitInsert);
+                        ref hitCommand, ref hitEvent, ref hitValues);
                     wrotePerSide = true;
                 }
 
@@ -255,11 +255,11 @@ ON CONFLICT(app_key) DO UPDATE SET
                 {
                     InsertBlocklistHit(
                         "src", ev.SrcIp, ev.SrcPort, ev.Listed, ev.ListedLevel, ev.SrcCountry, ev.SrcAsn, ev.SrcAsnOrg,
-                        ref hitState, ref hitEvent, ref hitInsert);
+                        ref hitCommand, ref hitEvent, ref hitValues);
 
                     InsertBlocklistHit(
                         "dst", ev.DstIp, ev.DstPort, ev.Listed, ev.ListedLevel, ev.DstCountry, ev.DstAsn, ev.DstAsnOrg,
-                        ref hitState, ref hitEvent, ref hitInsert);
+                        ref hitCommand, ref hitEvent, ref hitValues);
                 }
             }
 

@@ -675,9 +675,9 @@ WHERE app_id NOT IN (
         string country,
         string asn,
         string asnOrg,
-        ref BlocklistHitContext state,
-        ref BlocklistHitEvent context,
-        ref BlocklistHitContext2 insertContext)
+        ref BlocklistHitCommand hitCommand,
+        ref BlocklistHitEvent hitEvent,
+        ref BlocklistHitNormalizedValues hitValues)
     {
         if (!IsListedOrTagged(listedFlag, levelTag))
         {
@@ -692,21 +692,21 @@ WHERE app_id NOT IN (
 
         // Every parameter is set before each execution so no value from the previous hit carries
         // over.
-        state.bhEventRecordId.Value = context.SecurityEvent.RecordId;
-        state.TimestampParameter.Value = context.SecurityEvent.TimestampUtc.UtcDateTime.ToString("O");
-        state.IpParameter.Value = normalizedIp;
-        state.bhRole.Value = role;
-        state.bhLevelTag.Value = (levelTag ?? string.Empty).Trim();
-        state.bhAppPath.Value = insertContext.appPath;
-        state.bhProtocol.Value = insertContext.protocolName;
+        hitCommand.EventRecordIdParameter.Value = hitEvent.SecurityEvent.RecordId;
+        hitCommand.TimestampParameter.Value = hitEvent.SecurityEvent.TimestampUtc.UtcDateTime.ToString("O");
+        hitCommand.IpParameter.Value = normalizedIp;
+        hitCommand.RoleParameter.Value = role;
+        hitCommand.LevelTagParameter.Value = (levelTag ?? string.Empty).Trim();
+        hitCommand.AppPathParameter.Value = hitValues.appPath;
+        hitCommand.ProtocolParameter.Value = hitValues.protocolName;
         // A missing port is stored as NULL rather than 0.
-        state.bhPort.Value = port.HasValue ? port.Value : DBNull.Value;
-        state.bhVerdict.Value = insertContext.verdictName;
-        state.bhFlowState.Value = (context.SecurityEvent.FlowState ?? string.Empty).Trim();
-        state.bhCountry.Value = country ?? string.Empty;
-        state.AsnParameter.Value = asn ?? string.Empty;
-        state.bhAsnOrg.Value = asnOrg ?? string.Empty;
-        state.blocklistHitCmd.ExecuteNonQuery();
+        hitCommand.PortParameter.Value = port.HasValue ? port.Value : DBNull.Value;
+        hitCommand.VerdictParameter.Value = hitValues.verdictName;
+        hitCommand.FlowStateParameter.Value = (hitEvent.SecurityEvent.FlowState ?? string.Empty).Trim();
+        hitCommand.CountryParameter.Value = country ?? string.Empty;
+        hitCommand.AsnParameter.Value = asn ?? string.Empty;
+        hitCommand.AsnOrgParameter.Value = asnOrg ?? string.Empty;
+        hitCommand.Command.ExecuteNonQuery();
     }
 
     /// <summary>
@@ -720,22 +720,22 @@ WHERE app_id NOT IN (
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct BlocklistHitContext
+    private struct BlocklistHitCommand
     {
-        public SqliteParameter bhEventRecordId;
+        public SqliteParameter EventRecordIdParameter;
         public SqliteParameter TimestampParameter;
         public SqliteParameter IpParameter;
-        public SqliteParameter bhRole;
-        public SqliteParameter bhLevelTag;
-        public SqliteParameter bhAppPath;
-        public SqliteParameter bhProtocol;
-        public SqliteParameter bhPort;
-        public SqliteParameter bhVerdict;
-        public SqliteParameter bhFlowState;
-        public SqliteParameter bhCountry;
+        public SqliteParameter RoleParameter;
+        public SqliteParameter LevelTagParameter;
+        public SqliteParameter AppPathParameter;
+        public SqliteParameter ProtocolParameter;
+        public SqliteParameter PortParameter;
+        public SqliteParameter VerdictParameter;
+        public SqliteParameter FlowStateParameter;
+        public SqliteParameter CountryParameter;
         public SqliteParameter AsnParameter;
-        public SqliteParameter bhAsnOrg;
-        public SqliteCommand blocklistHitCmd;
+        public SqliteParameter AsnOrgParameter;
+        public SqliteCommand Command;
     }
 
     [StructLayout(LayoutKind.Auto)]
@@ -745,7 +745,7 @@ WHERE app_id NOT IN (
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct BlocklistHitContext2
+    private struct BlocklistHitNormalizedValues
     {
         public string appPath;
         public string protocolName;
