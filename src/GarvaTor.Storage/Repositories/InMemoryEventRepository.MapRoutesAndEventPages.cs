@@ -54,7 +54,7 @@ public sealed partial class InMemoryEventRepository : IEventRepository
                     // Each distinct normalised app path becomes the uppercase hex of its UTF-8
                     // bytes, so commas inside a path cannot split the list. For example, "ab"
                     // becomes "6162". Blank paths are dropped, and an empty result gives "".
-                    var protocols = string.Join(",",
+                    var appPathHexCsv = string.Join(",",
                         groupEvents
                             .Select(static e => AppIdentity.NormalizeForStorage(e.AppPath))
                             .Where(static x => !string.IsNullOrWhiteSpace(x))
@@ -150,7 +150,7 @@ public sealed partial class InMemoryEventRepository : IEventRepository
                             && string.Equals((e.FlowState ?? string.Empty).Trim(), "Stateful", StringComparison.OrdinalIgnoreCase)),
                         AllowTotal: groupEvents.Count(static e => string.Equals((e.Verdict ?? string.Empty).Trim(), "ALLOW", StringComparison.OrdinalIgnoreCase)),
                         BlockTotal: groupEvents.Count(static e => string.Equals((e.Verdict ?? string.Empty).Trim(), "BLOCK", StringComparison.OrdinalIgnoreCase)),
-                        AppPathHexCsv: protocols);
+                        AppPathHexCsv: appPathHexCsv);
                 })
                 .OrderByDescending(static x => x.MaxRecordId)
                 .ToList();

@@ -322,9 +322,9 @@ public sealed partial class InMemoryEventRepository : IEventRepository
     {
         lock (_sync)
         {
-            string normalizedAppPath = AppIdentity.NormalizeForKey(appIdentity);
+            string normalizedAppKey = AppIdentity.NormalizeForKey(appIdentity);
             // An unknown app or a blank key gets notifications in both directions by default.
-            if (string.IsNullOrWhiteSpace(normalizedAppPath) || !_promptPrefsByApp.TryGetValue(normalizedAppPath, out PromptPrefs? prefs))
+            if (string.IsNullOrWhiteSpace(normalizedAppKey) || !_promptPrefsByApp.TryGetValue(normalizedAppKey, out PromptPrefs? prefs))
             {
                 return Task.FromResult((true, true));
             }
@@ -337,14 +337,14 @@ public sealed partial class InMemoryEventRepository : IEventRepository
     {
         lock (_sync)
         {
-            string normalizedAppPath = AppIdentity.NormalizeForKey(appIdentity);
+            string normalizedAppKey = AppIdentity.NormalizeForKey(appIdentity);
             // A blank key is ignored, so it never overwrites the defaults for an unknown app.
-            if (string.IsNullOrWhiteSpace(normalizedAppPath))
+            if (string.IsNullOrWhiteSpace(normalizedAppKey))
             {
                 return Task.CompletedTask;
             }
 
-            _promptPrefsByApp[normalizedAppPath] = new PromptPrefs(notifyIn, notifyOut);
+            _promptPrefsByApp[normalizedAppKey] = new PromptPrefs(notifyIn, notifyOut);
             return Task.CompletedTask;
         }
     }

@@ -128,8 +128,8 @@ public sealed partial class InMemoryEventRepository : IEventRepository
                 .Select(e =>
                 {
                     var (inBytes, outBytes) = ResolvePersistedBandwidthUsage(e);
-                    var rawAppKey = AppIdentity.NormalizeForStorage(e.AppPath);
-                    var appKey = AppIdentity.NormalizeForKey(rawAppKey);
+                    var storedPath = AppIdentity.NormalizeForStorage(e.AppPath);
+                    var appKey = AppIdentity.NormalizeForKey(storedPath);
                     if (string.IsNullOrWhiteSpace(appKey) || (inBytes <= 0 && outBytes <= 0))
                     {
                         return null;

@@ -145,7 +145,7 @@ ON CONFLICT(key) DO UPDATE SET value=excluded.value;
     /// </summary>
     private static long CalculateDatabaseFootprintBytes(string databasePath)
     {
-        var target = 0L;
+        var totalBytes = 0L;
         var files = new[] { databasePath, databasePath + "-wal", databasePath + "-shm" };
         foreach (var file in files)
         {
@@ -153,7 +153,7 @@ ON CONFLICT(key) DO UPDATE SET value=excluded.value;
             {
                 if (File.Exists(file))
                 {
-                    target += new FileInfo(file).Length;
+                    totalBytes += new FileInfo(file).Length;
                 }
             }
             catch
@@ -162,7 +162,7 @@ ON CONFLICT(key) DO UPDATE SET value=excluded.value;
             }
         }
 
-        return target;
+        return totalBytes;
     }
 
     /// <summary>
@@ -432,12 +432,12 @@ ON CONFLICT(key) DO UPDATE SET value=excluded.value;
             return Convert.ToBase64String(UnprotectDatabaseKey(protectedKey));
         }
 
-        var password = RandomNumberGenerator.GetBytes(32);
-        var protectedBytes = ProtectDatabaseKey(password);
+        var rawKey = RandomNumberGenerator.GetBytes(32);
+        var protectedBytes = ProtectDatabaseKey(rawKey);
         // Written through a temp file and a rename so a crash cannot leave a half-written key file
         // that would later decode to a wrong password.
         WriteAllBytesAtomic(keyPath, protectedBytes);
-        return Convert.ToBase64String(password);
+        return Convert.ToBase64String(rawKey);
     }
 
     /// <summary>
