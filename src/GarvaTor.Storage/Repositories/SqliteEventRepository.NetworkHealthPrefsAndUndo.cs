@@ -365,7 +365,7 @@ public sealed partial class SqliteEventRepository : IEventRepository, IDisposabl
                 // Stored in the same "O" UTC text form that the window queries compare against.
                 tsUtcParameter.Value = row.TimestampUtc.UtcDateTime.ToString("O");
                 successParameter.Value = row.Success ? 1 : 0;
-                latencyParameter.Value = row.LatencyMs.HasValue ? (object)row.LatencyMs.Value : DBNull.Value;
+                latencyParameter.Value = row.LatencyMs.HasValue ? row.LatencyMs.Value : DBNull.Value;
                 errorParameter.Value = row.Error ?? string.Empty;
                 _ = command.ExecuteNonQuery();
             }
