@@ -177,14 +177,14 @@ CREATE TABLE IF NOT EXISTS state(
 
             // The stamp is written on every start, inside the upgrade transaction, so it commits
             // only together with the schema it describes.
-            SetStateValue(connection, tx, EventStorageSchemaVersionKey, "5");
+            SetStateValue(connection, tx, EventStorageSchemaVersionKey, CurrentEventStorageSchemaVersion);
             // Compaction is tracked apart from the schema version, so an open with
             // allowHeavyMaintenance false still upgrades the schema and leaves compaction for a
             // later open. A missing key reads as an empty string, which differs from "5", so a new
             // or upgraded database is compacted once.
             bool needsCompaction = !string.Equals(
                 GetStateValue(connection, tx, EventStorageCompactedVersionKey),
-                "5",
+                CurrentEventStorageSchemaVersion,
                 StringComparison.Ordinal);
 
             tx.Commit();
@@ -205,7 +205,7 @@ CREATE TABLE IF NOT EXISTS state(
                 // The compaction marker is written only after every maintenance step returns. If
                 // one throws, the marker stays unset and the next start with heavy maintenance
                 // allowed tries again.
-                SetStateValue(connection, compactTx, EventStorageCompactedVersionKey, "5");
+                SetStateValue(connection, compactTx, EventStorageCompactedVersionKey, CurrentEventStorageSchemaVersion);
                 compactTx.Commit();
             }
         }
