@@ -420,8 +420,8 @@ public sealed partial class CommandDispatcher
         var scope = Ipv6BlockExternalScope;
         var ruleDefinitions = new[]
         {
-            ("GarvaTor-IPv6-External-In", "GarvaTor IPv6 Block External In", "In"),
-            ("GarvaTor-IPv6-External-Out", "GarvaTor IPv6 Block External Out", "Out")
+            (RuleName: "GarvaTor-IPv6-External-In", DisplayName: "GarvaTor IPv6 Block External In", Direction: "In"),
+            (RuleName: "GarvaTor-IPv6-External-Out", DisplayName: "GarvaTor IPv6 Block External Out", Direction: "Out")
         };
 
         // If the second upsert fails, the first rule stays applied and the returned count reports
@@ -432,7 +432,7 @@ public sealed partial class CommandDispatcher
             var request = new FirewallRuleRequest(
                 AppIdentity: "Any",
                 Action: "Block",
-                Direction: definition.Item3,
+                Direction: definition.Direction,
                 Protocol: "ANY",
                 Ports: "ANY",
                 Profile: "profile1",
@@ -442,10 +442,10 @@ public sealed partial class CommandDispatcher
                 LocalPorts: "ANY",
                 RemotePorts: "ANY");
 
-            var upsert = await _firewallAdapter.UpsertNamedRuleAsync(definition.Item1, definition.Item2, request, cancellationToken);
-            if (!upsert.Item1)
+            var upsert = await _firewallAdapter.UpsertNamedRuleAsync(definition.RuleName, definition.DisplayName, request, cancellationToken);
+            if (!upsert.Success)
             {
-                var detail = string.IsNullOrWhiteSpace(upsert.Item2) ? $"Failed to apply IPv6 block rule {definition.Item1}." : upsert.Item2;
+                var detail = string.IsNullOrWhiteSpace(upsert.Message) ? $"Failed to apply IPv6 block rule {definition.RuleName}." : upsert.Message;
                 return (false, detail, applied);
             }
 

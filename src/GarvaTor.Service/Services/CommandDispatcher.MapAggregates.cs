@@ -30,8 +30,8 @@ public sealed partial class CommandDispatcher
         var routes = new Dictionary<string, MapRouteAccumulator>(StringComparer.OrdinalIgnoreCase);
         var markers = new Dictionary<string, MapMarkerAccumulator>(StringComparer.OrdinalIgnoreCase);
         var listedCache = new Dictionary<string, DropManager.DropMatchResult>(StringComparer.OrdinalIgnoreCase);
-        var appRulesEnabled = _runtimeState.BlocklistEnabled;
-        var monitorBlocklist = appRulesEnabled || _runtimeState.BlocklistMonitorEnabled;
+        var blocklistEnabled = _runtimeState.BlocklistEnabled;
+        var monitorBlocklist = blocklistEnabled || _runtimeState.BlocklistMonitorEnabled;
         // Resolves whether an address is blocklisted, memoising lookups per call so each distinct
         // address hits the drop manager at most once. A listing stored on the row always wins,
         // even when blocklist monitoring is off. Blank or whitespace addresses are never listed.
@@ -141,7 +141,7 @@ public sealed partial class CommandDispatcher
             var srcListed = ResolveListed(srcIp, row.SrcListed, row.SrcListedLevel);
             var dstListed = ResolveListed(dstIp, row.DstListed, row.DstListedLevel);
             var listed = row.Listed || srcListed.Listed || dstListed.Listed;
-            var blocklistOverride = listed && appRulesEnabled;
+            var blocklistOverride = listed && blocklistEnabled;
 
             var rawAllowIn = Math.Max(0, row.AllowIn);
             var rawAllowOut = Math.Max(0, row.AllowOut);
@@ -266,10 +266,10 @@ public sealed partial class CommandDispatcher
             // Application paths arrive hex-encoded in a comma-separated list. Short names and
             // normalised IDs are collected case-insensitively, so the same app reached through
             // different casing is listed once.
-            var pathCsv = DecodeHexCsv(row.AppPathHexCsv);
+            var appPaths = DecodeHexCsv(row.AppPathHexCsv);
             var appShorts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var appIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var raw in pathCsv)
+            foreach (var raw in appPaths)
             {
                 var normalized = AppIdentity.NormalizeForStorage(raw);
                 var shortName = GetMapShortAppName(normalized);

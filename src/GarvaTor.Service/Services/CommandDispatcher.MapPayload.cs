@@ -90,10 +90,10 @@ public sealed partial class CommandDispatcher
                 continue;
             }
 
-            string appKeyForMap = AppIdentity.NormalizeForStorage(row.AppPath);
-            string appIdKeyForMap = AppIdentity.NormalizeForKey(appKeyForMap);
-            string shortAppName = GetMapShortAppName(appKeyForMap);
-            string[] mapSearchParts = new string[] { srcIpForMap, row.SrcPort?.ToString() ?? string.Empty, dstIpForMap, row.DstPort?.ToString() ?? string.Empty, row.Protocol ?? string.Empty, row.Direction ?? string.Empty, row.FlowState ?? string.Empty, row.Verdict ?? string.Empty, appKeyForMap, shortAppName, AppIdentity.ToDisplay(appKeyForMap) };
+            string appIdentityForMap = AppIdentity.NormalizeForStorage(row.AppPath);
+            string appIdForMap = AppIdentity.NormalizeForKey(appIdentityForMap);
+            string shortAppName = GetMapShortAppName(appIdentityForMap);
+            string[] mapSearchParts = new string[] { srcIpForMap, row.SrcPort?.ToString() ?? string.Empty, dstIpForMap, row.DstPort?.ToString() ?? string.Empty, row.Protocol ?? string.Empty, row.Direction ?? string.Empty, row.FlowState ?? string.Empty, row.Verdict ?? string.Empty, appIdentityForMap, shortAppName, AppIdentity.ToDisplay(appIdentityForMap) };
             var mapSearchBlob = string.Join(' ', mapSearchParts).ToLowerInvariant();
             // The role words let a search term such as "src" or "destination" match only one side.
             // Which sides match decides which markers a row feeds, and a route needs both.
@@ -148,7 +148,7 @@ public sealed partial class CommandDispatcher
                 continue;
             }
 
-            string local = ToLocalDisplay(row.TimestampUtc);
+            string tsLocal = ToLocalDisplay(row.TimestampUtc);
             bool fresh = row.TimestampUtc >= freshCutoff;
             bool srcPublic = IsPublicMapIp(srcIpForMap);
             bool dstPublic = IsPublicMapIp(dstIpForMap);
@@ -190,7 +190,7 @@ public sealed partial class CommandDispatcher
                 {
                     // The marker starts from this row's location and owner with a count of zero.
                     // The increments below then apply to the first row like any other.
-                    srcMarker = new MapMarkerAccumulator(srcKey, srcIpForMap, "src", string.Empty, row.SrcLat, row.SrcLon, row.SrcCountry, row.SrcAsnOrg, 0, false, local, srcListed.Listed, srcListed.Listed ? srcListed.LevelTag : string.Empty, 0, 0, 0, 0, CreateMapFlowBreakdown());
+                    srcMarker = new MapMarkerAccumulator(srcKey, srcIpForMap, "src", string.Empty, row.SrcLat, row.SrcLon, row.SrcCountry, row.SrcAsnOrg, 0, false, tsLocal, srcListed.Listed, srcListed.Listed ? srcListed.LevelTag : string.Empty, 0, 0, 0, 0, CreateMapFlowBreakdown());
                     markerAccumulators[srcKey] = srcMarker;
                 }
                 srcMarker.Count++;
@@ -216,9 +216,9 @@ public sealed partial class CommandDispatcher
                 IncrementMapFlowBreakdown(srcMarker.FlowBreakdown, verdict, normalizedDirection, row.FlowState, 1);
                 // Ordinal string comparison, so this keeps the latest time only as far as the
                 // display format sorts chronologically.
-                if (string.CompareOrdinal(local, srcMarker.LastTs) > 0)
+                if (string.CompareOrdinal(tsLocal, srcMarker.LastTs) > 0)
                 {
-                    srcMarker.LastTs = local;
+                    srcMarker.LastTs = tsLocal;
                 }
                 if (fresh)
                 {
@@ -235,9 +235,9 @@ public sealed partial class CommandDispatcher
                 {
                     srcMarker.Apps.Add(shortAppName);
                 }
-                if (!string.IsNullOrWhiteSpace(appIdKeyForMap))
+                if (!string.IsNullOrWhiteSpace(appIdForMap))
                 {
-                    srcMarker.AppIds.Add(appIdKeyForMap);
+                    srcMarker.AppIds.Add(appIdForMap);
                 }
             }
 
@@ -248,7 +248,7 @@ public sealed partial class CommandDispatcher
                 string dstKey = $"D|{verdict}|{dstIpForMap}";
                 if (!markerAccumulators.TryGetValue(dstKey, out var dstMarker))
                 {
-                    dstMarker = new MapMarkerAccumulator(dstKey, dstIpForMap, "dst", verdict, row.DstLat, row.DstLon, row.DstCountry, row.DstAsnOrg, 0, false, local, dstListed.Listed, dstListed.Listed ? dstListed.LevelTag : string.Empty, 0, 0, 0, 0, CreateMapFlowBreakdown());
+                    dstMarker = new MapMarkerAccumulator(dstKey, dstIpForMap, "dst", verdict, row.DstLat, row.DstLon, row.DstCountry, row.DstAsnOrg, 0, false, tsLocal, dstListed.Listed, dstListed.Listed ? dstListed.LevelTag : string.Empty, 0, 0, 0, 0, CreateMapFlowBreakdown());
                     markerAccumulators[dstKey] = dstMarker;
                 }
                 dstMarker.Count++;
@@ -270,9 +270,9 @@ public sealed partial class CommandDispatcher
                 }
                 IncrementMapQuadrantCounts(verdict, normalizedDirection, dstMarker);
                 IncrementMapFlowBreakdown(dstMarker.FlowBreakdown, verdict, normalizedDirection, row.FlowState, 1);
-                if (string.CompareOrdinal(local, dstMarker.LastTs) > 0)
+                if (string.CompareOrdinal(tsLocal, dstMarker.LastTs) > 0)
                 {
-                    dstMarker.LastTs = local;
+                    dstMarker.LastTs = tsLocal;
                 }
                 if (fresh)
                 {
@@ -287,9 +287,9 @@ public sealed partial class CommandDispatcher
                 {
                     dstMarker.Apps.Add(shortAppName);
                 }
-                if (!string.IsNullOrWhiteSpace(appIdKeyForMap))
+                if (!string.IsNullOrWhiteSpace(appIdForMap))
                 {
-                    dstMarker.AppIds.Add(appIdKeyForMap);
+                    dstMarker.AppIds.Add(appIdForMap);
                 }
             }
 
@@ -301,7 +301,7 @@ public sealed partial class CommandDispatcher
                 {
                     // Route flags start from this row. The route-level listed level is set only
                     // when either end is listed.
-                    route = new MapRouteAccumulator(routeKey, srcIpForMap, dstIpForMap, row.SrcLat, row.SrcLon, row.SrcCountry, row.DstLat, row.DstLon, row.DstCountry, 0, local, routeListed, routeListed ? listedLevel : string.Empty, srcListed.Listed, srcListed.Listed ? srcListed.LevelTag : string.Empty, dstListed.Listed, dstListed.Listed ? dstListed.LevelTag : string.Empty, 0, 0, 0, 0, CreateMapFlowBreakdown());
+                    route = new MapRouteAccumulator(routeKey, srcIpForMap, dstIpForMap, row.SrcLat, row.SrcLon, row.SrcCountry, row.DstLat, row.DstLon, row.DstCountry, 0, tsLocal, routeListed, routeListed ? listedLevel : string.Empty, srcListed.Listed, srcListed.Listed ? srcListed.LevelTag : string.Empty, dstListed.Listed, dstListed.Listed ? dstListed.LevelTag : string.Empty, 0, 0, 0, 0, CreateMapFlowBreakdown());
                     routeAccumulators[routeKey] = route;
                 }
                 route.Count++;
@@ -331,7 +331,7 @@ public sealed partial class CommandDispatcher
                 }
                 IncrementMapQuadrantCounts(verdict, normalizedDirection, route);
                 IncrementMapFlowBreakdown(route.FlowBreakdown, verdict, normalizedDirection, row.FlowState, 1);
-                route.LastTs = local;
+                route.LastTs = tsLocal;
                 // Listed flags on a route are sticky like on markers. Each level follows the most
                 // recent row that set it.
                 if (routeListed)
@@ -353,9 +353,9 @@ public sealed partial class CommandDispatcher
                 {
                     route.Apps.Add(shortAppName);
                 }
-                if (!string.IsNullOrWhiteSpace(appIdKeyForMap))
+                if (!string.IsNullOrWhiteSpace(appIdForMap))
                 {
-                    route.AppIds.Add(appIdKeyForMap);
+                    route.AppIds.Add(appIdForMap);
                 }
             }
         }

@@ -530,9 +530,9 @@ public sealed partial class CommandDispatcher
         {
             AddFromCsv(set, levelsRaw);
         }
-        if (TryGetString(args, "levelsCsv", out var levelsRaw2))
+        if (TryGetString(args, "levelsCsv", out var levelsCsvRaw))
         {
-            AddFromCsv(set, levelsRaw2);
+            AddFromCsv(set, levelsCsvRaw);
         }
 
         // The single "level" key is read only when neither list key gave any value.
@@ -625,9 +625,9 @@ public sealed partial class CommandDispatcher
 
     private void SetQueryEventsCache(CachedQueryPayload value) => _queryEventsCache = value;
 
-    private DropManager.DropMatchResult MatchEventDropListMembership(string? remoteIp, ref EventLookupMatchCache cache)
+    private DropManager.DropMatchResult MatchEventDropListMembership(string? ip, ref EventLookupMatchCache cache)
     {
-        var key = (remoteIp ?? string.Empty).Trim();
+        var key = (ip ?? string.Empty).Trim();
         if (string.IsNullOrWhiteSpace(key))
         {
             return DropManager.DropMatchResult.NotListed;

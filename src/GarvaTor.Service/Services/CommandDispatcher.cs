@@ -224,7 +224,7 @@ public sealed partial class CommandDispatcher
             var extractedRuleId = ExtractManagedRuleIdFromRuleName(observedRuleName);
             // A rule id embedded in the rule name takes precedence; otherwise the id is derived
             // from the normalized fields, so the same rule always maps to the same id.
-            var manifestRuleId = string.IsNullOrWhiteSpace(extractedRuleId)
+            var resolvedRuleId = string.IsNullOrWhiteSpace(extractedRuleId)
                 ? BuildManagedRuleId(normalizedAppKey, action, direction, normalizedProtocol, normalizedScope, normalizedPorts, profile)
                 : extractedRuleId;
 
@@ -233,7 +233,7 @@ public sealed partial class CommandDispatcher
             if (!existingByName.TryGetValue(observedRuleName, out var existing) ||
                 existing.Enabled != rule.Enabled ||
                 existing.Deleted ||
-                !string.Equals(existing.RuleId, manifestRuleId, StringComparison.OrdinalIgnoreCase) ||
+                !string.Equals(existing.RuleId, resolvedRuleId, StringComparison.OrdinalIgnoreCase) ||
                 !string.Equals(existing.AppKey, normalizedAppKey, StringComparison.OrdinalIgnoreCase) ||
                 !string.Equals(existing.Action, action, StringComparison.OrdinalIgnoreCase) ||
                 !string.Equals(existing.Direction, direction, StringComparison.OrdinalIgnoreCase) ||
@@ -243,7 +243,7 @@ public sealed partial class CommandDispatcher
                 !string.Equals(existing.Profile, profile, StringComparison.OrdinalIgnoreCase))
             {
                 var record = new ManagedFirewallRuleRecord(
-                    manifestRuleId,
+                    resolvedRuleId,
                     observedRuleName,
                     normalizedAppIdentity,
                     normalizedAppKey,
@@ -305,15 +305,15 @@ public sealed partial class CommandDispatcher
             using var queryCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             queryCts.CancelAfter(ForceResyncPerAppQueryTimeout);
             var queryResult = await _firewallAdapter.TryQueryRulesForAppAsync(appKey, queryCts.Token);
-            if (!queryResult.Item1)
+            if (!queryResult.Success)
             {
                 Console.WriteLine(
                     $"WARN Force resync preserved managed rules for {normalizedAppIdentity}: " +
-                    $"firewall query failed message={queryResult.Item3}");
+                    $"firewall query failed message={queryResult.Error}");
                 return (false, Array.Empty<FirewallRuleInfo>());
             }
 
-            liveRules = queryResult.Item2;
+            liveRules = queryResult.Rules;
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
@@ -346,23 +346,23 @@ public sealed partial class CommandDispatcher
             var normalizedScope = NormalizeScope(rule.Scope);
             var normalizedPorts = NormalizeScope(rule.Ports);
             var extractedRuleId = ExtractManagedRuleIdFromRuleName(observedRuleName);
-            var manifestRuleId = string.IsNullOrWhiteSpace(extractedRuleId)
+            var resolvedRuleId = string.IsNullOrWhiteSpace(extractedRuleId)
                 ? BuildManagedRuleId(appKey, action, direction, normalizedProtocol, normalizedScope, normalizedPorts, profile)
                 : extractedRuleId;
             // The observed name is trimmed and kept; a name is built from the rule fields only
             // when none was observed.
-            var legacyRuleName = (observedRuleName ?? string.Empty).Trim();
-            if (string.IsNullOrWhiteSpace(legacyRuleName))
+            var ruleName = (observedRuleName ?? string.Empty).Trim();
+            if (string.IsNullOrWhiteSpace(ruleName))
             {
-                legacyRuleName = LockdownGuardian.BuildManagedRuleName(action, direction, profile, manifestRuleId);
+                ruleName = LockdownGuardian.BuildManagedRuleName(action, direction, profile, resolvedRuleId);
             }
 
             // CreatedUtc is set to now as well, and the upsert is relied on to handle any existing
             // row.
             var nowUtc = DateTimeOffset.UtcNow.ToString("O");
             var record = new ManagedFirewallRuleRecord(
-                manifestRuleId,
-                legacyRuleName,
+                resolvedRuleId,
+                ruleName,
                 normalizedAppIdentity,
                 appKey,
                 action,
@@ -379,7 +379,7 @@ public sealed partial class CommandDispatcher
 
             await _eventRepository.UpsertManagedRuleAsync(record, cancellationToken);
             hydrated.Add(new FirewallRuleInfo(
-                legacyRuleName,
+                ruleName,
                 normalizedAppIdentity,
                 action,
                 direction,
@@ -387,7 +387,7 @@ public sealed partial class CommandDispatcher
                 rule.Enabled,
                 normalizedScope,
                 normalizedPorts,
-                legacyRuleName));
+                ruleName));
         }
 
         if (hydrated.Count > 0)
