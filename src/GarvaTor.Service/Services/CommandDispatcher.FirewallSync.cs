@@ -417,7 +417,6 @@ public sealed partial class CommandDispatcher
             return (true, "IPv6 blocking disabled.", 0);
         }
 
-        var scope = Ipv6BlockExternalScope;
         var ruleDefinitions = new[]
         {
             (RuleName: "GarvaTor-IPv6-External-In", DisplayName: "GarvaTor IPv6 Block External In", Direction: "In"),
@@ -438,7 +437,7 @@ public sealed partial class CommandDispatcher
                 Profile: "profile1",
                 LocalScope: "ANY",
                 RemoteScope: "ANY",
-                Scope: scope,
+                Scope: Ipv6BlockExternalScope,
                 LocalPorts: "ANY",
                 RemotePorts: "ANY");
 
