@@ -34,8 +34,8 @@ public sealed partial class CommandDispatcher
         // in the drop list at most once per call. Not-listed results are cached too.
         var listedCache = new Dictionary<string, DropManager.DropMatchResult>(StringComparer.OrdinalIgnoreCase);
         bool blocklistEnabled = _runtimeState.BlocklistEnabled;
-        // Lookups run when the blocklist is enforced or only monitored. Line 125 lets a listing
-        // affect the verdict only when it is enforced.
+        // Lookups run when the blocklist is enforced or only monitored. The ResolveMapVerdict call
+        // below lets a listing affect the verdict only when it is enforced.
         bool monitorBlocklist = blocklistEnabled || _runtimeState.BlocklistMonitorEnabled;
 
         DropManager.DropMatchResult ResolveListed(string ip, bool persistedListed, string persistedLevel)
