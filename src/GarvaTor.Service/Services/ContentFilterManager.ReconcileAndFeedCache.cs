@@ -155,7 +155,7 @@ public sealed partial class ContentFilterManager
             // DoT rules are wanted instead if lockdown is on.
             var selectedProviderId = NormalizeSecureUpstreamProvider(_runtimeState.ContentFilterSecureUpstreamProvider);
             SecureUpstreamProvider secureUpstreamProvider;
-            var usedFallbackNativeDnsRulesForApply = TryGetSecureUpstreamProvider(
+            var useSecureUpstream = TryGetSecureUpstreamProvider(
                 selectedProviderId,
                 out secureUpstreamProvider);
             var dnsLockdownEnabled = _runtimeState.ContentFilterDnsLockdownEnabled;
@@ -178,12 +178,12 @@ public sealed partial class ContentFilterManager
                 UnboundLoopbackUdpInRuleName
             };
 
-            if (usedFallbackNativeDnsRulesForApply)
+            if (useSecureUpstream)
             {
                 desiredRuleNames.Add(UnboundTlsAllowRuleName);
             }
 
-            if (dnsLockdownEnabled && !usedFallbackNativeDnsRulesForApply)
+            if (dnsLockdownEnabled && !useSecureUpstream)
             {
                 desiredRuleNames.Add(DotTcpRuleName);
                 desiredRuleNames.Add(DotUdpRuleName);
@@ -203,12 +203,12 @@ public sealed partial class ContentFilterManager
             // above, so each of those rules is either desired or removed, never left over from an
             // earlier mode.
             var namesToRemove = new List<string>();
-            if (!usedFallbackNativeDnsRulesForApply)
+            if (!useSecureUpstream)
             {
                 namesToRemove.Add(UnboundTlsAllowRuleName);
             }
 
-            if (!dnsLockdownEnabled || usedFallbackNativeDnsRulesForApply)
+            if (!dnsLockdownEnabled || useSecureUpstream)
             {
                 namesToRemove.Add(DotTcpRuleName);
                 namesToRemove.Add(DotUdpRuleName);
@@ -227,8 +227,8 @@ public sealed partial class ContentFilterManager
             // tried in one pass and all failures are reported together.
             var deps = await EnsureUnboundDependencyRulesAsync(
                 _unboundManager.ExecutablePath,
-                usedFallbackNativeDnsRulesForApply,
-                usedFallbackNativeDnsRulesForApply ? secureUpstreamProvider.Addresses : Array.Empty<string>(),
+                useSecureUpstream,
+                useSecureUpstream ? secureUpstreamProvider.Addresses : Array.Empty<string>(),
                 cancellationToken);
             if (!deps.Success)
             {
@@ -239,7 +239,7 @@ public sealed partial class ContentFilterManager
                 appliedCount += deps.AppliedRuleCount;
             }
 
-            if (dnsLockdownEnabled && !usedFallbackNativeDnsRulesForApply)
+            if (dnsLockdownEnabled && !useSecureUpstream)
             {
                 var dot = await EnsureDotRulesAsync(cancellationToken);
                 if (!dot.Success)
@@ -299,7 +299,7 @@ public sealed partial class ContentFilterManager
             }
 
             var unboundDomains = BuildBlockedDnsDomains();
-            var secureUpstream = usedFallbackNativeDnsRulesForApply
+            var secureUpstream = useSecureUpstream
                 ? new UnboundManager.SecureUpstreamSettings(
                     secureUpstreamProvider.Label,
                     secureUpstreamProvider.TlsAuthName,
@@ -321,8 +321,8 @@ public sealed partial class ContentFilterManager
             // the run outright; the first pass only gathered errors.
             var unboundDependencyRuleResult = await EnsureUnboundDependencyRulesAsync(
                 _unboundManager.ExecutablePath,
-                usedFallbackNativeDnsRulesForApply,
-                usedFallbackNativeDnsRulesForApply ? secureUpstreamProvider.Addresses : Array.Empty<string>(),
+                useSecureUpstream,
+                useSecureUpstream ? secureUpstreamProvider.Addresses : Array.Empty<string>(),
                 cancellationToken);
             if (!unboundDependencyRuleResult.Success)
             {

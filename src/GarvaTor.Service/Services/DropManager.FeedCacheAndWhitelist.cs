@@ -785,50 +785,50 @@ public sealed partial class DropManager
     /// pieces, so the output can be at most one entry longer than the input, which is why the
     /// capacity is Count + 1. Ranges are inclusive at both ends.
     /// </summary>
-    private static List<RangeV4> ExcludeIpv4Range(IReadOnlyList<RangeV4> ranges, RangeV4 blocked)
+    private static List<RangeV4> ExcludeIpv4Range(IReadOnlyList<RangeV4> ranges, RangeV4 excluded)
     {
         var results = new List<RangeV4>(ranges.Count + 1);
         foreach (var range in ranges)
         {
-            if (blocked.End < range.Start || blocked.Start > range.End)
+            if (excluded.End < range.Start || excluded.Start > range.End)
             {
                 results.Add(range);
                 continue;
             }
 
-            if (blocked.Start > range.Start)
+            if (excluded.Start > range.Start)
             {
-                results.Add(new RangeV4(range.Start, blocked.Start - 1u));
+                results.Add(new RangeV4(range.Start, excluded.Start - 1u));
             }
 
-            if (blocked.End < range.End)
+            if (excluded.End < range.End)
             {
-                results.Add(new RangeV4(blocked.End + 1u, range.End));
+                results.Add(new RangeV4(excluded.End + 1u, range.End));
             }
         }
 
         return results;
     }
 
-    private static List<RangeV6> ExcludeIpv6Range(IReadOnlyList<RangeV6> ranges, RangeV6 blocked)
+    private static List<RangeV6> ExcludeIpv6Range(IReadOnlyList<RangeV6> ranges, RangeV6 excluded)
     {
         var results = new List<RangeV6>(ranges.Count + 1);
         foreach (var range in ranges)
         {
-            if (blocked.End < range.Start || blocked.Start > range.End)
+            if (excluded.End < range.Start || excluded.Start > range.End)
             {
                 results.Add(range);
                 continue;
             }
 
-            if (blocked.Start > range.Start)
+            if (excluded.Start > range.Start)
             {
-                results.Add(new RangeV6(range.Start, blocked.Start - (UInt128)1));
+                results.Add(new RangeV6(range.Start, excluded.Start - (UInt128)1));
             }
 
-            if (blocked.End < range.End)
+            if (excluded.End < range.End)
             {
-                results.Add(new RangeV6(blocked.End + (UInt128)1, range.End));
+                results.Add(new RangeV6(excluded.End + (UInt128)1, range.End));
             }
         }
 

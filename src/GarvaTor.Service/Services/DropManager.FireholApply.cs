@@ -114,7 +114,7 @@ public sealed partial class DropManager
         {
             // Removal goes by ActualRuleName, the name present on the firewall. Deleted records
             // are marked by CanonicalRuleName, so both lists are built from the same rules.
-            var removeLevels = nonEnforcedPriority
+            var removeRuleNames = nonEnforcedPriority
                 .SelectMany(level =>
                 {
                     if (!existingByLevel.TryGetValue(level, out var levelRules))
@@ -137,7 +137,7 @@ public sealed partial class DropManager
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
-            if (removeLevels.Count > 0)
+            if (removeRuleNames.Count > 0)
             {
                 // enforceLevels is never empty here because of the early return above, so the
                 // label always names the enforced levels and the state is always "apply".
@@ -148,7 +148,7 @@ public sealed partial class DropManager
                     enforceLevels.Count > 0 ? "apply" : "remove",
                     target,
                     CountCidrsForLevels(nonEnforcedPriority));
-                var removePriority = await RemoveRulesInBatchesAsync(removeLevels, RuleRemoveBatchSize, cancellationToken);
+                var removePriority = await RemoveRulesInBatchesAsync(removeRuleNames, RuleRemoveBatchSize, cancellationToken);
                 if (!removePriority.Item1)
                 {
                     return (false, removePriority.Item2);
@@ -162,7 +162,7 @@ public sealed partial class DropManager
         var nonEnforcedOther = nonEnforcedLevels.Where(x => !nonEnforcedPriority.Contains(x)).ToList();
         if (nonEnforcedOther.Count > 0)
         {
-            var removeLevels = nonEnforcedOther
+            var removeRuleNames = nonEnforcedOther
                 .SelectMany(level =>
                 {
                     if (!existingByLevel.TryGetValue(level, out var levelRules))
@@ -185,7 +185,7 @@ public sealed partial class DropManager
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
-            if (removeLevels.Count > 0)
+            if (removeRuleNames.Count > 0)
             {
                 var target = enforceLevels.Count > 0
                     ? BuildLevelTargetLabel(enforceLevels)
@@ -194,7 +194,7 @@ public sealed partial class DropManager
                     enforceLevels.Count > 0 ? "apply" : "remove",
                     target,
                     CountCidrsForLevels(nonEnforcedOther));
-                var removeOther = await RemoveRulesInBatchesAsync(removeLevels, RuleRemoveBatchSize, cancellationToken);
+                var removeOther = await RemoveRulesInBatchesAsync(removeRuleNames, RuleRemoveBatchSize, cancellationToken);
                 if (!removeOther.Item1)
                 {
                     return (false, removeOther.Item2);

@@ -221,9 +221,9 @@ public sealed partial class DropManager
         lock (_sync)
         {
             var total = 0;
-            foreach (var value in normalizedLevels)
+            foreach (var level in normalizedLevels)
             {
-                if (_cidrsByLevel.TryGetValue(value, out var values))
+                if (_cidrsByLevel.TryGetValue(level, out var values))
                 {
                     total += values?.Count ?? 0;
                 }
@@ -261,17 +261,17 @@ public sealed partial class DropManager
         // A chunk size of zero or less is treated as 1, which keeps the division and the cap from
         // reaching zero.
         var safeChunkSize = Math.Max(1, chunkSize);
-        var v4MaxEntries = safeChunkSize * MaxRuleChunksPerFamilyDirection;
-        if (v4.Count > v4MaxEntries)
+        var maxEntriesPerFamily = safeChunkSize * MaxRuleChunksPerFamilyDirection;
+        if (v4.Count > maxEntriesPerFamily)
         {
-            v4 = v4.Take(v4MaxEntries).ToList();
+            v4 = v4.Take(maxEntriesPerFamily).ToList();
         }
 
         // The IPv6 list is capped with the same per-family limit as IPv4, so each family holds at
         // most chunkSize times MaxRuleChunksPerFamilyDirection entries.
-        if (v6.Count > v4MaxEntries)
+        if (v6.Count > maxEntriesPerFamily)
         {
-            v6 = v6.Take(v4MaxEntries).ToList();
+            v6 = v6.Take(maxEntriesPerFamily).ToList();
         }
 
         int CountChunksByCountOnly(int itemCount, int perChunk)
@@ -326,22 +326,22 @@ public sealed partial class DropManager
             return chunks;
         }
 
-        var inboundV4Chunks = maxScopeCharsPerChunk > 0
+        var v4ChunkCount = maxScopeCharsPerChunk > 0
             ? CountChunksByCountAndScope(v4, safeChunkSize, Math.Max(1, maxScopeCharsPerChunk))
             : CountChunksByCountOnly(v4.Count, safeChunkSize);
-        var inboundV6Chunks = maxScopeCharsPerChunk > 0
+        var v6ChunkCount = maxScopeCharsPerChunk > 0
             ? CountChunksByCountAndScope(v6, safeChunkSize, Math.Max(1, maxScopeCharsPerChunk))
             : CountChunksByCountOnly(v6.Count, safeChunkSize);
 
         // One managed rule per family/direction chunk group.
         var total = 0;
-        if (inboundV4Chunks > 0)
+        if (v4ChunkCount > 0)
         {
-            total += 2 * inboundV4Chunks; // inbound + outbound for IPv4
+            total += 2 * v4ChunkCount; // inbound + outbound for IPv4
         }
-        if (inboundV6Chunks > 0)
+        if (v6ChunkCount > 0)
         {
-            total += 2 * inboundV6Chunks; // inbound + outbound for IPv6
+            total += 2 * v6ChunkCount; // inbound + outbound for IPv6
         }
         return Math.Max(0, total);
     }

@@ -111,11 +111,11 @@ public sealed partial class DropManager
         }
 
         var discoveryLabels = BuildSpamhausDiscoveryLabels();
-        var outboundRules = await WithBlocklistFirewallGateAsync(
+        var liveRules = await WithBlocklistFirewallGateAsync(
             ct => _firewallAdapter.QueryRulesByLabelAsync(discoveryLabels, ct),
             cancellationToken);
         var discovered = 0;
-        foreach (var rule in outboundRules.Where(LooksLikeFireholOrLegacyBlocklistRule))
+        foreach (var rule in liveRules.Where(LooksLikeFireholOrLegacyBlocklistRule))
         {
             var actualRuleName = (rule?.RuleName ?? string.Empty).Trim();
             var canonicalRuleName = ResolveCanonicalFireholRuleName(rule);
