@@ -304,7 +304,7 @@ public sealed partial class ContentFilterManager
                     secureUpstreamProvider.Label,
                     secureUpstreamProvider.TlsAuthName,
                     secureUpstreamProvider.Addresses)
-                : (UnboundManager.SecureUpstreamSettings?)null;
+                : null;
             // The proxy is applied only after the firewall rules are in place.
             var unboundApply = await _unboundManager.ApplyAsync(
                 unboundDomains,

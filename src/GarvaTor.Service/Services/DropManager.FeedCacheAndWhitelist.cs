@@ -51,8 +51,7 @@ public sealed partial class DropManager
             }
         }
 
-        var total = merged.Count;
-        if (total == 0)
+        if (merged.Count == 0)
         {
             fallback = new FeedLoadResult(
                 new List<string>(),
@@ -823,12 +822,12 @@ public sealed partial class DropManager
 
             if (excluded.Start > range.Start)
             {
-                results.Add(new RangeV6(range.Start, excluded.Start - (UInt128)1));
+                results.Add(new RangeV6(range.Start, excluded.Start - 1));
             }
 
             if (excluded.End < range.End)
             {
-                results.Add(new RangeV6(excluded.End + (UInt128)1, range.End));
+                results.Add(new RangeV6(excluded.End + 1, range.End));
             }
         }
 

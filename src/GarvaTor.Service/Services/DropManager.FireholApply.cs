@@ -65,7 +65,6 @@ public sealed partial class DropManager
             // stable snapshot while the shared collections may change.
             cidrsByLevel = _cidrsByLevel.ToDictionary(kv => kv.Key, kv => kv.Value.ToList());
             priorityLevels = _priorityApplyLevels.ToHashSet();
-            _ = priorityLevels.Count;
         }
 
         // Legacy shared rules are removed before existing rules are listed, so they never appear
