@@ -59,12 +59,12 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
                 .Where(existingSet.Contains)
                 .ToList();
 
-            foreach (var rule in rulesToRemove)
+            foreach (var ruleName in rulesToRemove)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 try
                 {
-                    InvokeRemoveRule(rules, rule);
+                    InvokeRemoveRule(rules, ruleName);
                 }
                 catch
                 {

@@ -30,7 +30,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             }
 
             var disabled = new List<string>();
-            var catalogByName = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var seenNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var rule in EnumerateRules(policy))
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -43,7 +43,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
                 // A rule name seen once is handled once; later rules with the same name, compared
                 // case-insensitively, are skipped even if their application differs, and blank
                 // names are never touched.
-                if (string.IsNullOrWhiteSpace(name) || !catalogByName.Add(name)) continue;
+                if (string.IsNullOrWhiteSpace(name) || !seenNames.Add(name)) continue;
 
                 // A rule is kept if either its name or its resolved application is allowed.
                 if (!IsAllowedRuleName(name, allowedRuleNamesSet, allowedRuleNameWildcards))

@@ -179,15 +179,15 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
 
         // Rules that were not found do not make the result fail; only rules whose deletion failed
         // do.
-        var use = failed.Count == 0;
+        var success = failed.Count == 0;
         // With failures, the tool's own error text is preferred over the generic summary when
         // there is any.
-        var message = use
+        var message = success
             ? $"Removed {removed.Count} rule(s)."
             : string.IsNullOrWhiteSpace(firstFailedMessage)
                 ? $"Removed {removed.Count} rule(s), but {failed.Count} rule(s) still remain."
                 : firstFailedMessage;
-        return (use, message, removed, notFound, failed);
+        return (success, message, removed, notFound, failed);
     }
 
     private static (bool Success, string Message, IReadOnlyList<string> RemovedRules, IReadOnlyList<string> InvalidRuleNames, IReadOnlyList<string> RemainingRules)
@@ -260,11 +260,11 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             var remaining = root.TryGetProperty("remaining", out var remainingEl)
                 ? ParseJsonStringArray(remainingEl.GetRawText())
                 : Array.Empty<string>();
-            var use = remaining.Count == 0;
-            var message = use
+            var success = remaining.Count == 0;
+            var message = success
                 ? $"Removed {removed.Count} rule(s)."
                 : $"Removed {removed.Count} rule(s), but {remaining.Count} rule(s) still remain.";
-            return (use, message, removed, missing, remaining);
+            return (success, message, removed, missing, remaining);
         }
         catch
         {

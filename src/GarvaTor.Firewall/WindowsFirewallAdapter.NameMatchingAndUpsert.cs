@@ -190,23 +190,23 @@ namespace GarvaTor.Firewall
             }
 
             // Any existing rule with this exact name is removed first, so the add below never
-            // leaves two rules sharing one name. Item5 lists rules that are still present after
-            // removal; if any remain, the add is skipped.
-            var selectResult = RemoveExactRulesByNetsh(new[] { ruleName }, cancellationToken);
-            if (selectResult.Item5.Count > 0)
+            // leaves two rules sharing one name. RemainingRules lists rules that are still present
+            // after removal; if any remain, the add is skipped.
+            var removeResult = RemoveExactRulesByNetsh(new[] { ruleName }, cancellationToken);
+            if (removeResult.RemainingRules.Count > 0)
             {
-                return (false, selectResult.Item2, null);
+                return (false, removeResult.Message, null);
             }
 
             var addResult = RunNetshCommand(args, cancellationToken, 45000, false);
-            if (!addResult.Item1)
+            if (!addResult.Ok)
             {
-                return (false, addResult.Item2, null);
+                return (false, addResult.Output, null);
             }
 
-            // Item3 lists the rules that were actually removed. A non-empty list means the add
-            // replaced an existing rule rather than creating a new one.
-            bool replaced = selectResult.Item3.Count > 0;
+            // RemovedRules lists the rules that were actually removed. A non-empty list means the
+            // add replaced an existing rule rather than creating a new one.
+            bool replaced = removeResult.RemovedRules.Count > 0;
             return (true, replaced ? $"Updated rule {ruleName}" : $"Created rule {ruleName}", ruleName);
         }
 
@@ -254,12 +254,12 @@ namespace GarvaTor.Firewall
                 }
 
                 var result = RemoveExactRulesByNetsh(targetNames, cancellationToken);
-                int removed = result.Item3.Count;
-                if (result.Item5.Count > 0)
+                int removed = result.RemovedRules.Count;
+                if (result.RemainingRules.Count > 0)
                 {
                     // Rules were removed but some are still present, so failure is reported
                     // together with the partial count.
-                    return (false, $"Removed {removed} rule(s), but {result.Item5.Count} rule(s) still remain.", removed);
+                    return (false, $"Removed {removed} rule(s), but {result.RemainingRules.Count} rule(s) still remain.", removed);
                 }
 
                 return (true, $"Removed {removed} rule(s).", removed);

@@ -169,15 +169,15 @@ namespace GarvaTor.Firewall
 
                 // Port 0 and values over 65535 are rejected; leading zeros and a sign are dropped
                 // by reformatting the parsed number.
-                if (!int.TryParse(part, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value2)
-                    || value2 < 1
-                    || value2 > 65535)
+                if (!int.TryParse(part, NumberStyles.Integer, CultureInfo.InvariantCulture, out var port)
+                    || port < 1
+                    || port > 65535)
                 {
                     error = "Invalid port: " + token;
                     return false;
                 }
 
-                outputTokens.Add(value2.ToString(CultureInfo.InvariantCulture));
+                outputTokens.Add(port.ToString(CultureInfo.InvariantCulture));
             }
 
             portsNormalized = outputTokens.Count == 0 ? "*" : string.Join(",", outputTokens);

@@ -72,10 +72,10 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
                 string scope = NormalizeScopeForDisplay(SafeString(GetDynamicProperty(rule, "RemoteAddresses")));
                 // Inbound rules report local ports and outbound rules report remote ports, since
                 // those are the ports the peer connects to.
-                string appIdentity = direction.Equals("In", StringComparison.OrdinalIgnoreCase)
+                string rawPorts = direction.Equals("In", StringComparison.OrdinalIgnoreCase)
                     ? SafeString(GetDynamicProperty(rule, "LocalPorts"))
                     : SafeString(GetDynamicProperty(rule, "RemotePorts"));
-                string rulePorts = NormalizePortsForDisplay(appIdentity);
+                string rulePorts = NormalizePortsForDisplay(rawPorts);
                 results.Add(new FirewallRuleInfo(
                     RuleName: ruleName,
                     AppIdentity: ruleAppIdentity,

@@ -16,13 +16,13 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
 {
     public Task<IReadOnlyList<FirewallRuleInfo>> QueryOurRulesAsync(CancellationToken cancellationToken, bool includeBlocklists = false)
     {
-        var psSw = System.Diagnostics.Stopwatch.StartNew();
+        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
             var rules = QueryOurRulesViaPowerShell(cancellationToken, includeBlocklists);
-            psSw.Stop();
-            Console.WriteLine($"Firewall QueryOurRules PowerShell returned {rules.Count} rules in {psSw.ElapsedMilliseconds} ms.");
+            stopwatch.Stop();
+            Console.WriteLine($"Firewall QueryOurRules PowerShell returned {rules.Count} rules in {stopwatch.ElapsedMilliseconds} ms.");
             // An empty PowerShell result is not trusted as final; it falls through to the COM
             // query, so zero rules from PowerShell costs a second full enumeration.
             if (rules.Count > 0)
@@ -33,8 +33,8 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             // Any PowerShell failure, including cancellation, is only logged here; the token is
             // checked again before the COM path so a cancelled call still stops there.
             var psError = ExplainException(ex);
-            psSw.Stop();
-            Console.WriteLine($"Firewall QueryOurRules PowerShell failed after {psSw.ElapsedMilliseconds} ms. psError={psError}");
+            stopwatch.Stop();
+            Console.WriteLine($"Firewall QueryOurRules PowerShell failed after {stopwatch.ElapsedMilliseconds} ms. psError={psError}");
         }
 
         try
@@ -42,7 +42,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             cancellationToken.ThrowIfCancellationRequested();
             // The same stopwatch is reused so the COM timing in the log starts fresh rather than
             // including the PowerShell attempt.
-            psSw.Restart();
+            stopwatch.Restart();
             dynamic policy = CreatePolicy();
             if (!TryGetRulesCollection(policy, out dynamic? rules, out string? comError))
                 throw new InvalidOperationException(comError ?? "Firewall rules collection is unavailable.");
@@ -93,15 +93,15 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
                     Ports: ports,
                     DisplayName: friendlyLabel));
             }
-            psSw.Stop();
-            Console.WriteLine($"Firewall QueryOurRules COM fallback returned {result.Count} rules in {psSw.ElapsedMilliseconds} ms.");
+            stopwatch.Stop();
+            Console.WriteLine($"Firewall QueryOurRules COM fallback returned {result.Count} rules in {stopwatch.ElapsedMilliseconds} ms.");
             return Task.FromResult<IReadOnlyList<FirewallRuleInfo>>(result);
         }
         catch (Exception ex)
         {
-            psSw.Stop();
+            stopwatch.Stop();
             var comError = ExplainException(ex);
-            Console.WriteLine($"Firewall QueryOurRules COM fallback failed after {psSw.ElapsedMilliseconds} ms. comError={comError}");
+            Console.WriteLine($"Firewall QueryOurRules COM fallback failed after {stopwatch.ElapsedMilliseconds} ms. comError={comError}");
         }
 
         // Reached only when both sources fail; callers get an empty list rather than an exception,

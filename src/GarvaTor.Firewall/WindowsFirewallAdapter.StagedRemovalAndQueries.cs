@@ -49,7 +49,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             && exactResult.RemovedRules.Count == 0
             && exactResult.InvalidRuleNames.Count == 0
             && exactResult.RemainingRules.Count == 0;
-        var exactMessage = stageFailed ? exactResult.Message : string.Empty;
+        var failureMessage = stageFailed ? exactResult.Message : string.Empty;
         // Names the exact stage could not match or could not remove are retried by the targeted
         // PowerShell stage; sorting keeps the retry order deterministic.
         var targetedCandidates = (stageFailed
@@ -70,9 +70,9 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             if (!targetedResult.Success && !targetedEvidence)
             {
                 stageFailed = true;
-                exactMessage = string.IsNullOrWhiteSpace(exactMessage)
+                failureMessage = string.IsNullOrWhiteSpace(failureMessage)
                     ? targetedResult.Message
-                    : exactMessage + "; " + targetedResult.Message;
+                    : failureMessage + "; " + targetedResult.Message;
             }
 
             foreach (var removed in targetedResult.RemovedRules)
@@ -100,9 +100,9 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
                 if (!comResult.Success && !comEvidence)
                 {
                     stageFailed = true;
-                    exactMessage = string.IsNullOrWhiteSpace(exactMessage)
+                    failureMessage = string.IsNullOrWhiteSpace(failureMessage)
                         ? comResult.Message
-                        : exactMessage + "; " + comResult.Message;
+                        : failureMessage + "; " + comResult.Message;
 
                     // When COM fails with no evidence, every name it was asked about is reported
                     // as remaining rather than invalid, so the caller never treats an unverified
@@ -148,8 +148,8 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
         bool success = !stageFailed && remainingSorted.Count == 0;
         var message = success
             ? $"Removed {removedSorted.Count} rule(s)."
-            : (stageFailed && !string.IsNullOrWhiteSpace(exactMessage)
-                ? exactMessage
+            : (stageFailed && !string.IsNullOrWhiteSpace(failureMessage)
+                ? failureMessage
                 : $"Removed {removedSorted.Count} rule(s), but {remainingSorted.Count} rule(s) still remain.");
 
         FirewallRuleRemovalFailureKind failureKind;

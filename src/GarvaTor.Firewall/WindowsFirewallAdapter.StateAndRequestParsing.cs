@@ -33,10 +33,10 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
 
             bool hasOurRules = false;
             object? rulesObj;
-            string? source;
+            string? rulesError;
             // The COM rule walk stops at the first enabled rule of ours; disabled matches are
             // skipped so a present but switched-off rule set reports false.
-            if (includeOurRules && TryGetRulesCollection(policy, out rulesObj, out source))
+            if (includeOurRules && TryGetRulesCollection(policy, out rulesObj, out rulesError))
             {
                 foreach (dynamic rule in EnumerateRules(policy))
                 {
@@ -211,9 +211,9 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
 
         // A rundll32 pseudo identity is reduced to its path and compared like a plain program
         // path.
-        if (GarvaTor.Core.Models.AppIdentity.TryParseRundll32Pseudo(trimmed, out var rPath, out var _))
+        if (GarvaTor.Core.Models.AppIdentity.TryParseRundll32Pseudo(trimmed, out var hostPath, out var _))
         {
-            identity = new ParsedIdentity(IdentityKind.Program, NormalizeProgramPathForCompare(rPath));
+            identity = new ParsedIdentity(IdentityKind.Program, NormalizeProgramPathForCompare(hostPath));
             return true;
         }
 
