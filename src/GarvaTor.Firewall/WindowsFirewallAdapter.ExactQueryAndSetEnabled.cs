@@ -280,15 +280,15 @@ namespace GarvaTor.Firewall
                 // large sets.
                 LogAdapterDiagnostic("DEBUG", $"set-enabled start enabled={enabled} count={requested.Count} names={PreviewRuleNames(requested, 6)}");
 
-                var ps = SetRulesEnabledByNameViaPowerShell(requested, enabled, cancellationToken);
+                var result = SetRulesEnabledByNameViaNetsh(requested, enabled, cancellationToken);
                 stopwatch.Stop();
-                // The log level follows the PowerShell outcome, so a failed update is logged at
+                // The log level follows the netsh outcome, so a failed update is logged at
                 // WARN while the tuple still comes back without throwing.
                 LogAdapterDiagnostic(
-                    ps.Success ? "INFO" : "WARN",
-                    $"set-enabled finish enabled={enabled} success={ps.Success} updated={ps.UpdatedCount} count={requested.Count} elapsedMs={stopwatch.ElapsedMilliseconds} message={SanitizeForLog(ps.Message)}");
+                    result.Success ? "INFO" : "WARN",
+                    $"set-enabled finish enabled={enabled} success={result.Success} updated={result.UpdatedCount} count={requested.Count} elapsedMs={stopwatch.ElapsedMilliseconds} message={SanitizeForLog(result.Message)}");
 
-                return Task.FromResult(ps);
+                return Task.FromResult(result);
             }
             catch (OperationCanceledException)
             {

@@ -178,7 +178,7 @@ namespace GarvaTor.Firewall
             return false;
         }
 
-        private static (bool Success, string Message, string? RuleName) UpsertRuleViaPowerShell(
+        private static (bool Success, string Message, string? RuleName) UpsertRuleViaNetsh(
             string ruleName,
             string displayName,
             ParsedRuleRequest request,
@@ -210,7 +210,7 @@ namespace GarvaTor.Firewall
             return (true, replaced ? $"Updated rule {ruleName}" : $"Created rule {ruleName}", ruleName);
         }
 
-        private static (bool Success, string Message, int RemovedCount) RemoveOurRulesForAppViaPowerShell(
+        private static (bool Success, string Message, int RemovedCount) RemoveOurRulesForAppViaComAndNetsh(
             ParsedIdentity identity,
             CancellationToken cancellationToken)
         {

@@ -271,7 +271,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
         return ParseJsonStringArray(stdout);
     }
 
-    private static (bool Success, string Message, int UpdatedCount) SetRulesEnabledByNameViaPowerShell(
+    private static (bool Success, string Message, int UpdatedCount) SetRulesEnabledByNameViaNetsh(
         IReadOnlyCollection<string> ruleNames,
         bool enabled,
         CancellationToken cancellationToken)

@@ -115,7 +115,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             LogAdapterDiagnostic(
                 "DEBUG",
                 $"upsert start rule={ruleName} identity={DescribeIdentity(parsed.Identity)} action={parsed.Action} direction={parsed.Direction} protocol={parsed.Protocol} profile={NormalizeProfileToken(parsed.ProfileToken)} localScope={parsed.LocalScopeNormalized} remoteScope={parsed.RemoteScopeNormalized} localPorts={parsed.LocalPortsNormalized} remotePorts={parsed.RemotePortsNormalized}");
-            var result = UpsertRuleViaPowerShell(ruleName, displayName, parsed, cancellationToken);
+            var result = UpsertRuleViaNetsh(ruleName, displayName, parsed, cancellationToken);
             sw.Stop();
             LogAdapterDiagnostic(
                 result.Success ? "INFO" : "WARN",
@@ -172,7 +172,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
                 ? $"GarvaTor {parsed.Action} {parsed.Direction}"
                 : displayName.Trim();
 
-            var result = UpsertRuleViaPowerShell(normalizedRuleName, resolvedDisplayName, parsed, cancellationToken);
+            var result = UpsertRuleViaNetsh(normalizedRuleName, resolvedDisplayName, parsed, cancellationToken);
             return Task.FromResult((result.Success, result.Message, result.RuleName));
         }
         catch (Exception ex)
@@ -199,7 +199,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             // log entry.
             var sw = System.Diagnostics.Stopwatch.StartNew();
             LogAdapterDiagnostic("DEBUG", $"remove-app start identity={DescribeIdentity(parsedIdentity!)}");
-            var result = RemoveOurRulesForAppViaPowerShell(parsedIdentity!, cancellationToken);
+            var result = RemoveOurRulesForAppViaComAndNetsh(parsedIdentity!, cancellationToken);
             sw.Stop();
             LogAdapterDiagnostic(
                 result.Success ? "INFO" : "WARN",
@@ -264,7 +264,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             cancellationToken.ThrowIfCancellationRequested();
             var sw = System.Diagnostics.Stopwatch.StartNew();
             LogAdapterDiagnostic("DEBUG", $"remove-names start count={requestedRuleNames.Count} names={PreviewRuleNames(requestedRuleNames, 6)}");
-            var result = RemoveRulesByNameViaPowerShell(requestedRuleNames, cancellationToken);
+            var result = RemoveRulesByNameInStages(requestedRuleNames, cancellationToken);
             // A failed backend result is passed on as it is, with its own lists, backend and
             // failure kind, and is not sorted.
             if (!result.Success)

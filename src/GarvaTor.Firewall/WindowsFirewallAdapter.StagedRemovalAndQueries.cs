@@ -23,7 +23,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
         IReadOnlyList<string> RemainingRuleNames,
         string Backend,
         FirewallRuleRemovalFailureKind FailureKind)
-        RemoveRulesByNameViaPowerShell(IReadOnlyCollection<string> ruleNames, CancellationToken cancellationToken)
+        RemoveRulesByNameInStages(IReadOnlyCollection<string> ruleNames, CancellationToken cancellationToken)
     {
         if (!TryResolveRuleNamesForNetshMutation(ruleNames, cancellationToken, out var resolved, out var invalid, out var validationError))
         {
