@@ -64,7 +64,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
                 cancellationToken.ThrowIfCancellationRequested();
                 // The profile value is used as the index into NotifyOnListen, so Profiles() must
                 // yield values that the policy object accepts as profile indexes.
-                policy.NotifyOnListen[(int)profile] = enabled;
+                policy.NotifyOnListen[profile] = enabled;
             }
 
             return Task.FromResult((true, enabled ? "Inbound notifications enabled." : "Inbound notifications disabled."));

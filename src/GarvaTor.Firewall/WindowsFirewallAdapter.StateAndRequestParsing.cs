@@ -19,12 +19,12 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             cancellationToken.ThrowIfCancellationRequested();
             dynamic policy = CreatePolicy();
 
-            var enabledStates = Profiles().Select(p => ToBool(policy.FirewallEnabled[(int)p])).ToArray();
+            var enabledStates = Profiles().Select(p => ToBool(policy.FirewallEnabled[p])).ToArray();
             // Named "any" but true only when every profile reports enabled; an empty profile list
             // yields false rather than vacuously true.
             bool anyEnabled = enabledStates.Length > 0 && enabledStates.All(v => (bool)v);
 
-            var outboundDefaults = Profiles().Select(p => ToInt(policy.DefaultOutboundAction[(int)p])).ToArray();
+            var outboundDefaults = Profiles().Select(p => ToInt(policy.DefaultOutboundAction[p])).ToArray();
             // Outbound default is "Block" only if every profile reports 0 and "Allow" only if
             // every profile reports 1; any disagreement or other value stays "Mixed".
             string defaultOutbound = "Mixed";

@@ -65,10 +65,10 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             foreach (var profile in Profiles())
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                // The profile value is cast to int because the COM property is indexed by the
-                // numeric profile type. Profiles that were already set stay changed if a later one
-                // fails, and the script fallback then rewrites all three.
-                policy.FirewallEnabled[(int)profile] = enabled;
+                // The COM property is indexed by the numeric profile type that Profiles() yields.
+                // Profiles that were already set stay changed if a later one fails, and the script
+                // fallback then rewrites all three.
+                policy.FirewallEnabled[profile] = enabled;
             }
             return Task.FromResult((true, enabled ? "Firewall profiles enabled" : "Firewall profiles disabled"));
         }
@@ -132,7 +132,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             foreach (var profile in Profiles())
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                policy.DefaultOutboundAction[(int)profile] = action;
+                policy.DefaultOutboundAction[profile] = action;
             }
             return Task.FromResult((true, block ? "Default outbound set to Block" : "Default outbound set to Allow"));
         }
