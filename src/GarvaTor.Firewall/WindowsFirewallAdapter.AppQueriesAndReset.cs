@@ -36,8 +36,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
     {
         try
         {
-            var outcome = TryQueryRulesForAppCore(appIdentity, cancellationToken);
-            return Task.FromResult(outcome);
+            return Task.FromResult(TryQueryRulesForAppCore(appIdentity, cancellationToken));
         }
         catch (OperationCanceledException)
         {

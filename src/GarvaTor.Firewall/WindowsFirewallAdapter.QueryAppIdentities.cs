@@ -91,8 +91,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
         {
             cancellationToken.ThrowIfCancellationRequested();
             // Receives the caller's original names, not the trimmed set built above.
-            var result = QueryRuleAppIdentitiesByNameViaPowerShell(ruleNames, cancellationToken);
-            return Task.FromResult<IReadOnlyDictionary<string, string>>(result);
+            return Task.FromResult<IReadOnlyDictionary<string, string>>(QueryRuleAppIdentitiesByNameViaPowerShell(ruleNames, cancellationToken));
         }
         catch
         {

@@ -105,9 +105,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
         {
             // Cancellation is checked again so a cancelled call never starts the script query.
             cancellationToken.ThrowIfCancellationRequested();
-            var fallbackRules = QueryRulesByLabelViaPowerShell(desiredLabels, cancellationToken);
-
-            return Task.FromResult<IReadOnlyList<FirewallRuleInfo>>(fallbackRules);
+            return Task.FromResult<IReadOnlyList<FirewallRuleInfo>>(QueryRulesByLabelViaPowerShell(desiredLabels, cancellationToken));
         }
         catch
         {

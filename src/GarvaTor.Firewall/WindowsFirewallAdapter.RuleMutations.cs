@@ -134,9 +134,8 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
                 sw.Stop();
             }
 
-            var level = "ERROR";
             LogAdapterDiagnostic(
-                level,
+                "ERROR",
                 $"upsert exception rule={ruleName ?? "<unknown>"} elapsedMs={sw?.ElapsedMilliseconds ?? 0} message={SanitizeForLog(reason)}");
             return Task.FromResult((false, reason, (string?)null));
         }

@@ -74,8 +74,7 @@ public sealed partial class WindowsFirewallAdapter : IFirewallAdapter
             // Cancellation here is caught by the bare catch, so a cancelled call returns the
             // "Unknown" snapshot rather than throwing.
             cancellationToken.ThrowIfCancellationRequested();
-            var snapshot = GetStateViaPowerShell(cancellationToken, includeOurRules);
-            return Task.FromResult(snapshot);
+            return Task.FromResult(GetStateViaPowerShell(cancellationToken, includeOurRules));
         }
         catch
         {
