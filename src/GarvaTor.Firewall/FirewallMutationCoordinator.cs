@@ -18,24 +18,32 @@ public static class FirewallMutationCoordinator
         // Cancellation here throws before any state is set, so nothing needs releasing.
         Gate.Wait(cancellationToken);
         var state = new LeaseState();
-        // AsyncLocal changes flow to child tasks but not back to the caller, so this value is
-        // visible only below this point.
+        // Set in this synchronous method, so the value flows back to the caller and on to its
+        // child tasks.
         AmbientState.Value = state;
         return new SyncLease(state);
     }
 
-    public static async ValueTask<IAsyncDisposable> EnterAsync(CancellationToken cancellationToken)
+    public static ValueTask<IAsyncDisposable> EnterAsync(CancellationToken cancellationToken)
     {
         var ambient = AmbientState.Value;
         if (ambient is not null && TryAddRef(ambient))
         {
-            return new AsyncLease(ambient);
+            return ValueTask.FromResult<IAsyncDisposable>(new AsyncLease(ambient));
         }
 
-        await Gate.WaitAsync(cancellationToken);
-        var state = new LeaseState();
+        // The state is set here, outside the awaited part, so that it flows back to the caller.
+        // Depth stays 0 until Gate is held, so no entry can join the lease before then.
+        var state = new LeaseState { Depth = 0 };
         AmbientState.Value = state;
-        return new AsyncLease(state);
+        return AcquireAsync();
+
+        async ValueTask<IAsyncDisposable> AcquireAsync()
+        {
+            await Gate.WaitAsync(cancellationToken);
+            Volatile.Write(ref state.Depth, 1);
+            return new AsyncLease(state);
+        }
     }
 
     private static bool TryAddRef(LeaseState state)

@@ -70,4 +70,17 @@ public sealed class WindowsFirewallAdapterTests
         Assert.NotEqual(name, BuildRuleName(Parse(request with { Ports = "444" })));
         Assert.NotEqual(name, BuildRuleName(Parse(request with { Scope = "10.0.0.0/8" })));
     }
+
+    [Fact]
+    public async Task A_flow_that_holds_an_async_mutation_lease_can_enter_again_and_frees_the_gate_once()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        await using (await FirewallMutationCoordinator.EnterAsync(timeout.Token))
+        {
+            using (FirewallMutationCoordinator.Enter(timeout.Token)) { }
+            await using (await FirewallMutationCoordinator.EnterAsync(timeout.Token)) { }
+        }
+
+        using (FirewallMutationCoordinator.Enter(timeout.Token)) { }
+    }
 }
